@@ -1,0 +1,1305 @@
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml.Serialization;
+
+using OxyPlot;
+using OxyPlot.Series;
+
+using PelteTor.Chroma.Algorithm;
+using PelteTor.Common;
+using PelteTor.DataDef;
+using PelteTor.Logger;
+using PelteTor.Modules;
+
+namespace PelteTor.Chroma
+{
+	public class AutoCalibInterface
+	{
+		public static string CalibPath = "/Backup/ProCalibCfg/";
+		private static AutoCalibInterface mSelf = null;
+		private AutoCalibInterface.AutoCalibUsrCfg _usrCfg;
+		private ProCalibUsrCfg _calibCfg;
+		private ISysCtrl _sysctrl;
+		public AutoCalibInterface.AutoCalibUsrCfg UsrCfg
+		{
+			get
+			{
+				return this._usrCfg;
+			}
+		}
+		private string _usrfile = "";
+		private AutoCalibInterface.AutoCalibItem _nowCalibItem = new AutoCalibInterface.AutoCalibItem();
+		private string _dataPath = "";
+		private AutoCalibInterface.AutoCalibStatus _status = new AutoCalibInterface.AutoCalibStatus();
+		private bool isIdleLastTime = true;
+
+		//多语言
+		private PelteTorLocalizer Localizer { get; set; }
+		private LanguageDef Lan { get; set; }
+
+		public AutoCalibInterface(ISysCtrl s)
+		{
+			this._sysctrl = s;
+			AutoCalibInterface.mSelf = this;
+			this.Localizer = new PelteTorLocalizer(typeof(UniReport).ToString());
+		}
+
+		public static AutoCalibInterface GetInstance()
+		{
+			if (AutoCalibInterface.mSelf == null)
+				AutoCalibInterface.mSelf = new AutoCalibInterface(SysCtrl.GetInstance());
+			return AutoCalibInterface.mSelf;
+		}
+
+		public void Init(string usrfile)
+		{
+			try
+			{
+				this._usrfile = usrfile;
+				this._usrCfg = (mConfig.XmlRead(mConfig.GetRootPath() + "/UsrCfg/AutoCalibUsrCfg.xml", typeof(AutoCalibInterface.AutoCalibUsrCfg), false) as AutoCalibInterface.AutoCalibUsrCfg);
+				if (this._usrCfg == null)
+				{
+					this._usrCfg = new AutoCalibInterface.AutoCalibUsrCfg();
+				}
+			}
+			catch (System.Exception ex)
+			{
+				Log.Error(ex.Message + ex.InnerException?.ToString() + ex.StackTrace);
+			}
+		}
+
+		public AutoCalibInterface.AutoCalibItem GetCurrentCalib()
+		{
+			try
+			{
+				return this._usrCfg.Items.Find((AutoCalibInterface.AutoCalibItem a) => a.IsUsing);
+			}
+			catch (System.Exception ex)
+			{
+				Log.Error(ex.Message + ex.InnerException?.ToString() + ex.StackTrace);
+			}
+			return null;
+		}
+
+		public AutoCalibInterface.AutoCalibItem GetCalibItem(string cfgName, string date)
+		{
+			try
+			{
+				return this._usrCfg.Items.Find((AutoCalibInterface.AutoCalibItem a) => a.CfgName == cfgName && a.CalibDate == date);
+			}
+			catch (System.Exception ex)
+			{
+				Log.Error(ex.Message + ex.InnerException?.ToString() + ex.StackTrace);
+			}
+			return null;
+		}
+
+		public AutoCalibInterface.AutoCalibItem GetCalibingItem()
+		{
+			return this._nowCalibItem;
+		}
+
+		public List<string> GetUsedCalibCfgList()
+		{
+			try
+			{
+				List<string> list = new List<string>();
+				foreach (AutoCalibInterface.AutoCalibItem current in this._usrCfg.Items)
+				{
+					if (list.Find((string a) => a == current.CfgName) == null)
+					{
+						list.Add(current.CfgName);
+					}
+				}
+				return list;
+			}
+			catch (System.Exception ex)
+			{
+				Log.Error(ex.Message + ex.InnerException?.ToString() + ex.StackTrace);
+			}
+			return null;
+		}
+
+		public List<string> GetAllCalibCfgList()
+		{
+			try
+			{
+				string[] files = System.IO.Directory.GetFiles(mConfig.GetRootPath() + AutoCalibInterface.CalibPath);
+				List<string> list = new List<string>();
+				for (int i = 0; i < files.Length; i++)
+				{
+					list.Add(System.IO.Path.GetFileNameWithoutExtension(files[i]));
+				}
+				return list;
+			}
+			catch (System.Exception ex)
+			{
+				Log.Error(ex.Message + ex.InnerException?.ToString() + ex.StackTrace);
+			}
+			return null;
+		}
+
+		public List<string> GetCalibCfgDates(string cfgName)
+		{
+			try
+			{
+				List<string> list = new List<string>();
+				foreach (AutoCalibInterface.AutoCalibItem current in this._usrCfg.Items)
+				{
+					if (current.CfgName == cfgName)
+					{
+						list.Add(current.CalibDate);
+					}
+				}
+				return list;
+			}
+			catch (System.Exception ex)
+			{
+				Log.Error(ex.Message + ex.InnerException?.ToString() + ex.StackTrace);
+			}
+			return null;
+		}
+
+		public AutoCalibInterface.AutoCalibInfo GetCalibInfo(string cfgName, string date)
+		{
+			try
+			{
+				AutoCalibInterface.AutoCalibInfo autoCalibInfo = new AutoCalibInterface.AutoCalibInfo();
+				AutoCalibInterface.AutoCalibItem autoCalibItem = this._usrCfg.Items.Find((AutoCalibInterface.AutoCalibItem a) => a.CfgName == cfgName && a.CalibDate == date);
+				string str = mConfig.GetRootPath() + autoCalibItem.CalibPath + "/";
+				DataInfo dataInfo = mConfig.XmlRead(str + "Info.xml", typeof(DataInfo), false) as DataInfo;
+				for (int i = 0; i < dataInfo.List.Count; i++)
+				{
+					IntegCalibs integCalibs = mConfig.XmlRead(str + dataInfo.List[i].IntegCalibs, typeof(IntegCalibs), false) as IntegCalibs;
+					foreach (CalibCurve current in integCalibs.Curve)
+					{
+						AutoCalibInterface.AutoCalibData autoCalibData = new AutoCalibInterface.AutoCalibData();
+						autoCalibData.CompoudName = current.Name;
+						autoCalibData.CalibCurve = current;
+						foreach (PeakStruct current2 in integCalibs.List)
+						{
+							if (current2.name == autoCalibData.CompoudName)
+							{
+								autoCalibData.CalibData.Add(current2);
+							}
+						}
+						autoCalibInfo.Datas.Add(autoCalibData);
+					}
+				}
+				return autoCalibInfo;
+			}
+			catch (System.Exception ex)
+			{
+				Log.Error(ex.Message + ex.InnerException?.ToString() + ex.StackTrace);
+			}
+			return null;
+		}
+
+		public bool ApplyCalibInfo(string cfgName, string date)
+		{
+			try
+			{
+				AutoCalibInterface.AutoCalibItem autoCalibItem = this._usrCfg.Items.Find((AutoCalibInterface.AutoCalibItem a) => a.CfgName == cfgName && a.CalibDate == date);
+				if (autoCalibItem == null)
+				{
+					bool result = false;
+					return result;
+				}
+				foreach (AutoCalibInterface.AutoCalibItem current in this._usrCfg.Items)
+				{
+					current.IsUsing = false;
+				}
+				autoCalibItem.IsUsing = true;
+				mConfig.CopyDirectory(mConfig.GetRootPath() + autoCalibItem.CalibPath + "/", mConfig.GetRootPath() + SysParams.DataCalibPath);
+				return this.SaveUsrCfg();
+			}
+			catch (System.Exception ex)
+			{
+				Log.Error(ex.Message + ex.InnerException?.ToString() + ex.StackTrace);
+			}
+			return false;
+		}
+
+		public ProCalibUsrCfg GetCalibCfgFromName(string name)
+		{
+			try
+			{
+				string[] files = System.IO.Directory.GetFiles(mConfig.GetRootPath() + AutoCalibInterface.CalibPath);
+				for (int i = 0; i < files.Length; i++)
+				{
+					if (System.IO.Path.GetFileNameWithoutExtension(files[i]) == name)
+					{
+						return mConfig.XmlRead(files[i], typeof(ProCalibUsrCfg), false) as ProCalibUsrCfg;
+					}
+				}
+			}
+			catch (System.Exception ex)
+			{
+				Log.Error(ex.Message + ex.InnerException?.ToString() + ex.StackTrace);
+			}
+			return null;
+		}
+
+		public bool SaveCalibCfg(string name, ProCalibUsrCfg cfg)
+		{
+			try
+			{
+				return mConfig.XmlWrite(mConfig.GetRootPath() + AutoCalibInterface.CalibPath + "/" + name + ".xml", cfg, null);
+			}
+			catch (System.Exception ex)
+			{
+				Log.Error(ex.Message + ex.InnerException?.ToString() + ex.StackTrace);
+			}
+			return false;
+		}
+
+		public RespMsg ApplyCalibCfg(string name, ProCalibUsrCfg cfg)
+		{
+			RespMsg respMsg = new RespMsg();
+			try
+			{
+				string text = this.VerifyAndChangeD2200Cfg(cfg);
+				if (!string.IsNullOrEmpty(text))
+				{
+					respMsg.Info = text;
+					RespMsg result = respMsg;
+					return result;
+				}
+				this._calibCfg = cfg;
+				this._nowCalibItem.CfgName = name;
+				this._nowCalibItem.DataPath = "";
+				this._nowCalibItem.CalibDate = "";
+				this._nowCalibItem.CalibPath = "";
+				this._nowCalibItem.IsUsing = false;
+				this._status.State = AutoCalibInterface.AutoCalibState.Idle;
+				respMsg.Result = this.SaveCalibCfg(name, cfg);
+			}
+			catch (System.Exception ex)
+			{
+				respMsg.Info = ex.Message + ex.InnerException?.ToString() + ex.StackTrace;
+				Log.Error(respMsg.Info);
+			}
+			return respMsg;
+		}
+
+		public System.DateTime EstimateCalibEndTime()
+		{
+			try
+			{
+				Sequence sequence = SeqInterface.GetInstance().LoadFromName(this._calibCfg.SeqName, false);
+				int num = 0;
+				for (int i = 0; i < this._calibCfg.Channels[0].Levels.Count; i++)
+				{
+					if (this._calibCfg.Channels[0].Levels[i].IsOpen)
+					{
+						num++;
+					}
+				}
+				if (sequence.List.Count > 1)
+				{
+					MtdValues mtdValues = MtdInterface.GetInstance().LoadFromName(sequence.List[1].MtdName, false);
+					return System.DateTime.Now.AddMinutes((double)(mtdValues.Time * this._calibCfg.LevelDataNum * num));
+				}
+			}
+			catch (System.Exception ex)
+			{
+				Log.Error(ex.Message + ex.InnerException?.ToString() + ex.StackTrace);
+			}
+			return System.DateTime.Now;
+		}
+
+		public RespMsg BeginRunCalibSeq()
+		{
+			RespMsg respMsg = new RespMsg();
+			try
+			{
+				if (this._status.State == AutoCalibInterface.AutoCalibState.RunSeq || this._status.State == AutoCalibInterface.AutoCalibState.DealData)
+				{
+					respMsg.Info = "当前正在标定";
+					RespMsg result = respMsg;
+					return result;
+				}
+				Sequence sequence = SeqInterface.GetInstance().LoadFromName(this._calibCfg.SeqName, false);
+				if (sequence == null)
+				{
+					respMsg.Info = "未找到自动标定序列:" + this._calibCfg.SeqName;
+					Log.Error(respMsg.Info);
+					RespMsg result = respMsg;
+					return result;
+				}
+				System.DateTime now = System.DateTime.Now;
+				this._dataPath = "自动标定/" + now.ToString("yyyyMMdd_HHmmss") + "/";
+				for (int i = 0; i < sequence.List.Count; i++)
+				{
+					if (i % 2 == 0)
+					{
+						if (i / 2 < this._calibCfg.Channels[0].Levels.Count)
+						{
+							sequence.List[i].RunFlag = this._calibCfg.Channels[0].Levels[i / 2].IsOpen;
+						}
+						else if (i != sequence.List.Count - 1)
+						{
+							sequence.List[i].RunFlag = false;
+						}
+					}
+					if (i % 2 == 1)
+					{
+						if (i / 2 < this._calibCfg.Channels[0].Levels.Count)
+						{
+							string text = this._dataPath + "Level" + ((i + 1) / 2).ToString() + "/";
+							foreach (ProCalibChannelCfg current in this._calibCfg.Channels)
+							{
+								current.Levels[i / 2].DataPath = "Data/" + text;
+							}
+							sequence.List[i].SavePath = text;
+							sequence.List[i].RunFlag = this._calibCfg.Channels[0].Levels[i / 2].IsOpen;
+						}
+						else
+						{
+							sequence.List[i].RunFlag = false;
+						}
+						sequence.List[i].RunTimes = this._calibCfg.LevelDataNum;
+					}
+					if (!this._calibCfg.UseD2200)
+					{
+						sequence.List[i].RunFlag = (i == 1);
+					}
+				}
+				this._status.Items.Clear();
+				foreach (ProCalibLevelCfg current2 in this._calibCfg.Channels[0].Levels)
+				{
+					this._status.Items.Add(new AutoCalibInterface.AutoCalibRunItem
+					{
+						Level = current2.Id,
+						RunStatus = (current2.IsOpen ? AutoCalibInterface.AutoCalibRunStatus.Idle : AutoCalibInterface.AutoCalibRunStatus.Ignored),
+						NowRunIndex = 0,
+						TotalRunNum = this._calibCfg.LevelDataNum
+					});
+				}
+				SeqInterface.GetInstance().CurSeq = sequence;
+				this._sysctrl.Start(1, true);
+				this._status.State = AutoCalibInterface.AutoCalibState.RunSeq;
+				this._nowCalibItem.CalibDate = System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+				this._nowCalibItem.DataPath = this._dataPath;
+				Thread thread = new Thread(new System.Threading.ThreadStart(this.ThreadCalib));
+				thread.Name = "AutoCalibInterface";
+				thread.IsBackground = true;
+				thread.Priority = System.Threading.ThreadPriority.Lowest;
+				thread.Start();
+				respMsg.Result = true;
+			}
+			catch (System.Exception ex)
+			{
+				respMsg.Info = ex.Message + ex.InnerException?.ToString() + ex.StackTrace;
+				Log.Error(respMsg.Info);
+			}
+			return respMsg;
+		}
+
+		public AutoCalibInterface.AutoCalibStatus GetCalibStatus()
+		{
+			return this._status;
+		}
+
+		public static List<string> GetCalibCurves()
+		{
+			List<string> list = new List<string>();
+			try
+			{
+				CalibCurveType[] array = (CalibCurveType[])System.Enum.GetValues(typeof(CalibCurveType));
+				for (int i = 0; i < array.Length; i++)
+				{
+					CalibCurveType type = array[i];
+					list.Add(CalibCurve.GetName(type));
+				}
+			}
+			catch (System.Exception ex)
+			{
+				Log.Error(ex.Message + ex.InnerException?.ToString() + ex.StackTrace);
+			}
+			return list;
+		}
+
+		public string GetCurrentCurve()
+		{
+			try
+			{
+				DataInfo dataInfo = mConfig.XmlRead(mConfig.GetRootPath() + SysParams.DataCalibPath + "Info.xml", typeof(DataInfo), false) as DataInfo;
+				for (int i = 0; i < dataInfo.List.Count; i++)
+				{
+					string text = dataInfo.List[i].IntegCalibs;
+					if (string.IsNullOrEmpty(text))
+					{
+						text = dataInfo.List[i].Name + "_Calibs.xml";
+					}
+					IntegCalibs integCalibs = null;
+					if (!string.IsNullOrEmpty(text))
+					{
+						integCalibs = (mConfig.XmlRead(mConfig.GetRootPath() + SysParams.DataCalibPath + text, typeof(IntegCalibs), false) as IntegCalibs);
+					}
+					if (integCalibs != null)
+					{
+						if (this._calibCfg.Channels.Count <= i)
+						{
+							break;
+						}
+						foreach (CalibCurve current in integCalibs.Curve)
+						{
+							if (this._calibCfg.Channels[i].Compounds.Find((ProCalibCompoundCfg a) => a.NeedCalib && a.Name == current.Name) != null)
+							{
+								return CalibCurve.GetName(current.Type);
+							}
+						}
+					}
+				}
+			}
+			catch (System.Exception ex)
+			{
+				Log.Error(ex.Message + ex.InnerException?.ToString() + ex.StackTrace);
+			}
+			return CalibCurve.GetName(CalibCurveType.PR);
+		}
+
+		public static List<string> GetCalibZeroTypes()
+		{
+			List<string> list = new List<string>();
+			try
+			{
+				CalibCurveZero[] array = (CalibCurveZero[])System.Enum.GetValues(typeof(CalibCurveZero));
+				for (int i = 0; i < array.Length; i++)
+				{
+					CalibCurveZero type = array[i];
+					list.Add(CalibCurve.GetName(type));
+				}
+			}
+			catch (System.Exception ex)
+			{
+				Log.Error(ex.Message + ex.InnerException?.ToString() + ex.StackTrace);
+			}
+			return list;
+		}
+
+		public string GetCurrentZeroType()
+		{
+			try
+			{
+				DataInfo dataInfo = mConfig.XmlRead(mConfig.GetRootPath() + SysParams.DataCalibPath + "Info.xml", typeof(DataInfo), false) as DataInfo;
+				for (int i = 0; i < dataInfo.List.Count; i++)
+				{
+					string text = dataInfo.List[i].IntegCalibs;
+					if (string.IsNullOrEmpty(text))
+					{
+						text = dataInfo.List[i].Name + "_Calibs.xml";
+					}
+					IntegCalibs integCalibs = null;
+					if (!string.IsNullOrEmpty(text))
+					{
+						integCalibs = (mConfig.XmlRead(mConfig.GetRootPath() + SysParams.DataCalibPath + text, typeof(IntegCalibs), false) as IntegCalibs);
+					}
+					if (integCalibs != null)
+					{
+						if (this._calibCfg.Channels.Count <= i)
+						{
+							break;
+						}
+						foreach (CalibCurve current in integCalibs.Curve)
+						{
+							if (this._calibCfg.Channels[i].Compounds.Find((ProCalibCompoundCfg a) => a.NeedCalib && a.Name == current.Name) != null)
+							{
+								return CalibCurve.GetName(current.Zero);
+							}
+						}
+					}
+				}
+			}
+			catch (System.Exception ex)
+			{
+				Log.Error(ex.Message + ex.InnerException?.ToString() + ex.StackTrace);
+			}
+			return CalibCurve.GetName(CalibCurveZero.INTERCEPT);
+		}
+
+		public bool ProcessCalibData(string calibCurve, string calibZero)
+		{
+			try
+			{
+				return this.ProcessData(this._nowCalibItem, this._calibCfg, calibCurve, calibZero, mConfig.GetRootPath() + "/" + SysParams.DataCalibPath);
+			}
+			catch (System.Exception ex)
+			{
+				Log.Error(ex.Message + ex.InnerException?.ToString() + ex.StackTrace);
+			}
+			return false;
+		}
+
+		public bool ReProcessCalibData(string cfgname, string calibdate)
+		{
+			try
+			{
+				AutoCalibInterface.AutoCalibItem autoCalibItem = this._usrCfg.Items.Find((AutoCalibInterface.AutoCalibItem a) => a.CfgName == cfgname && a.CalibDate == calibdate);
+				if (autoCalibItem == null)
+				{
+					bool result = false;
+					return result;
+				}
+				ProCalibUsrCfg calibCfgFromName = this.GetCalibCfgFromName(autoCalibItem.CfgName);
+				string name = CalibCurve.GetName(CalibCurveType.PR);
+				string name2 = CalibCurve.GetName(CalibCurveZero.ZERO);
+				return this.ProcessData(autoCalibItem, calibCfgFromName, name, name2, mConfig.GetRootPath() + autoCalibItem.CalibPath + "/");
+			}
+			catch (System.Exception ex)
+			{
+				Log.Error(ex.Message + ex.InnerException?.ToString() + ex.StackTrace);
+			}
+			return false;
+		}
+
+		public static LineSeries GetCurvePoints(CalibCurve curve, double maxX, int num = 100)
+		{
+			LineSeries lineSeries = new LineSeries
+			{
+				StrokeThickness = 1.0,
+				Color = OxyColors.Black
+			};
+			if (curve == null)
+			{
+				return lineSeries;
+			}
+			if (num <= 0)
+			{
+				return lineSeries;
+			}
+			for (double num2 = 0.0; num2 < maxX; num2 += maxX / (double)num)
+			{
+				lineSeries.Points.Add(new DataPoint(num2, ChromAlgorithm.CalcCalibRawCon(curve, num2)));
+			}
+			return lineSeries;
+		}
+
+		public bool PauseCalib()
+		{
+			try
+			{
+				bool result;
+				if (this._status.State != AutoCalibInterface.AutoCalibState.RunSeq)
+				{
+					result = false;
+					return result;
+				}
+				this._sysctrl.Stop();
+				result = true;
+				return result;
+			}
+			catch (System.Exception ex)
+			{
+				Log.Error(ex.Message + ex.InnerException?.ToString() + ex.StackTrace);
+			}
+			return false;
+		}
+
+		public bool StopCalib()
+		{
+			try
+			{
+				if (this._status.State == AutoCalibInterface.AutoCalibState.RunSeq)
+				{
+					this._sysctrl.Stop();
+				}
+				this._status.State = AutoCalibInterface.AutoCalibState.Idle;
+				return true;
+			}
+			catch (System.Exception ex)
+			{
+				Log.Error(ex);
+			}
+			return false;
+		}
+
+		public RespMsg ContinueCalib()
+		{
+			RespMsg respMsg = new RespMsg();
+			try
+			{
+				if (this._status.RunState == AutoCalibInterface.AutoCalibRunStatus.Running)
+				{
+					respMsg.Info = "当前已经正在运行标定";
+					RespMsg result = respMsg;
+					return result;
+				}
+				if (!this.RunWaitingCalib())
+				{
+					return this.BeginRunCalibSeq();
+				}
+				respMsg.Result = true;
+			}
+			catch (System.Exception ex)
+			{
+				respMsg.Info = ex.Message + ex.InnerException?.ToString() + ex.StackTrace;
+				Log.Error(respMsg.Info);
+			}
+			return respMsg;
+		}
+
+		public bool RunWaitingCalib()
+		{
+			try
+			{
+				for (int i = 0; i < this._status.Items.Count; i++)
+				{
+					if (this._status.Items[i].RunStatus == AutoCalibInterface.AutoCalibRunStatus.WaitConfirm)
+					{
+						this._sysctrl.Start(1, true);
+						this._status.State = AutoCalibInterface.AutoCalibState.RunSeq;
+						this._status.Items[i].BeginTime = System.DateTime.Now;
+						this._status.RunState = AutoCalibInterface.AutoCalibRunStatus.Running;
+						Thread thread = new Thread(new System.Threading.ThreadStart(this.ThreadCalib));
+						thread.Name = "AutoCalibInterface";
+						thread.IsBackground = true;
+						thread.Priority = System.Threading.ThreadPriority.Lowest;
+						thread.Start();
+						bool result = true;
+						return result;
+					}
+				}
+			}
+			catch (System.Exception ex)
+			{
+				Log.Error(ex.Message + ex.InnerException?.ToString() + ex.StackTrace);
+			}
+			return false;
+		}
+
+		private DataRow CreateResultRow(DataTable datas, string text1, string text2, string text3, string text4)
+		{
+			DataRow dataRow = datas.NewRow();
+			dataRow[0] = text1;
+			dataRow[1] = text2;
+			dataRow[2] = text3;
+			dataRow[3] = text4;
+			return dataRow;
+		}
+
+		public TableData GetCalibCompCoef(IChromaService chroma)
+		{
+			TableData tableData = new TableData();
+			try
+			{
+				if (this._status.State != AutoCalibInterface.AutoCalibState.DealData)
+				{
+					tableData.Info = "当前标定流程处于" + EnumExtension.GetDescription(this._status.State, null, true) + "状态,无法进行数据分析";
+					TableData result = tableData;
+					return result;
+				}
+				ChromDataPackage dataPackageFromPath = chroma.GetDataPackageFromPath(mConfig.GetRootPath() + this.GetCurrentCalib().CalibPath + "/");
+				ChromDataPackage dataPackageFromPath2 = chroma.GetDataPackageFromPath(mConfig.GetRootPath() + this.GetCalibingItem().CalibPath + "/");
+				tableData.Items.Columns.Add("组分名称", typeof(string));
+				tableData.ColParams.Add(new TableColParam("组分名称")
+				{
+					Editable = false
+				});
+				tableData.Items.Columns.Add(dataPackageFromPath.ChromInfo.Time, typeof(string));
+				tableData.ColParams.Add(new TableColParam(dataPackageFromPath.ChromInfo.Time)
+				{
+					Editable = false
+				});
+				tableData.Items.Columns.Add(dataPackageFromPath2.ChromInfo.Time, typeof(string));
+				tableData.ColParams.Add(new TableColParam(dataPackageFromPath2.ChromInfo.Time)
+				{
+					Editable = false
+				});
+				tableData.Items.Columns.Add("响应因子偏差", typeof(string));
+				tableData.ColParams.Add(new TableColParam("响应因子偏差")
+				{
+					Editable = false
+				});
+				for (int i = 0; i < this._calibCfg.Channels.Count; i++)
+				{
+					ProCalibChannelCfg proCalibChannelCfg = this._calibCfg.Channels[i];
+					for (int j = 0; j < proCalibChannelCfg.Compounds.Count; j++)
+					{
+						ProCalibCompoundCfg cpd = proCalibChannelCfg.Compounds[j];
+						if (!cpd.NeedCalib)
+						{
+							tableData.Items.Rows.Add(this.CreateResultRow(tableData.Items, cpd.Name, "----", "----", "----"));
+						}
+						else
+						{
+							List<PeakStruct> list = dataPackageFromPath.Channels[i].Calibs.List.FindAll((PeakStruct a) => a.name == cpd.Name);
+							double num = list.Max((PeakStruct a) => a.area);
+							double num2 = list.Max((PeakStruct a) => a.rawCon);
+							double num3 = 0.0;
+							if (num2 != 0.0)
+							{
+								num3 = num / num2;
+							}
+							List<PeakStruct> list2 = dataPackageFromPath2.Channels[i].Calibs.List.FindAll((PeakStruct a) => a.name == cpd.Name);
+							double num4 = list2.Max((PeakStruct a) => a.area);
+							double num5 = list2.Max((PeakStruct a) => a.rawCon);
+							double num6 = 0.0;
+							if (num5 != 0.0)
+							{
+								num6 = num4 / num5;
+							}
+							double num7 = 0.0;
+							if (num3 != 0.0)
+							{
+								num7 = num6 * 100.0 / num3 - 100.0;
+							}
+							tableData.Items.Rows.Add(this.CreateResultRow(tableData.Items, cpd.Name, num3.ToString("0.00"), num6.ToString("0.00"), string.Format("{0:0.00}%", num7)));
+						}
+					}
+				}
+				tableData.Result = true;
+			}
+			catch (System.Exception ex)
+			{
+				Log.Error(ex);
+				tableData.Info = ex.Message;
+			}
+			return tableData;
+		}
+
+		public TableData GetCalibCompRT(IChromaService chroma)
+		{
+			TableData tableData = new TableData();
+			try
+			{
+				if (this._status.State != AutoCalibInterface.AutoCalibState.DealData)
+				{
+					tableData.Info = "当前标定流程处于" + EnumExtension.GetDescription(this._status.State, null, true) + "状态,无法进行数据分析";
+					TableData result = tableData;
+					return result;
+				}
+				ChromDataPackage dataPackageFromPath = chroma.GetDataPackageFromPath(mConfig.GetRootPath() + this.GetCurrentCalib().CalibPath + "/");
+				ChromDataPackage dataPackageFromPath2 = chroma.GetDataPackageFromPath(mConfig.GetRootPath() + this.GetCalibingItem().CalibPath + "/");
+				tableData.Items.Columns.Add("组分名称", typeof(string));
+				tableData.ColParams.Add(new TableColParam("组分名称")
+				{
+					Editable = false
+				});
+				tableData.Items.Columns.Add(dataPackageFromPath.ChromInfo.Time, typeof(string));
+				tableData.ColParams.Add(new TableColParam(dataPackageFromPath.ChromInfo.Time)
+				{
+					Editable = false
+				});
+				tableData.Items.Columns.Add(dataPackageFromPath2.ChromInfo.Time, typeof(string));
+				tableData.ColParams.Add(new TableColParam(dataPackageFromPath2.ChromInfo.Time)
+				{
+					Editable = false
+				});
+				tableData.Items.Columns.Add("保留时间偏差", typeof(string));
+				tableData.ColParams.Add(new TableColParam("保留时间偏差")
+				{
+					Editable = false
+				});
+				for (int i = 0; i < this._calibCfg.Channels.Count; i++)
+				{
+					ProCalibChannelCfg proCalibChannelCfg = this._calibCfg.Channels[i];
+					for (int j = 0; j < proCalibChannelCfg.Compounds.Count; j++)
+					{
+						ProCalibCompoundCfg cpd = proCalibChannelCfg.Compounds[j];
+						if (!cpd.NeedCalib)
+						{
+							tableData.Items.Rows.Add(this.CreateResultRow(tableData.Items, cpd.Name, "----", "----", "----"));
+						}
+						else
+						{
+							double apexTime = dataPackageFromPath.Channels[i].Calibs.List.Find((PeakStruct a) => a.name == cpd.Name && a.level == 1).apexTime;
+							double apexTime2 = dataPackageFromPath2.Channels[i].Calibs.List.Find((PeakStruct a) => a.name == cpd.Name && a.level == 1).apexTime;
+							if (apexTime == 0.0 && apexTime2 == 0.0)
+							{
+								tableData.Items.Rows.Add(this.CreateResultRow(tableData.Items, cpd.Name, "----", "----", "----"));
+							}
+							else
+							{
+								double num = 0.0;
+								if (apexTime != 0.0)
+								{
+									num = apexTime2 * 100.0 / apexTime - 100.0;
+								}
+								tableData.Items.Rows.Add(this.CreateResultRow(tableData.Items, cpd.Name, apexTime.ToString("0.0000"), apexTime2.ToString("0.0000"), string.Format("{0:0.00}%", num)));
+							}
+						}
+					}
+				}
+				tableData.Result = true;
+			}
+			catch (System.Exception ex)
+			{
+				Log.Error(ex);
+				tableData.Info = ex.Message;
+			}
+			return tableData;
+		}
+
+		private bool ProcessData(AutoCalibInterface.AutoCalibItem calibItem, ProCalibUsrCfg cfg, string calibCurve, string calibZero, string defCalibPath)
+		{
+			try
+			{
+				Log.Info("AutoCalib dealdata:" + calibItem.CfgName + " " + calibItem.CalibDate);
+				cfg.ChangeDirName = false;
+				foreach (ProCalibChannelCfg current in cfg.Channels)
+				{
+					for (int i = 0; i < current.Levels.Count; i++)
+					{
+						current.Levels[i].DataPath = string.Format("Data/{0}/Level{1}", calibItem.DataPath, i + 1);
+					}
+				}
+				string text = "/UsrCfg/DefaultIntergParam_Temp/";
+				ProCalib.GetInstance().Init(cfg);
+				mConfig.CopyDirectory(defCalibPath, mConfig.GetRootPath() + "/" + text);
+				if (!string.IsNullOrEmpty(calibCurve) && !string.IsNullOrEmpty(calibZero))
+				{
+					DataInfo dataInfo = mConfig.XmlRead(mConfig.GetRootPath() + text + "Info.xml", typeof(DataInfo), false) as DataInfo;
+					CalibCurveType type = CalibCurve.GetCurveType(calibCurve);
+					CalibCurveZero zeroType = CalibCurve.GetZeroType(calibZero);
+					for (int j = 0; j < dataInfo.List.Count; j++)
+					{
+						string text2 = dataInfo.List[j].IntegCalibs;
+						if (string.IsNullOrEmpty(text2))
+						{
+							text2 = dataInfo.List[j].Name + "_Calibs.xml";
+						}
+						IntegCalibs integCalibs = null;
+						if (!string.IsNullOrEmpty(text2))
+						{
+							integCalibs = (mConfig.XmlRead(mConfig.GetRootPath() + text + text2, typeof(IntegCalibs), false) as IntegCalibs);
+						}
+						if (integCalibs != null)
+						{
+							if (cfg.Channels.Count <= j)
+							{
+								break;
+							}
+							foreach (CalibCurve current2 in integCalibs.Curve)
+							{
+								if (cfg.Channels[j].Compounds.Find((ProCalibCompoundCfg a) => a.NeedCalib && a.Name == current2.Name) != null)
+								{
+									current2.Type = type;
+									current2.Zero = zeroType;
+								}
+							}
+							mConfig.XmlWrite(mConfig.GetRootPath() + text + text2, integCalibs, null);
+						}
+					}
+				}
+				RespMsg respMsg = ProCalib.GetInstance().ApplyCalib(text, text, false);
+				if (respMsg.Result)
+				{
+					List<string> list = System.IO.Directory.GetDirectories(mConfig.GetRootPath() + "/Data/" + calibItem.DataPath + "Level1/").ToList<string>();
+					list.Sort((string a, string b) => a.CompareTo(b));
+					foreach (string current3 in list)
+					{
+						if (current3.Contains(".data"))
+						{
+							calibItem.CalibPath = current3.Replace(mConfig.GetRootPath(), "");
+							break;
+						}
+					}
+					if (!this._usrCfg.Items.Contains(calibItem))
+					{
+						this._usrCfg.Items.Add(calibItem);
+					}
+					this.SaveUsrCfg();
+				}
+				else
+				{
+					calibItem.CalibPath = "";
+				}
+				return respMsg.Result;
+			}
+			catch (System.Exception ex)
+			{
+				Log.Error(ex.Message + ex.InnerException?.ToString() + ex.StackTrace);
+			}
+			return false;
+		}
+
+		private string VerifyAndChangeD2200Cfg(ProCalibUsrCfg cfg)
+		{
+			try
+			{
+				if (!cfg.UseD2200)
+				{
+					return "";
+				}
+				foreach (ProCalibChannelCfg current in cfg.Channels)
+				{
+					if (current.Levels.Count != 0 && current.Levels[0].IsOpen)
+					{
+						foreach (ProCalibLevelCfg current2 in current.Levels)
+						{
+							if (current2.IsOpen)
+							{
+								if (current2.Ratio <= this._usrCfg.MaxRatio * 10.0)
+								{
+									if (current2.Ratio > this._usrCfg.MaxRatio || current2.Ratio < this._usrCfg.MinRatio)
+									{
+										return string.Format("稀释单元无法将标气稀释{0}倍,稀释范围为{1}-{2}倍", System.Math.Round(current2.Ratio, 2), this._usrCfg.MinRatio, this._usrCfg.MaxRatio);
+									}
+								}
+								RespMsg respMsg = this.ChangeD2200Mtd("D2200_" + current2.Id.ToString(), current2);
+								if (!respMsg.Result)
+								{
+									return respMsg.Info;
+								}
+							}
+						}
+					}
+				}
+				return "";
+			}
+			catch (System.Exception ex)
+			{
+				return ex.Message + ex.InnerException?.ToString() + ex.StackTrace;
+			}
+		}
+
+		private RespMsg ChangeD2200Mtd(string mtdname, ProCalibLevelCfg level)
+		{
+			RespMsg respMsg = new RespMsg();
+			try
+			{
+				MtdValues mtdValues = MtdInterface.GetInstance().LoadFromName(mtdname, false);
+				if (mtdValues == null)
+				{
+					respMsg.Info = mtdname + "方法未找到";
+					RespMsg result = respMsg;
+					return result;
+				}
+				double num = this._usrCfg.MaxZeroFlow / 2.0;
+				double num2 = 0.0;
+				if (level.Ratio > this._usrCfg.MaxRatio * 10.0)
+				{
+					num = this._usrCfg.MaxZeroFlow / 2.0;
+					num2 = 0.0;
+				}
+				else
+				{
+					num = this._usrCfg.MaxZeroFlow / 2.0;
+					num2 = num / level.Ratio;
+					if (num2 < this._usrCfg.MaxGasFlow * 0.1)
+					{
+						num2 = this._usrCfg.MaxGasFlow * 0.1;
+						num = num2 * level.Ratio;
+					}
+					else if (num2 > this._usrCfg.MaxGasFlow)
+					{
+						num2 = this._usrCfg.MaxGasFlow;
+						num = num2 * level.Ratio;
+					}
+					if (num > this._usrCfg.MaxZeroFlow)
+					{
+						num = this._usrCfg.MaxZeroFlow;
+						num2 = num / level.Ratio;
+					}
+				}
+				bool flag = false;
+				bool flag2 = false;
+				foreach (MtdValue current in mtdValues.List)
+				{
+					if (current.Name.Contains("零气") && current.Params.Count > 0)
+					{
+						current.Params[0].Value = System.Math.Round(num - num2, 2);
+						flag = true;
+					}
+					else if (current.Name.Contains("通道1") && current.Params.Count > 0)
+					{
+						current.Params[0].Value = System.Math.Round(num2, 2);
+						flag2 = true;
+					}
+				}
+				if (!flag)
+				{
+					respMsg.Info = mtdname + "方法中未找到零气流量设置参数";
+					RespMsg result = respMsg;
+					return result;
+				}
+				if (!flag2)
+				{
+					respMsg.Info = mtdname + "方法中未找到标气流量设置参数";
+					RespMsg result = respMsg;
+					return result;
+				}
+				respMsg.Result = MtdInterface.GetInstance().Save("", mtdValues);
+				if (!respMsg.Result)
+				{
+					respMsg.Info = mtdValues.Name + "方法保存失败";
+				}
+			}
+			catch (System.Exception ex)
+			{
+				respMsg.Info = ex.Message + ex.InnerException?.ToString() + ex.StackTrace;
+			}
+			return respMsg;
+		}
+
+		private bool SaveUsrCfg()
+		{
+			try
+			{
+				return mConfig.XmlWrite(mConfig.GetRootPath() + "/UsrCfg/AutoCalibUsrCfg.xml", this._usrCfg, null);
+			}
+			catch (System.Exception ex)
+			{
+				Log.Error(ex.Message + ex.InnerException?.ToString() + ex.StackTrace);
+			}
+			return false;
+		}
+
+		private void ThreadCalib()
+		{
+			try
+			{
+				while (this._status.State == AutoCalibInterface.AutoCalibState.RunSeq)
+				{
+					if (this._calibCfg.UseD2200)
+					{
+						this.RefreshStatusForUseD2200();
+					}
+					else
+					{
+						this.RefreshStatusForManualCalib();
+					}
+					if (this._sysctrl.GetState() == RUNState.RUN_FAILURE)
+					{
+						this._status.State = AutoCalibInterface.AutoCalibState.Idle;
+						this._status.RunState = AutoCalibInterface.AutoCalibRunStatus.Error;
+					}
+					Thread.Sleep(2000);
+				}
+			}
+			catch (System.Exception ex)
+			{
+				Log.Error(ex.Message + ex.InnerException?.ToString() + ex.StackTrace);
+			}
+		}
+
+		private void RefreshStatusForUseD2200()
+		{
+			try
+			{
+				Sequence curSeq = SeqInterface.GetInstance().CurSeq;
+				lock (this._status)
+				{
+					for (int i = 1; i < curSeq.List.Count; i += 2)
+					{
+						if (this._status.Items.Count > i / 2 && this._status.Items[i / 2].RunStatus != AutoCalibInterface.AutoCalibRunStatus.Ignored)
+						{
+							SeqState state = curSeq.List[i].RunState;
+							if (curSeq.List[i - 1].RunState == SeqState.RUN_BEGIN || curSeq.List[i].RunState == SeqState.RUN_BEGIN)
+							{
+								state = SeqState.RUN_BEGIN;
+							}
+							switch (state)
+							{
+							case SeqState.RUN_WAIT:
+								this._status.Items[i / 2].RunStatus = AutoCalibInterface.AutoCalibRunStatus.Idle;
+								break;
+							case SeqState.RUN_BEGIN:
+								if (this._status.Items[i / 2].RunStatus == AutoCalibInterface.AutoCalibRunStatus.Idle)
+								{
+									this._status.Items[i / 2].BeginTime = System.DateTime.Now;
+								}
+								this._status.Items[i / 2].RunStatus = AutoCalibInterface.AutoCalibRunStatus.Running;
+								this._status.Items[i / 2].NowRunIndex = this._sysctrl.Status.RunIndex;
+								if (this._sysctrl.GetState() == RUNState.RUN_FAILURE)
+								{
+									this._status.Items[i / 2].RunStatus = AutoCalibInterface.AutoCalibRunStatus.Error;
+								}
+								break;
+							case SeqState.RUN_SUCCESS:
+								if (this._status.Items[i / 2].RunStatus == AutoCalibInterface.AutoCalibRunStatus.Running)
+								{
+									this._status.Items[i / 2].EndTime = System.DateTime.Now;
+								}
+								this._status.Items[i / 2].RunStatus = AutoCalibInterface.AutoCalibRunStatus.Finished;
+								this._status.Items[i / 2].NowRunIndex = curSeq.List[i].RunTimes;
+								break;
+							}
+						}
+					}
+					bool flag = true;
+					foreach (AutoCalibInterface.AutoCalibRunItem current in this._status.Items)
+					{
+						if (current.RunStatus == AutoCalibInterface.AutoCalibRunStatus.Idle || current.RunStatus == AutoCalibInterface.AutoCalibRunStatus.Running)
+						{
+							flag = false;
+						}
+					}
+					this._status.State = (flag ? AutoCalibInterface.AutoCalibState.DealData : AutoCalibInterface.AutoCalibState.RunSeq);
+					if (this._status.State == AutoCalibInterface.AutoCalibState.RunSeq && this._sysctrl.IsIdle())
+					{
+						this._status.RunState = AutoCalibInterface.AutoCalibRunStatus.Idle;
+					}
+					else if (this._status.State == AutoCalibInterface.AutoCalibState.RunSeq)
+					{
+						this._status.RunState = AutoCalibInterface.AutoCalibRunStatus.Running;
+					}
+					else
+					{
+						this._status.RunState = AutoCalibInterface.AutoCalibRunStatus.Finished;
+					}
+				}
+			}
+			catch (System.Exception ex)
+			{
+				Log.Error(ex.Message + ex.InnerException?.ToString() + ex.StackTrace);
+			}
+		}
+
+		private void RefreshStatusForManualCalib()
+		{
+			try
+			{
+				Sequence curSeq = SeqInterface.GetInstance().CurSeq;
+				ISysCtrl sysctrl = this._sysctrl;
+				lock (this._status)
+				{
+					int num = -1;
+					foreach (AutoCalibInterface.AutoCalibRunItem current in this._status.Items)
+					{
+						if (current.RunStatus == AutoCalibInterface.AutoCalibRunStatus.Idle || current.RunStatus == AutoCalibInterface.AutoCalibRunStatus.Running || current.RunStatus == AutoCalibInterface.AutoCalibRunStatus.WaitConfirm)
+						{
+							num = current.Level - 1;
+							break;
+						}
+					}
+					if (num < 0)
+					{
+						this._status.State = AutoCalibInterface.AutoCalibState.DealData;
+						this._status.RunState = AutoCalibInterface.AutoCalibRunStatus.Finished;
+					}
+					else
+					{
+						if (sysctrl.IsIdle() && !this.isIdleLastTime)
+						{
+							if (this._status.Items[num].RunStatus == AutoCalibInterface.AutoCalibRunStatus.Running)
+							{
+								this._status.Items[num].EndTime = System.DateTime.Now;
+								this._status.Items[num].RunStatus = AutoCalibInterface.AutoCalibRunStatus.Finished;
+								this._status.Items[num].NowRunIndex = curSeq.List[1].RunTimes;
+							}
+							if (this._status.Items[num].RunStatus != AutoCalibInterface.AutoCalibRunStatus.WaitConfirm)
+							{
+								for (int i = num + 1; i < this._status.Items.Count; i++)
+								{
+									if (this._status.Items[i].RunStatus == AutoCalibInterface.AutoCalibRunStatus.Idle)
+									{
+										num = i;
+										this._status.Items[i].RunStatus = AutoCalibInterface.AutoCalibRunStatus.WaitConfirm;
+										this._status.RunState = AutoCalibInterface.AutoCalibRunStatus.WaitConfirm;
+										curSeq.List[1].RunFlag = true;
+										curSeq.List[1].SavePath = this._dataPath + "Level" + this._status.Items[i].Level.ToString() + "/";
+										curSeq.List[1].RunTimes = this._calibCfg.LevelDataNum;
+										curSeq.List[1].RunState = SeqState.RUN_WAIT;
+										break;
+									}
+								}
+							}
+						}
+						else
+						{
+							switch (curSeq.List[1].RunState)
+							{
+							case SeqState.RUN_BEGIN:
+								if (this._status.Items[num].RunStatus == AutoCalibInterface.AutoCalibRunStatus.Idle)
+								{
+									this._status.Items[num].BeginTime = System.DateTime.Now;
+								}
+								this._status.Items[num].RunStatus = AutoCalibInterface.AutoCalibRunStatus.Running;
+								this._status.Items[num].NowRunIndex = this._sysctrl.Status.RunIndex;
+								this._status.RunState = AutoCalibInterface.AutoCalibRunStatus.Running;
+								break;
+							}
+						}
+					}
+				}
+			}
+			catch (System.Exception ex)
+			{
+				Log.Error(ex.Message + ex.InnerException?.ToString() + ex.StackTrace);
+			}
+			finally
+			{
+				this.isIdleLastTime = this._sysctrl.IsIdle();
+			}
+		}
+
+		public class AutoCalibData
+		{
+			public List<PeakStruct> CalibData = new List<PeakStruct>();
+			public PelteTor.DataDef.CalibCurve CalibCurve;
+			public string CompoudName;
+		}
+
+		public class AutoCalibInfo
+		{
+			public List<AutoCalibInterface.AutoCalibData> Datas = new List<AutoCalibInterface.AutoCalibData>();
+		}
+
+		public class AutoCalibItem
+		{
+			public string CalibDate = "";
+			public string CalibPath = "";
+			public string CfgName = "";
+			public string DataPath = "";
+			public bool IsUsing = false;
+		}
+
+		public class AutoCalibRunItem
+		{
+			public System.DateTime BeginTime = System.DateTime.Now;
+			public System.DateTime EndTime = System.DateTime.Now;
+			public int Level = 1;
+			public int NowRunIndex = 0;
+			public AutoCalibInterface.AutoCalibRunStatus RunStatus = AutoCalibInterface.AutoCalibRunStatus.Ignored;
+			public int TotalRunNum = 0;
+		}
+
+		public class AutoCalibStatus
+		{
+			public List<AutoCalibInterface.AutoCalibRunItem> Items = new List<AutoCalibInterface.AutoCalibRunItem>();
+			public AutoCalibInterface.AutoCalibState State = AutoCalibInterface.AutoCalibState.Idle;
+
+			public AutoCalibInterface.AutoCalibRunStatus RunState { get; set; } = AutoCalibInterface.AutoCalibRunStatus.Idle;
+		}
+
+		public class AutoCalibUsrCfg
+		{
+			public double MaxGasFlow { get; set; } = 10.0;
+			public double MaxRatio { get; set; } = 2000.0;
+			public double MaxZeroFlow { get; set; } = 2000.0;
+			public double MinRatio { get; set; } = 20.0;
+			public List<AutoCalibInterface.AutoCalibItem> Items { get; set; } = new List<AutoCalibInterface.AutoCalibItem>();
+		}
+
+		public enum AutoCalibRunStatus
+		{
+			Ignored,
+			Idle,
+			WaitConfirm,
+			Running,
+			Finished,
+			Error
+		}
+
+		public enum AutoCalibState
+		{
+			[Description("空闲")]
+			Idle,
+			[Description("配置")]
+			Config,
+			[Description("采集数据")]
+			RunSeq,
+			[Description("分析数据")]
+			DealData,
+			[Description("结束")]
+			Finished
+		}
+	}
+}
