@@ -22,9 +22,7 @@ using PelteTor.DataDef;
 using PelteTor.Logger;
 using PelteTor.Modules;
 using mConfig = PelteTor.Common.mConfig;
-using PelteTor.Modules.Models;
 using PelteTor.Chroma.Views;
-using PelteTor.Chroma.Controls;
 using Newtonsoft.Json;
 using MathNet.Numerics.LinearAlgebra;
 
@@ -259,7 +257,7 @@ namespace PelteTor.Chroma
                     {
                         ChromAlgorithm.InitSampleCoefCfg(resp.ChromInfo, chan.Calibs);
                     }
-                    UpdateChannel(path, chaninfo, ref chan, false);
+                    UpdateChannel(path, chaninfo, ref chan, chan.Results == null);
 
                     resp.Channels.Add(chan);
 
@@ -727,11 +725,11 @@ namespace PelteTor.Chroma
 
                     var cfg = new PlotViewReportCfg
                     {
-                        Range = UniPlotViewManager.GetPlotViewRange(model),
-                        ViewItems = UniPlotViewManager.CreateViewToolItems()
+                        Range = UniMultiPlotViewManager.GetPlotViewRange(model),
+                        ViewItems = UniMultiPlotViewManager.CreateViewToolItems()
                     };
                     Log.Info($"Save Plot[{chan}] of {path}, autoRange={cfg.Range.AutoRange},width={cfg.Range.XMin}~{cfg.Range.XMax}, height={cfg.Range.YMin}~{cfg.Range.YMax} to size[{w},{h}]");
-                    UniPlotViewManager.GenPngFromData(GetDataPackageFromPath(path), chan, cfg, w, h, param[2]);
+                    UniMultiPlotViewManager.GenPngFromData(GetDataPackageFromPath(path), chan, cfg, w, h, param[2]);
                 }
                 else if (param[0] == "R") //Reset
                 {
@@ -748,7 +746,7 @@ namespace PelteTor.Chroma
 
                     var model = PlotModels[chan];
                     Log.Info($"Set Plot[{chan}] of {PlotModels[chan].TitleToolTip}, reset={auto},width={x1}~{x2}, height={y1}~{y2}");
-                    UniPlotViewManager.ResetPlotView(model, auto, x1, x2, y1, y2);
+                    UniMultiPlotViewManager.ResetPlotView(model, auto, x1, x2, y1, y2);
                 }
                 else if (param[0] == "A")//Save Analyse View
                 {
@@ -809,7 +807,7 @@ namespace PelteTor.Chroma
 
                     UpdateMultiPlotModels();
 
-                    UniPlotViewManager.ResetPlotView(MultiPlotModels[index], auto, x1, x2, y1, y2);
+                    UniMultiPlotViewManager.ResetPlotView(MultiPlotModels[index], auto, x1, x2, y1, y2);
                 }
 
                 return true;
@@ -1805,7 +1803,7 @@ namespace PelteTor.Chroma
             InitMultiPlotParams(plot);
             if (cfg != null)
             {
-                UniPlotViewManager.ResetPlotView(plot, cfg.Range.AutoRange,
+                UniMultiPlotViewManager.ResetPlotView(plot, cfg.Range.AutoRange,
                 cfg.Range.XMin, cfg.Range.XMax, cfg.Range.YMin, cfg.Range.YMax);
             }
 
@@ -1935,7 +1933,6 @@ namespace PelteTor.Chroma
             model.Annotations.Clear();
             model.Legends.Add(new Legend
             {
-                UseSeriesTextColor = true,
                 LegendLineSpacing = 5,
             });
             model.Annotations.Add(new

@@ -20,23 +20,29 @@ namespace PelteTor.Chroma.Algorithm
     /// </summary>
     public partial class ChromAlgorithm : IChromaAlgorithm
     {
-        public static List<IntegEventDef> EventDefines;
-
-        private bool HasRedeal { get; set; } = false;
-
-        private IntegEvents _events;
-        private IntegCalibs _calibs;
-        private IntegManual _manual;
-        private IntegResult _result;
-        private MColumnStatus _colStatus;
-
-        private LineSeries lineRaw = new LineSeries();
-        private LineSeries lineRMS = new LineSeries();
-        private LineSeries lineSmooth = new LineSeries();
-        private LineSeries lineBase = new LineSeries();
-        private LineSeries LineFstDiff = new LineSeries();
-        private LineSeries LineFstFilterDiff = new LineSeries();
-        private LineSeries LineSecDiff = new LineSeries();
+        public static List<IntegEventDef> EventDefines =
+        [
+            new IntegEventDef { ID = IChromaEventID.FilterWindow, ValueType = typeof(int), DefaultValue = "5", Format = "0", Changeable = false },
+            new IntegEventDef { ID = IChromaEventID.Integration, ValueType = typeof(bool), DefaultValue = "True", Changeable = true },
+            new IntegEventDef { ID = IChromaEventID.SlopeThreshold, ValueType = typeof(double), DefaultValue = "0.5", Format = "0.000", Changeable = true },
+            new IntegEventDef { ID = IChromaEventID.MinArea, ValueType = typeof(double), DefaultValue = "0", Format = "0.000", Changeable = true },
+            new IntegEventDef { ID = IChromaEventID.MinHeight, ValueType = typeof(double), DefaultValue = "0", Format = "0.000", Changeable = true },
+            new IntegEventDef { ID = IChromaEventID.MinWidth, ValueType = typeof(double), DefaultValue = "0", Format = "0.000", Changeable = true },
+            new IntegEventDef { ID = IChromaEventID.FilterMergePeak, ValueType = typeof(bool), DefaultValue = "False", Changeable = true },
+            new IntegEventDef { ID = IChromaEventID.BaselineValley, ValueType = typeof(bool), DefaultValue = "False", Changeable = true },
+            new IntegEventDef { ID = IChromaEventID.BaselinePoint, ValueType = typeof(string), DefaultValue = "", Changeable = true },
+            new IntegEventDef { ID = IChromaEventID.SlopeBottom, ValueType = typeof(double), DefaultValue = "0", Format = "0.000", Changeable = true },
+            new IntegEventDef { ID = IChromaEventID.SlopeCurve, ValueType = typeof(double), DefaultValue = "0", Format = "0.000", Changeable = true },
+            new IntegEventDef { ID = IChromaEventID.NoiseWindow, ValueType = typeof(bool), DefaultValue = "False", Changeable = true },
+            new IntegEventDef { ID = IChromaEventID.BaselineHold, ValueType = typeof(bool), DefaultValue = "False", Changeable = true },
+            new IntegEventDef { ID = IChromaEventID.BaselineBack, ValueType = typeof(bool), DefaultValue = "False", Changeable = true },
+            new IntegEventDef { ID = IChromaEventID.NegativePeak, ValueType = typeof(bool), DefaultValue = "False", Changeable = true },
+            new IntegEventDef { ID = IChromaEventID.ForcePeak, ValueType = typeof(bool), DefaultValue = "False", Changeable = true },
+            new IntegEventDef { ID = IChromaEventID.AreaSum, ValueType = typeof(bool), DefaultValue = "False", Changeable = true },
+            new IntegEventDef { ID = IChromaEventID.RiderRatio, ValueType = typeof(double), DefaultValue = "0", Format = "0.000", Changeable = true },
+            new IntegEventDef { ID = IChromaEventID.DriftWindow, ValueType = typeof(bool), DefaultValue = "False", Changeable = true },
+            new IntegEventDef { ID = IChromaEventID.RiderSlope, ValueType = typeof(double), DefaultValue = "0", Format = "0.000", Changeable = true },
+        ];
 
         #region 设置参数
         public void SetRawData(LineSeries l)
@@ -275,6 +281,10 @@ namespace PelteTor.Chroma.Algorithm
         }
         public void SetIntegResult(ref IntegResult r)
         {
+            if (r == null)
+            {
+                r = new IntegResult();
+            }
             if (_result == r)
             {
                 return;

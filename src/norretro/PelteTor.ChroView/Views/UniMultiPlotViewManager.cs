@@ -131,12 +131,12 @@ namespace PelteTor.Chroma.Views
                 if (Model != null && Model.PlotView != null)
                 {
                     view = model.PlotView;
-                    Model.AttachPlotView(null);
+                    ((IPlotModel)Model).AttachPlotView(null);
                 }
                 Model = model;
                 if (view != null)
                 {
-                    Model.AttachPlotView(view);
+                    ((IPlotModel)Model).AttachPlotView(view);
                 }
                 resp.Result = true;
             }
@@ -376,6 +376,11 @@ namespace PelteTor.Chroma.Views
             };
         }
 
+        public static void ModelAutoYAxis(PlotModel model, PlotChannelUsrCfg usrCfg)
+        {
+            throw new NotImplementedException();
+        }
+
         public bool GetViewToolItemBool(PlotViewToolID id)
         {
             var item = _viewToolItems.FirstOrDefault(a => a.ID == id);
@@ -398,7 +403,7 @@ namespace PelteTor.Chroma.Views
 
             if (id == PlotViewToolID.YLablesSelect)
             {
-                UniPlotViewManager.ModelAutoYAxis(Model, UsrCfg);
+                UniMultiPlotViewManager.ModelAutoYAxis(Model, UsrCfg);
             }
         }
 
@@ -434,7 +439,7 @@ namespace PelteTor.Chroma.Views
                     Controller.UnbindAll();
                 }
                 Model.Annotations.Clear();
-                Model.AttachPlotView(null);
+                ((IPlotModel)Model).AttachPlotView(null);
             }
             catch (Exception ex)
             {

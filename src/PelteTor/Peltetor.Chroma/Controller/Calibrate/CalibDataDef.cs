@@ -1,13 +1,9 @@
 namespace PelteTor.Chroma;
 
 using System.Collections.Generic;
-using PelteTor.Chroma.ViewModel;
 using PelteTor.Common;
 using PelteTor.DataDef;
-using PelteTor.Virgil.Controller;
-using PelteTor.Virgil.ViewModel;
 using System.Xml.Serialization;
-using PelteTor.Chroma.Model;
 
 public class ProCalibLevelCfg
 {

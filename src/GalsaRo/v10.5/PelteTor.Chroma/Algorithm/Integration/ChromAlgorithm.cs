@@ -8,8 +8,6 @@ using PelteTor.Common;
 using OxyPlot;
 using MathNet.Numerics;
 using PelteTor.Chroma.Models;
-using PelteTor.Chroma.Algorithm.Integration;
-using PelteTor.Chroma.Algorithm.Manual;
 
 namespace PelteTor.Chroma.Algorithm
 {
