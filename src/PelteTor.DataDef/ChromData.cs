@@ -98,9 +98,9 @@ namespace PelteTor.DataDef
 
     public class ColumnConfig
     {
-        /// <summary>m</summary>
+        /// <summary>cm</summary>
         public double Length { get; set; }
-        /// <summary>mm</summary>
+        /// <summary>µm</summary>
         public double Diam { get; set; }
     }
 

@@ -50,13 +50,15 @@ namespace PelteTor.Chroma.Tests
             var info = new DataInfo { Time = time, Sample = name, Operator = "test" };
             info.List.Add(new ChannelInfo { Name = "FID", RawData = "FID.raw", IntegEvents = "FID_Events.xml", IntegCalibs = "FID_Calibs.xml", Peaks = "FID_Peaks.xml", YUnit = "pA" });
             mConfig.XmlWrite(path + "Info.xml", info);
-            mConfig.XmlWrite(path + "Method.xml", new MtdValues { Name = "Method1", Time = 10 });
+            var mtd = new MtdValues { Name = "Method1", Time = 10 };
+            mtd.List.Add(new MtdValue { Name = "Column1", Params = [new MtdParam { Value = 3000 }, new MtdParam { Value = 320 }, new MtdParam { Value = 1.5 }] });
+            mConfig.XmlWrite(path + "Method.xml", mtd);
             WriteRaw(path + "FID.raw", Signal(peaks));
             mConfig.XmlWrite(path + "FID_Events.xml", new IntegEvents());
             var cal = new IntegCalibs();
             foreach (var c in calibs)
             {
-                cal.List.Add(new PeakStruct { name = c.name, apexTime = c.t, level = 1, rawCon = c.con, area = c.area, RToffset = 5, unit = "ppmV", unitFactor = 1 });
+                cal.List.Add(new PeakStruct { name = c.name, apexTime = c.t, level = 1, rawCon = c.con, area = c.area, RToffset = 5, tailingFactor = 0.05, unit = "ppmV", unitFactor = 1 });
                 cal.Curve.Add(new CalibCurve { Name = c.name, Type = CalibCurveType.Linear, Zero = CalibCurveZero.On, Values = new List<double> { c.area / c.con, 0 } });
             }
             mConfig.XmlWrite(path + "FID_Calibs.xml", cal);

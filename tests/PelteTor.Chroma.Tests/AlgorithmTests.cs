@@ -1,0 +1,116 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using PelteTor.Chroma.Algorithm;
+using PelteTor.Common;
+using PelteTor.DataDef;
+using Xunit;
+
+namespace PelteTor.Chroma.Tests
+{
+    public class AlgorithmTests
+    {
+        private static readonly (double, double, double)[] Peaks = [(2.0, 100.0, 0.05), (5.0, 200.0, 0.05), (8.0, 50.0, 0.08)];
+
+        private static (string path, ChromDataPackage data) Load((string, double, double, double)[] calibs = null)
+        {
+            var root = RunFolder.NewRoot();
+            var path = RunFolder.Write(root, "Run1", Peaks, calibs ?? [("A", 2.0, 10, 1000), ("B", 5.0, 10, 2000)]);
+            return (path, UniChroma.GetDataParamsFromPath(path));
+        }
+
+        private static List<PeakStruct> Integrate(string path, ChannelDataPackage chan)
+        {
+            UniChroma.UpdateChannel(path, chan.Info, ref chan, true);
+            return chan.Results.List.Where(a => a.area != 0).OrderBy(a => a.apexTime).ToList();
+        }
+
+        private static IntegEvent Event(IChromaEventID id, double time, object value)
+        {
+            return new IntegEvent { Name = id.ToString(), Time = time, Value = Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture) };
+        }
+
+        private static bool Spans(PeakStruct peak, double begin, double end)
+        {
+            return Math.Abs(peak.beginTime - begin) <= 2 * RunFolder.Step && Math.Abs(peak.endTime - end) <= 2 * RunFolder.Step;
+        }
+
+        private static List<double> Times(List<PeakStruct> peaks)
+        {
+            return peaks.Select(a => Math.Round(a.apexTime, 1)).ToList();
+        }
+
+        [Fact]
+        public void IntegrateComputesPeakValuesWithTheColumn()
+        {
+            var (path, data) = Load();
+            var chan = data.Channels[0];
+            chan.Events.List.AddRange([Event(IChromaEventID.NoiseWindow, 0.2, true), Event(IChromaEventID.NoiseWindow, 1.0, false)]);
+            var found = Integrate(path, chan);
+
+            Assert.Equal([2.0, 5.0, 8.0], Times(found));
+            Assert.InRange(found[0].tailingFactor, 0.95, 1.05);
+            Assert.InRange(found[1].resolution, 10, 14);
+            Assert.InRange(found[0].Neff, 1400, 2000);
+            Assert.Equal(found[0].Neff * 100 / 3000.0, found[0].NeffMeter, 6);
+            Assert.Equal(1.5, found[1].K, 6);
+        }
+
+        [Fact]
+        public void TimedEventsSwitchIntegrationAndFilterPeaks()
+        {
+            var (path, data) = Load();
+            var chan = data.Channels[0];
+            chan.Events.List.AddRange([Event(IChromaEventID.Integration, 4.5, false), Event(IChromaEventID.Integration, 5.5, true)]);
+            Assert.Equal([2.0, 8.0], Times(Integrate(path, chan)));
+
+            chan.Events.List = [Event(IChromaEventID.MinHeight, 0, 60)];
+            Assert.Equal([2.0, 5.0], Times(Integrate(path, chan)));
+
+            chan.Events.List = [Event(IChromaEventID.MinArea, 0, 1000)];
+            Assert.Equal([5.0], Times(Integrate(path, chan)));
+
+            chan.Events.List = [Event(IChromaEventID.MinWidth, 0, 1.0)];
+            Assert.Equal([8.0], Times(Integrate(path, chan)));
+        }
+    
+        [Fact]
+        public void NegativeForcedAndAreaSumEventsMakePeaks()
+        {
+            var root = RunFolder.NewRoot();
+            var path = RunFolder.Write(root, "Run1", [(2.0, 100.0, 0.05), (6.5, -80.0, 0.05)], []);
+            var chan = UniChroma.GetDataParamsFromPath(path).Channels[0];
+            Assert.Equal([2.0], Times(Integrate(path, chan)));
+
+            chan.Events.List = [Event(IChromaEventID.NegativePeak, 6.0, true), Event(IChromaEventID.NegativePeak, 7.0, false)];
+            var found = Integrate(path, chan);
+            Assert.Equal([2.0, 6.5], Times(found));
+            Assert.True(found[1].area < 0);
+
+            chan.Events.List = [Event(IChromaEventID.ForcePeak, 3.0, true), Event(IChromaEventID.ForcePeak, 4.0, false)];
+            Integrate(path, chan);
+            Assert.Contains(chan.Results.List, a => Spans(a, 3.0, 4.0));
+
+            chan.Events.List = [Event(IChromaEventID.AreaSum, 1.5, true), Event(IChromaEventID.AreaSum, 2.5, false)];
+            found = Integrate(path, chan);
+            Assert.True(Spans(found[0], 1.5, 2.5) && found[0].area > 751.9);
+        }
+    
+        [Fact]
+        public void FusedPeaksSplitAtTheValleyOrRideTheMainPeak()
+        {
+            var root = RunFolder.NewRoot();
+            var path = RunFolder.Write(root, "Run1", [(4.0, 300.0, 0.1), (4.45, 30.0, 0.04)], []);
+            var chan = UniChroma.GetDataParamsFromPath(path).Channels[0];
+            var found = Integrate(path, chan);
+            Assert.Equal(2, found.Count);
+            Assert.InRange(found[1].apexTime, 4.4, 4.5);
+            Assert.Equal("VB", ChromAlgorithm.ConvertPeakType(found[1]));
+
+            chan.Events.List = [Event(IChromaEventID.RiderRatio, 0, 0.5)];
+            found = Integrate(path, chan);
+            Assert.True(found[1].IsRider);
+        }
+    }
+}
