@@ -112,5 +112,40 @@ namespace PelteTor.Chroma.Tests
             found = Integrate(path, chan);
             Assert.True(found[1].IsRider);
         }
+    
+        private static PeakStruct Named(List<PeakStruct> peaks, string name)
+        {
+            return peaks.Single(a => a.name == name);
+        }
+
+        [Fact]
+        public void QuantifyByCurvesFormulasAndTheUnknownRule()
+        {
+            var (path, data) = Load([("A", 2.0, 10, 1000), ("B", 5.0, 10, 2000), ("C", 9.0, 1, 100)]);
+            var chan = data.Channels[0];
+            var peaks = chan.Results.List;
+            Assert.Equal(Named(peaks, "A").area / 100, Named(peaks, "A").rawCon, 6);
+            Assert.Equal(0, Named(peaks, "C").area);
+
+            chan.Calibs.List.AddRange([
+                new PeakStruct { name = "AreaSum", formula = "[A]+[B]" },
+                new PeakStruct { name = "ConSum", formula = "<A>+<B>" }]);
+            chan.Calibs.UnkownCpdCfg.CalibType = UnknownCpdCalibType.Right;
+            chan.Calibs.UnkownCpdCfg.Factor = 0.5;
+            chan.Calibs.SampleCoefCfg.DilutionRatio = 2;
+            UniChroma.UpdateChannel(path, chan.Info, ref chan, true);
+            peaks = chan.Results.List;
+            var a = Named(peaks, "A");
+            var b = Named(peaks, "B");
+            Assert.Equal(a.area / 100 * 2, a.rawCon, 6);
+            Assert.Equal(a.area + b.area, Named(peaks, "AreaSum").area, 4);
+            Assert.Equal(a.rawCon + b.rawCon, Named(peaks, "ConSum").rawCon, 4);
+            var unknown = peaks.Single(p => p.name == "" && p.area > 0);
+            Assert.Equal(unknown.area * 0.5 * 2, unknown.rawCon, 6);
+
+            var cfg = new CalibNormalCfg { Enable = true, NormalType = CalibNormalType.Area, ExcludedDatas = ["AreaSum"] };
+            ChromAlgorithm.CalcNormal(cfg, [chan.Results]);
+            Assert.Equal(100, peaks.Where(p => p.name != "AreaSum").Sum(p => p.normalCon), 6);
+        }
     }
 }

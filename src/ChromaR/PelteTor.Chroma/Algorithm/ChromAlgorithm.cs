@@ -124,7 +124,7 @@ namespace PelteTor.Chroma.Algorithm
             {
                 if (calib.Curve[i].MtdType == CalibMtdType.External)
                 {
-                    PeakStruct p = peaks.Find(a => a.name == calib.Curve[i].Name);
+                    PeakStruct p = peaks.Find(a => a.name == calib.Curve[i].Name && a.peakType != PeakType.TypeVirtual);
                     if (p != null)
                     {
                         p.rawCon = CalcCalibRawCon(p);

@@ -661,6 +661,7 @@ namespace PelteTor.Chroma.Algorithm
             }
 
             std_cp.name = cPeak.name;
+            std_cp.level = cPeak.level;
             std_cp.AttrType = cPeak.AttrType;
             std_cp.RToffset = std_cp.apexTime - cPeak.apexTime;
             std_cp.rawCon = CalcCalibRawCon(std_cp);
