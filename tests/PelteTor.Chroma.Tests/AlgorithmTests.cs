@@ -130,6 +130,9 @@ namespace PelteTor.Chroma.Tests
             chan.Calibs.List.AddRange([
                 new PeakStruct { name = "AreaSum", formula = "[A]+[B]" },
                 new PeakStruct { name = "ConSum", formula = "<A>+<B>" }]);
+            chan.Calibs.Curve.ForEach(c => c.MtdType = CalibMtdType.ISTD);
+            chan.Calibs.Curve.Single(c => c.Name == "A").IsStd = true;
+            chan.Calibs.Curve.Single(c => c.Name == "B").StdCpd = "A";
             chan.Calibs.UnkownCpdCfg.CalibType = UnknownCpdCalibType.Right;
             chan.Calibs.UnkownCpdCfg.Factor = 0.5;
             chan.Calibs.SampleCoefCfg.DilutionRatio = 2;
@@ -137,7 +140,8 @@ namespace PelteTor.Chroma.Tests
             peaks = chan.Results.List;
             var a = Named(peaks, "A");
             var b = Named(peaks, "B");
-            Assert.Equal(a.area / 100 * 2, a.rawCon, 6);
+            Assert.Equal(10 * 2, a.rawCon, 6);
+            Assert.Equal(10 * 2, b.rawCon, 6);
             Assert.Equal(a.area + b.area, Named(peaks, "AreaSum").area, 4);
             Assert.Equal(a.rawCon + b.rawCon, Named(peaks, "ConSum").rawCon, 4);
             var unknown = peaks.Single(p => p.name == "" && p.area > 0);
@@ -146,6 +150,37 @@ namespace PelteTor.Chroma.Tests
             var cfg = new CalibNormalCfg { Enable = true, NormalType = CalibNormalType.Area, ExcludedDatas = ["AreaSum"] };
             ChromAlgorithm.CalcNormal(cfg, [chan.Results]);
             Assert.Equal(100, peaks.Where(p => p.name != "AreaSum").Sum(p => p.normalCon), 6);
+        }
+    
+        [Fact]
+        public void CalibrationCurvesFitTheLevelsAndInvert()
+        {
+            var (path, data) = Load();
+            var chan = data.Channels[0];
+            var alg = (ChromAlgorithm)chan.Algorithm;
+            var calib = alg.GetIntegCalibs();
+            calib.List.RemoveAll(a => a.name == "A");
+            double[] cons = [5, 10, 20];
+            calib.List.AddRange(cons.Select((c, i) => new PeakStruct { name = "A", level = i + 1, rawCon = c, apexTime = 2.0 }));
+            alg.SetCalibCurve("A", CalibCurveZero.INTERCEPT);
+
+            void Areas(Func<double, double> f) => calib.List.Where(a => a.name == "A").ToList().ForEach(a => a.area = f(a.rawCon));
+            double Invert(CalibCurveType type, double area) { alg.SetCalibCurve("A", type); return ChromAlgorithm.CalcCalibRawCon(alg.CalcCalibCurve("A"), area); }
+
+            Areas(c => 100 * c + 7);
+            Assert.Equal(15, Invert(CalibCurveType.Linear, 1507), 6);
+            Assert.Equal(1, alg.CalcR2("A"), 6);
+            Areas(c => c * c + 10 * c);
+            Assert.Equal(15, Invert(CalibCurveType.Quadratic, 375), 6);
+            Areas(c => c == 20 ? 3000 : 100 * c);
+            Assert.Equal(15, Invert(CalibCurveType.Polyline, 2000), 6);
+            Areas(c => 10 * Math.Pow(c, 1.5));
+            Assert.Equal(15, Invert(CalibCurveType.DoubleLog, 10 * Math.Pow(15, 1.5)), 6);
+
+            var model = new OxyPlot.PlotModel();
+            Assert.True(alg.RefreshCalibCurvePlot(model, "A", true).Result);
+            Assert.NotEmpty(model.Series);
+            Assert.Equal(50, ChromAlgorithm.GetRSD([1, 2, 3]), 6);
         }
     }
 }

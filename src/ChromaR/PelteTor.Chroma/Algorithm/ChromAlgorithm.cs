@@ -756,7 +756,7 @@ namespace PelteTor.Chroma.Algorithm
 
         public bool IsISTDMtd(CalibCurve curve)
         {
-            return curve.MtdType == CalibMtdType.External && curve.IsStd == false && !string.IsNullOrWhiteSpace(curve.StdCpd);
+            return curve.MtdType == CalibMtdType.ISTD && curve.IsStd == false && !string.IsNullOrWhiteSpace(curve.StdCpd);
         }
 
         /// <summary>
@@ -767,7 +767,7 @@ namespace PelteTor.Chroma.Algorithm
         {
             try
             {
-                if (curve.MtdType != CalibMtdType.External || curve.IsStd || string.IsNullOrEmpty(curve.StdCpd))
+                if (curve.MtdType != CalibMtdType.ISTD || curve.IsStd || string.IsNullOrEmpty(curve.StdCpd))
                 {
                     return null;
                 }
@@ -796,7 +796,7 @@ namespace PelteTor.Chroma.Algorithm
         {
             try
             {
-                if (curve.MtdType != CalibMtdType.External || curve.IsStd || string.IsNullOrEmpty(curve.StdCpd))
+                if (curve.MtdType != CalibMtdType.ISTD || curve.IsStd || string.IsNullOrEmpty(curve.StdCpd))
                 {
                     return null;
                 }
