@@ -182,5 +182,75 @@ namespace PelteTor.Chroma.Tests
             Assert.NotEmpty(model.Series);
             Assert.Equal(50, ChromAlgorithm.GetRSD([1, 2, 3]), 6);
         }
+    
+        [Fact]
+        public void ManualEditsSurviveReintegrationAndStepBackUndoesTheLast()
+        {
+            var (path, data) = Load();
+            var chan = data.Channels[0];
+            var alg = (ChromAlgorithm)chan.Algorithm;
+            bool SplitAt505(IEnumerable<PeakStruct> peaks) => peaks.Any(a => Math.Abs(a.beginTime - 5.055) < 1e-6);
+
+            Assert.True(alg.ManualErasePeak(8.0));
+            Assert.True(alg.ManualAddPeak(new PeakStruct { beginTime = 7.5, beginBase = 10, endTime = 8.5, endBase = 10 }));
+            Assert.True(alg.ManualSplitPeak(5.05));
+            var found = Integrate(path, chan);
+            Assert.True(Spans(found.Last(), 7.5, 8.5) && found.Last().area > 0);
+            Assert.True(SplitAt505(chan.Results.List));
+            Assert.Equal(3, chan.Manuals.List.Count);
+
+            alg = (ChromAlgorithm)chan.Algorithm;
+            Assert.Equal(2, alg.ManualStepBack());
+            Assert.False(SplitAt505(alg.GetResult().List));
+            alg.ManualClear();
+            Assert.Equal([2.0, 5.0, 8.0], Times(Integrate(path, chan)));
+            Assert.False(Spans(chan.Results.List.Last(), 7.5, 8.5));
+        }
+    
+        [Fact]
+        public void ManualRiderShoulderAndRangeEdits()
+        {
+            var root = RunFolder.NewRoot();
+            var path = RunFolder.Write(root, "Run1", [(2.0, 100.0, 0.05), (4.0, 300.0, 0.1), (4.45, 30.0, 0.04)], []);
+            var chan = UniChroma.GetDataParamsFromPath(path).Channels[0];
+            var alg = (ChromAlgorithm)chan.Algorithm;
+            var small = alg.GetResult().List.Single(a => a.apexTime > 4.3);
+
+            Assert.True(alg.ManualRiderPeak(small));
+            Assert.Contains(alg.GetResult().List, a => a.IsRider);
+            Assert.True(alg.ManualShoulderPeak(4.2));
+            Assert.True(alg.ManualErasePeaks(1.5, 2.5));
+            Assert.True(alg.ManualAddText(new TextEvent { Time = 3, Text = "note" }));
+            var kinds = chan.Manuals.List.Select(a => a.EventType).ToList();
+            Integrate(path, chan);
+            Assert.Contains(chan.Results.List, a => a.IsRider);
+            Assert.DoesNotContain(chan.Results.List, a => Math.Abs(a.apexTime - 2.0) < 0.1);
+            Assert.Equal([ManualEventType.Rider, ManualEventType.ShapeShoulder, ManualEventType.ErasePeaks], kinds);
+            Assert.Single(chan.Manuals.Texts);
+        }
+    
+        [Fact]
+        public void RawExportAndReferenceBaseline()
+        {
+            var (path, data) = Load();
+            var alg = (ChromAlgorithm)data.Channels[0].Algorithm;
+
+            ChromAlgorithm.ChangeRaw2Txt(path + "FID.raw", path + "FID.txt", "s", "0.00", "0.000");
+            Assert.Equal("0.60\t10.000", File.ReadLines(path + "FID.txt").ElementAt(2));
+            alg.SaveRawData2Txt(path + "a.txt");
+            alg.SaveRawData2Txt(path + "b.txt", 1, new DateTime(2026, 1, 1), true);
+            alg.SaveRawDataWithoutBase2Txt(path + "c.txt");
+            Assert.Equal(2000, File.ReadLines(path + "a.txt").Count());
+            Assert.StartsWith("2026-01-01 00:00:00 |     1|", File.ReadLines(path + "b.txt").ElementAt(1));
+            Assert.Equal(0, double.Parse(File.ReadLines(path + "c.txt").First().Split('\t')[1]), 6);
+
+            RunFolder.WriteRaw(path + "ref.raw", Enumerable.Repeat(4.0, 2000).ToArray());
+            Assert.False(alg.IsUseRefBaseline());
+            Assert.True(alg.SaveRefBaseline(path + "ref.raw"));
+            Assert.True(File.Exists(path + "FID_baseline.raw"));
+            var reloaded = (ChromAlgorithm)UniChroma.GetDataParamsFromPath(path).Channels[0].Algorithm;
+            Assert.True(reloaded.IsUseRefBaseline());
+            Assert.Equal(6, reloaded.GetRawLine().Points[0].Y, 6);
+        }
     }
 }
