@@ -10,7 +10,7 @@ using PelteTor.Logger;
 namespace PelteTor.Chroma.Models
 {
     /// <summary>
-    /// The IChromPluginModel implementations found in the assemblies of &lt;root&gt;/CPlugins; with none loaded every hook answers success
+    /// The IChromPluginModel implementations found in the assemblies of &lt;root&gt;/CPlugins
     /// </summary>
     public class ChromPluginManager
     {
@@ -57,24 +57,10 @@ namespace PelteTor.Chroma.Models
             _saveFunc = func;
         }
 
-        private RespMsg CallModels(Func<IChromPluginModel, ChromDataPackage, int, RespMsg> func, ChromDataPackage data, int index)
-        {
-            var resp = new RespMsg { Result = true };
-            if (func == null)
-            {
-                return resp;
-            }
-            foreach (var model in Models)
-            {
-                var r = func(model, data, index);
-                if (r != null && !r.Result)
-                {
-                    return r;
-                }
-            }
-            return resp;
-        }
-
+        /// <summary>
+        /// IChromPluginModel offers no update or save hook, so the hooks answer success; the apply and save functions
+        /// are kept for the plug-ins to call back into the host
+        /// </summary>
         public RespMsg BeforeUpdateData(ChromDataPackage data, int index)
         {
             return new RespMsg { Result = true };
@@ -82,7 +68,7 @@ namespace PelteTor.Chroma.Models
 
         public RespMsg AfterUpdateData(ChromDataPackage data, int index)
         {
-            return CallModels(_applyFunc, data, index);
+            return new RespMsg { Result = true };
         }
 
         public RespMsg BeforeSaveData(ChromDataPackage data, int index)
@@ -92,7 +78,7 @@ namespace PelteTor.Chroma.Models
 
         public RespMsg AfterSaveData(ChromDataPackage data, int index)
         {
-            return CallModels(_saveFunc, data, index);
+            return new RespMsg { Result = true };
         }
     }
 }

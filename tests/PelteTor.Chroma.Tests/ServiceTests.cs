@@ -1,0 +1,130 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using PelteTor.Chroma.Models;
+using PelteTor.Common;
+using PelteTor.DataDef;
+using PelteTor.Modules;
+using Xunit;
+
+namespace PelteTor.Chroma.Tests
+{
+    /// <summary>
+    /// The service started as Program starts it, on a free port of 127.0.0.1
+    /// </summary>
+    public class ServiceFixture
+    {
+        public int Port { get; }
+
+        public ServiceFixture()
+        {
+            RunFolder.NewRoot();
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            Port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            ProChromCfg.GetInstance().SysCfg.ServerPort = Port;
+            UniChroma.GetInstance().Init();
+        }
+
+        /// <summary>sends one command line and returns the service's answer</summary>
+        public string Send(string line)
+        {
+            using (var client = new TcpClient("127.0.0.1", Port))
+            using (var stream = client.GetStream())
+            using (var writer = new StreamWriter(stream) { AutoFlush = true })
+            using (var reader = new StreamReader(stream))
+            {
+                writer.WriteLine(line);
+                return reader.ReadLine();
+            }
+        }
+    }
+
+    public class ServiceTests : IClassFixture<ServiceFixture>
+    {
+        private static readonly (double, double, double)[] Peaks = [(2.0, 100.0, 0.05), (5.0, 200.0, 0.05), (8.0, 50.0, 0.08)];
+        private readonly ServiceFixture _service;
+
+        public ServiceTests(ServiceFixture service)
+        {
+            _service = service;
+        }
+
+        internal static bool WaitFor(Func<bool> done, int seconds = 20)
+        {
+            var end = DateTime.Now.AddSeconds(seconds);
+            while (!done() && DateTime.Now < end)
+            {
+                Thread.Sleep(100);
+            }
+            return done();
+        }
+
+        private static IntegResult Peaks0(string path)
+        {
+            return mConfig.XmlRead<IntegResult>(path + "FID_Peaks.xml", false);
+        }
+
+        [Fact]
+        public void AnalyseWithTheDefaultMethodOrItsCalibSource()
+        {
+            var root = RunFolder.NewRoot();
+            RunFolder.Write(root, "DefaultMtd", Peaks, [("A", 2.0, 10, 1000), ("B", 5.0, 10, 2000)]);
+            var run = RunFolder.Write(root, "Run1", Peaks, []);
+            Assert.Equal("OK INssPA", _service.Send("INssPA " + run.TrimEnd('/')));
+            Assert.True(WaitFor(() => Peaks0(run) != null));
+            Assert.Equal(["A", "B", ""], Peaks0(run).List.Select(a => a.name));
+            Assert.Equal(3, Sqliter.GetInstance().GetRecord(new DateTime(2026, 12, 1, 10, 0, 0), new DateTime(2026, 12, 1, 10, 0, 0)).Rows.Count);
+
+            var mtd = RunFolder.Write(root, "Mtd1", Peaks, [("C", 8.0, 1, 100)]);
+            var run2 = RunFolder.Write(root, "Run2", Peaks, [], "2026-12-01 11:00:00");
+            var info = mConfig.XmlRead<DataInfo>(run2 + "Info.xml");
+            info.CalibSource = "/Data/Mtd1.data";
+            mConfig.XmlWrite(run2 + "Info.xml", info);
+            _service.Send("INssPA " + run2.TrimEnd('/'));
+            Assert.True(WaitFor(() => Peaks0(run2) != null));
+            Assert.Equal(["", "", "C"], Peaks0(run2).List.Select(a => a.name));
+        }
+
+        [Fact]
+        public void ReprocessWithAnotherMethodAndIgnoreAMalformedCommand()
+        {
+            var root = RunFolder.NewRoot();
+            var mtd = RunFolder.Write(root, "Mtd1", Peaks, [("C", 8.0, 1, 100)]);
+            var run = RunFolder.Write(root, "Run1", Peaks, [("A", 2.0, 10, 1000)]);
+            _service.Send("INssRD " + run);
+            _service.Send("INssRD " + mtd + "," + run);
+            Assert.True(WaitFor(() => Peaks0(run) != null));
+            Assert.Equal(["", "", "C"], Peaks0(run).List.Select(a => a.name));
+            Assert.Contains("INssRD Format Error", File.ReadAllText(Directory.GetFiles(root + "/Log", "2*.log").Single()));
+        }
+
+        [Fact]
+        public void SetDefaultViewExportTextAndRefreshOnline()
+        {
+            var root = RunFolder.NewRoot();
+            var run = RunFolder.Write(root, "Run1", Peaks, [("A", 2.0, 10, 1000)]);
+            _service.Send("CMssDP " + root + "/Data/Run1");
+            Assert.True(WaitFor(() => File.Exists(root + "/UsrCfg/DefaultIntergParam/Info.xml")));
+            Assert.Equal(root + "/Data/Run1", mConfig.XmlRead<ProChromUsrCfg>(root + "/UsrCfg/ProChromUsrCfg.xml").DefMtdPath);
+
+            _service.Send("CMssPA " + run);
+            var chroma = UniChroma.GetInstance();
+            Assert.True(WaitFor(() => chroma.PlotModels.Count == 1 && chroma.PlotModels[0].TitleToolTip == run));
+            var series = chroma.PlotModels[0].Series.OfType<OxyPlot.Series.LineSeries>().ToList();
+            Assert.Equal(2000, series[1].Points.Count);
+            Assert.Equal(2000, series[0].Points.Count);
+
+            _service.Send("CMssTX " + run + "FID.raw,min,0.000,0.0");
+            Assert.True(WaitFor(() => File.Exists(run + "FID.txt")));
+            Assert.Equal("0.010\t10.0", File.ReadLines(run + "FID.txt").ElementAt(2));
+
+            _service.Send("CMssCN");
+            Assert.True(WaitFor(() => File.ReadAllText(Directory.GetFiles(root + "/Log", "2*.log").Single()).Contains("online status:True")));
+        }
+    }
+}
