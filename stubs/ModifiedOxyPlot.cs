@@ -9,13 +9,8 @@ namespace OxyPlot.Annotations
     /// </summary>
     public class UniLinearAxis : LinearAxis
     {
-        public double UniViewMinimum => IsZoomed() ? ActualMinimum : double.NaN;
-        public double UniViewMaximum => IsZoomed() ? ActualMaximum : double.NaN;
-
-        private bool IsZoomed()
-        {
-            return !double.IsNaN(ViewMinimum) || !double.IsNaN(ViewMaximum);
-        }
+        public double UniViewMinimum => ViewMinimum;
+        public double UniViewMaximum => ViewMaximum;
     }
 
     /// <summary>
@@ -24,6 +19,18 @@ namespace OxyPlot.Annotations
     public class LineExAnnotation : LineAnnotation
     {
         public bool ShowTextOnTop { get; set; }
+
+        public override void Render(IRenderContext rc)
+        {
+            if (ShowTextOnTop)
+            {
+                TextLinePosition = 1;
+                TextOrientation = AnnotationTextOrientation.Horizontal;
+                TextHorizontalAlignment = HorizontalAlignment.Center;
+                TextVerticalAlignment = VerticalAlignment.Bottom;
+            }
+            base.Render(rc);
+        }
     }
 }
 

@@ -964,7 +964,7 @@ namespace PelteTor.Chroma.Algorithm
                 return;
             }
             _rawdatapath = path;
-            lineRaw.Title = path;
+            lineRaw.Title = Path.GetFileNameWithoutExtension(Path.GetDirectoryName(path).TrimEnd('/'));
 
             string pathBaseline = GetRefBaselinePath();
             DateValues valsBaseline = null;

@@ -13,21 +13,27 @@ using Xunit;
 namespace PelteTor.Chroma.Tests
 {
     /// <summary>
-    /// The service started as Program starts it, on a free port of 127.0.0.1
+    /// The service started once, as Program starts it, on a free port of 127.0.0.1
     /// </summary>
     public class ServiceFixture
     {
-        public int Port { get; }
-
-        public ServiceFixture()
+        private static readonly Lazy<int> Started = new Lazy<int>(() =>
         {
             RunFolder.NewRoot();
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
-            Port = ((IPEndPoint)free.LocalEndpoint).Port;
+            var port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            ProChromCfg.GetInstance().SysCfg.ServerPort = Port;
+            ProChromCfg.GetInstance().SysCfg.ServerPort = port;
             UniChroma.GetInstance().Init();
+            return port;
+        });
+
+        public int Port => Started.Value;
+
+        public ServiceFixture()
+        {
+            _ = Port;
         }
 
         /// <summary>sends one command line and returns the service's answer</summary>
@@ -125,6 +131,23 @@ namespace PelteTor.Chroma.Tests
 
             _service.Send("CMssCN");
             Assert.True(WaitFor(() => File.ReadAllText(Directory.GetFiles(root + "/Log", "2*.log").Single()).Contains("online status:True")));
+        }
+    
+        [Fact]
+        public void PlotCommandsExportTheViewedRunInItsRange()
+        {
+            var root = RunFolder.NewRoot();
+            var run = RunFolder.Write(root, "Run1", Peaks, [("A", 2.0, 10, 1000), ("B", 5.0, 10, 2000)]);
+            _service.Send("CMssPA " + run);
+            _service.Send("CMssSP R,0,0,1,6,0,250");
+            _service.Send("CMssSP S,0," + root + "/chan0.png,800,400");
+            _service.Send("CMssSP S,1," + root + "/chan1.png");
+            Assert.True(WaitFor(() => File.Exists(root + "/chan0.png")));
+            var model = UniChroma.GetInstance().PlotModels[0];
+            Assert.Equal((1.0, 6.0), (model.Axes[0].ActualMinimum, model.Axes[0].ActualMaximum));
+            Assert.Contains(model.Annotations, a => a is OxyPlot.Annotations.LineExAnnotation l && l.Text.Trim() == "B");
+            Thread.Sleep(500);
+            Assert.False(File.Exists(root + "/chan1.png"));
         }
     }
 }

@@ -376,9 +376,21 @@ namespace PelteTor.Chroma.Views
             };
         }
 
-        public static void ModelAutoYAxis(PlotModel model, PlotChannelUsrCfg usrCfg)
+        /// <summary>
+        /// fits the Y axis to the data shown, its labels in the format the tool item selects
+        /// </summary>
+        private void ModelAutoYAxis(PlotModel model, PlotChannelUsrCfg usrCfg)
         {
-            throw new NotImplementedException();
+            var xAxis = model.Axes[0];
+            var yAxis = model.Axes[1];
+            yAxis.StringFormat = GetViewToolItemStr(PlotViewToolID.YLablesSelect);
+            var values = model.Series.OfType<LineSeries>().SelectMany(a => a.Points)
+                .Where(a => a.X >= xAxis.ActualMinimum && a.X <= xAxis.ActualMaximum).Select(a => a.Y).ToList();
+            if (values.Count > 0)
+            {
+                yAxis.Zoom(values.Min(), values.Max());
+            }
+            model.InvalidatePlot(true);
         }
 
         public bool GetViewToolItemBool(PlotViewToolID id)
@@ -403,7 +415,7 @@ namespace PelteTor.Chroma.Views
 
             if (id == PlotViewToolID.YLablesSelect)
             {
-                UniMultiPlotViewManager.ModelAutoYAxis(Model, UsrCfg);
+                ModelAutoYAxis(Model, UsrCfg);
             }
         }
 
