@@ -126,7 +126,7 @@ namespace PelteTor.Chroma.Tests
             Assert.Equal(2000, series[0].Points.Count);
 
             _service.Send("CMssTX " + run + "FID.raw,min,0.000,0.0");
-            Assert.True(WaitFor(() => File.Exists(run + "FID.txt")));
+            Assert.True(WaitFor(() => File.Exists(run + "FID.txt") && File.ReadAllLines(run + "FID.txt").Length == 2000));
             Assert.Equal("0.010\t10.0", File.ReadLines(run + "FID.txt").ElementAt(2));
 
             _service.Send("CMssCN");

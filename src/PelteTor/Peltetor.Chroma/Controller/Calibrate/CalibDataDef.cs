@@ -1,7 +1,6 @@
 namespace PelteTor.Chroma;
 
 using System.Collections.Generic;
-using PelteTor.Common;
 using PelteTor.DataDef;
 using System.Xml.Serialization;
 
