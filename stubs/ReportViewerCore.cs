@@ -1,6 +1,12 @@
 // Stand-in for the renderer Microsoft.Reporting.NETCore.LocalReport of the ReportViewerCore package, which is not served here.
+// It renders EXCELOPENXML only: an xlsx with one worksheet per data source, a column per public property, a row per item
+// (ClosedXML does the writing); any other format is refused.
 using System;
+using System.Collections;
 using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
+using ClosedXML.Excel;
 
 namespace Microsoft.Reporting.NETCore
 {
@@ -22,7 +28,32 @@ namespace Microsoft.Reporting.NETCore
 
         public byte[] Render(string format)
         {
-            throw new NotImplementedException(format);
+            if (format != "EXCELOPENXML")
+            {
+                throw new NotSupportedException("Render format " + format);
+            }
+            using (var book = new XLWorkbook())
+            {
+                foreach (var source in DataSources)
+                {
+                    var sheet = book.Worksheets.Add(source.Name.Length > 31 ? source.Name.Substring(0, 31) : source.Name);
+                    var items = ((IEnumerable)source.Value ?? Array.Empty<object>()).Cast<object>().ToList();
+                    var props = source.Value?.GetType().GetGenericArguments().FirstOrDefault()?.GetProperties() ?? [];
+                    for (var c = 0; c < props.Length; c++)
+                    {
+                        sheet.Cell(1, c + 1).Value = props[c].Name;
+                        for (var r = 0; r < items.Count; r++)
+                        {
+                            sheet.Cell(r + 2, c + 1).Value = Convert.ToString(props[c].GetValue(items[r]));
+                        }
+                    }
+                }
+                using (var stream = new MemoryStream())
+                {
+                    book.SaveAs(stream);
+                    return stream.ToArray();
+                }
+            }
         }
     }
 }

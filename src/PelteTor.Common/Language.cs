@@ -28,9 +28,12 @@ namespace PelteTor.Common
 
         private readonly LanguageDef _lang;
 
+        /// <summary>
+        /// translations from SysCfg/Language/&lt;name&gt;.xml when there is one, else from the language given or the current one
+        /// </summary>
         public PelteTorLocalizer(string name, LanguageDef lang = null)
         {
-            _lang = lang ?? CurrentLanguage;
+            _lang = mConfig.XmlRead<LanguageDef>(mConfig.GetRootPath() + "/SysCfg/Language/" + name + ".xml", false) ?? lang ?? CurrentLanguage;
         }
 
         public string this[string text] => _lang == null ? text : _lang.Translate(text);

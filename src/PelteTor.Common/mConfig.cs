@@ -13,9 +13,22 @@ namespace PelteTor.Common
             return _rootPath;
         }
 
+        /// <summary>
+        /// sets the root folder and gives it the shipped default settings (UsrCfg) it lacks
+        /// </summary>
         public static void SetRootPath(string path)
         {
             _rootPath = Path.GetFullPath(path).Replace('\\', '/').TrimEnd('/');
+            var shipped = Path.Combine(AppContext.BaseDirectory, "UsrCfg");
+            foreach (var file in Directory.Exists(shipped) ? Directory.GetFiles(shipped) : [])
+            {
+                var dest = _rootPath + "/UsrCfg/" + Path.GetFileName(file);
+                if (!File.Exists(dest))
+                {
+                    Directory.CreateDirectory(_rootPath + "/UsrCfg");
+                    File.Copy(file, dest);
+                }
+            }
         }
 
         public static T XmlRead<T>(string path, bool logError = true)

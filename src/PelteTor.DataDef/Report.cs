@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml.Serialization;
 
 namespace PelteTor.DataDef
@@ -100,14 +101,67 @@ namespace PelteTor.DataDef
         public Func<ChromDataPackage, List<ChromDataPackage>, List<ReportData>, List<ReportData>> DataFunc { get; set; }
     }
 
+    /// <summary>
+    /// A report template: its data sets and the view items of the registered functions
+    /// </summary>
     public class ReportT
     {
-        public XmlSerializerNamespaces Xmlns { get; set; } = new XmlSerializerNamespaces();
+        public const string Rdl = "http://schemas.microsoft.com/sqlserver/reporting/2016/01/reportdefinition";
 
+        public XmlSerializerNamespaces Xmlns { get; } = new XmlSerializerNamespaces([new System.Xml.XmlQualifiedName("", Rdl)]);
+        public List<RepDataSetType> DataSets { get; } = new List<RepDataSetType>();
+        public List<object> Items { get; } = new List<object>();
+
+        /// <summary>
+        /// the RDLC document: a data set per data set of the template, with a field per public property, and a body listing them
+        /// </summary>
         public object GenRDLC()
         {
-            throw new NotImplementedException();
+            var report = new RdlcReport();
+            foreach (var set in DataSets)
+            {
+                var fields = set.RowType?.GetProperties().Select(a => new RdlcField { Name = a.Name, DataField = a.Name }).ToList() ?? [];
+                report.DataSets.Add(new RdlcDataSet { Name = set.Name, Fields = fields });
+                report.Body.ReportItems.Add(new RdlcTablix { Name = "Tablix" + set.Name, DataSetName = set.Name });
+            }
+            return report;
         }
+    }
+
+    [XmlRoot("Report", Namespace = ReportT.Rdl)]
+    public class RdlcReport
+    {
+        [XmlArrayItem("DataSet")]
+        public List<RdlcDataSet> DataSets { get; set; } = new List<RdlcDataSet>();
+        public RdlcBody Body { get; set; } = new RdlcBody();
+    }
+
+    public class RdlcDataSet
+    {
+        [XmlAttribute]
+        public string Name { get; set; }
+        [XmlArrayItem("Field")]
+        public List<RdlcField> Fields { get; set; } = new List<RdlcField>();
+    }
+
+    public class RdlcField
+    {
+        [XmlAttribute]
+        public string Name { get; set; }
+        public string DataField { get; set; }
+    }
+
+    public class RdlcBody
+    {
+        [XmlArrayItem("Tablix")]
+        public List<RdlcTablix> ReportItems { get; set; } = new List<RdlcTablix>();
+    }
+
+    public class RdlcTablix
+    {
+        [XmlAttribute]
+        public string Name { get; set; }
+        public string DataSetName { get; set; }
     }
 
     public class ReportLayoutCfg
@@ -129,6 +183,7 @@ namespace PelteTor.DataDef
     public class ReportCreater
     {
         private readonly List<ReportGenFunc> _funcs = new List<ReportGenFunc>();
+        private List<ReportData> _datas;
 
         public ChromDataPackage MainData { get; set; }
         public List<ChromDataPackage> OtherDatas { get; set; }
@@ -139,19 +194,39 @@ namespace PelteTor.DataDef
             _funcs.AddRange(funcs);
         }
 
+        /// <summary>
+        /// the template of the registered functions: their data set templates, a data set per report data, their view items
+        /// </summary>
         public ReportT CreateTemplate(string cfgPath)
         {
-            throw new NotImplementedException();
-        }
-
-        public List<ReportData> GetReportDatas()
-        {
-            var datas = new List<ReportData>();
+            var template = new ReportT();
+            double top = 0;
             foreach (var func in _funcs)
             {
-                datas.AddRange(func.DataFunc(MainData, OtherDatas, datas));
+                template.DataSets.AddRange(func.DataTemplateFunc?.Invoke(template) ?? []);
+                template.Items.AddRange(func.ViewTemplateFunc?.Invoke(template, ref top) ?? []);
             }
-            return datas;
+            foreach (var data in GetReportDatas().Where(a => template.DataSets.All(b => b.Name != a.Name)))
+            {
+                template.DataSets.Add(new RepDataSetType { Name = data.Name, RowType = data.Value?.GetType().GetGenericArguments().FirstOrDefault() });
+            }
+            return template;
+        }
+
+        /// <summary>
+        /// each function's data, gathered once
+        /// </summary>
+        public List<ReportData> GetReportDatas()
+        {
+            if (_datas == null)
+            {
+                _datas = new List<ReportData>();
+                foreach (var func in _funcs)
+                {
+                    _datas.AddRange(func.DataFunc(MainData, OtherDatas, _datas));
+                }
+            }
+            return _datas;
         }
     }
 }
