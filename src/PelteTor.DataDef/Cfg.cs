@@ -57,7 +57,7 @@ namespace PelteTor.DataDef
     public class DTWCfg
     {
         public int DownSample { get; set; } = 2;
-        public double VPCoef { get; set; } = 0.1;
+        public double VPCoef { get; set; } = 0.01;
         public int MaxShift { get; set; } = 50;
     }
 

@@ -222,5 +222,16 @@ namespace PelteTor.DataDef
             return vals;
         }
 
+        public static void DateValues2File(DateValues vals, string path)
+        {
+            using (var writer = new BinaryWriter(File.Create(path)))
+            {
+                foreach (var val in vals.List)
+                {
+                    writer.Write(val.Time);
+                    writer.Write(val.Value);
+                }
+            }
+        }
     }
 }
