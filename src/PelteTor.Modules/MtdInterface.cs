@@ -23,10 +23,16 @@ namespace PelteTor.Modules
             return mConfig.XmlRead<MtdValues>(MtdPath + name + ".xml", logError);
         }
 
+        /// <summary>
+        /// saves the method under the name given, or under its own name when none is given
+        /// </summary>
         public bool Save(string name, MtdValues mtd)
         {
-            mtd.Name = name;
-            return mConfig.XmlWrite(MtdPath + name + ".xml", mtd);
+            if (!string.IsNullOrEmpty(name))
+            {
+                mtd.Name = name;
+            }
+            return mConfig.XmlWrite(MtdPath + mtd.Name + ".xml", mtd);
         }
 
         public string GetMtdName(string path)

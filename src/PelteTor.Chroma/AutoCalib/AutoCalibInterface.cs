@@ -270,6 +270,7 @@ namespace PelteTor.Chroma
 					return result;
 				}
 				this._calibCfg = cfg;
+				this._nowCalibItem = new AutoCalibInterface.AutoCalibItem();
 				this._nowCalibItem.CfgName = name;
 				this._nowCalibItem.DataPath = "";
 				this._nowCalibItem.CalibDate = "";
