@@ -129,8 +129,11 @@ namespace PelteTor.Chroma.Tests
             Assert.True(WaitFor(() => File.Exists(run + "FID.txt") && File.ReadAllLines(run + "FID.txt").Length == 2000));
             Assert.Equal("0.010\t10.0", File.ReadLines(run + "FID.txt").ElementAt(2));
 
-            _service.Send("CMssCN");
-            Assert.True(WaitFor(() => File.ReadAllText(Directory.GetFiles(root + "/Log", "2*.log").Single()).Contains("online status:True")));
+            using (new TcpClient("127.0.0.1", _service.Port))
+            {
+                _service.Send("CMssCN");
+                Assert.True(WaitFor(() => File.ReadAllText(Directory.GetFiles(root + "/Log", "2*.log").Single()).Contains("online status:True")));
+            }
         }
     
         [Fact]
