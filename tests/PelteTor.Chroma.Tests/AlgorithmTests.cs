@@ -46,8 +46,9 @@ namespace PelteTor.Chroma.Tests
         {
             var (path, data) = Load();
             var chan = data.Channels[0];
-            chan.Events.List.AddRange([Event(IChromaEventID.NoiseWindow, 0.2, true), Event(IChromaEventID.NoiseWindow, 1.0, false)]);
+            chan.Events.List.AddRange([Event(IChromaEventID.DriftWindow, 1.5, true), Event(IChromaEventID.DriftWindow, 2.5, false)]);
             var found = Integrate(path, chan);
+            Assert.Equal(100, chan.Results.BaseDrift, 0);
 
             Assert.Equal([2.0, 5.0, 8.0], Times(found));
             Assert.InRange(found[0].tailingFactor, 0.95, 1.05);
@@ -251,6 +252,19 @@ namespace PelteTor.Chroma.Tests
             var reloaded = (ChromAlgorithm)UniChroma.GetDataParamsFromPath(path).Channels[0].Algorithm;
             Assert.True(reloaded.IsUseRefBaseline());
             Assert.Equal(6, reloaded.GetRawLine().Points[0].Y, 6);
+        }
+    
+        [Fact]
+        public void BaselineHoldCarriesThePeakOverARisingBaseline()
+        {
+            var root = RunFolder.NewRoot();
+            var path = RunFolder.Write(root, "Run1", [(5.0, 200.0, 0.05)], []);
+            RunFolder.WriteRaw(path + "FID.raw", RunFolder.Signal([(5.0, 200.0, 0.05)]).Select((v, i) => i * RunFolder.Step > 5.15 ? v + 10 : v).ToArray());
+            var chan = UniChroma.GetDataParamsFromPath(path).Channels[0];
+            Assert.True(Integrate(path, chan).Single(a => Math.Abs(a.apexTime - 5) < 0.01).endTime < 5.2);
+
+            chan.Events.List = [Event(IChromaEventID.BaselineHold, 4.0, true), Event(IChromaEventID.BaselineHold, 5.0, false)];
+            Assert.True(Integrate(path, chan).Single(a => Math.Abs(a.apexTime - 5) < 0.01).endTime > 9.9);
         }
     }
 }
