@@ -42,6 +42,10 @@ namespace PelteTor.Chroma.Tests
             Assert.Equal(2.0, Convert.ToDouble(table.Rows[0][8]), 6);
             Assert.Contains("ConfigSave", File.ReadAllText(root + "/Log/Audit.log"));
 
+            data.Channels[0].Events.List.Clear();
+            Assert.True(UniChroma.SaveChromChanData(data.ChromInfo, data.Channels[0], ChromaFileType.Event).Result);
+            Assert.Empty(mConfig.XmlRead<IntegEvents>(path + "FID_Events.xml").List);
+
             File.Delete(path + "FID_Peaks.xml");
             Sqliter.GetInstance().RemoveRecord("2026-12-01 10:00:00", "FID");
             Assert.True(UniChroma.SaveChromData(data, ChromaFileType.Results).Result);
