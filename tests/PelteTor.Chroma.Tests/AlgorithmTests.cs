@@ -11,12 +11,10 @@ namespace PelteTor.Chroma.Tests
 {
     public class AlgorithmTests
     {
-        private static readonly (double, double, double)[] Peaks = [(2.0, 100.0, 0.05), (5.0, 200.0, 0.05), (8.0, 50.0, 0.08)];
-
         private static (string path, ChromDataPackage data) Load((string, double, double, double)[] calibs = null)
         {
             var root = RunFolder.NewRoot();
-            var path = RunFolder.Write(root, "Run1", Peaks, calibs ?? [("A", 2.0, 10, 1000), ("B", 5.0, 10, 2000)]);
+            var path = RunFolder.Write(root, "Run1", RunFolder.Peaks, calibs ?? [("A", 2.0, 10, 1000), ("B", 5.0, 10, 2000)]);
             return (path, UniChroma.GetDataParamsFromPath(path));
         }
 

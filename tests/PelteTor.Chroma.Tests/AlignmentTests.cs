@@ -10,7 +10,6 @@ namespace PelteTor.Chroma.Tests
 {
     public class AlignmentTests : IClassFixture<ServiceFixture>
     {
-        private static readonly (double, double, double)[] Peaks = [(2.0, 100.0, 0.05), (5.0, 200.0, 0.05), (8.0, 50.0, 0.08)];
         private readonly ServiceFixture _service;
 
         public AlignmentTests(ServiceFixture service)
@@ -21,11 +20,11 @@ namespace PelteTor.Chroma.Tests
         /// <summary>the method, with 1 % windows, and a run whose peaks come 2 s late at the start, 8 s at the end</summary>
         private static (string method, string run) Runs(string root)
         {
-            var method = RunFolder.Write(root, "Mtd", Peaks, [("A", 2.0, 10, 1000), ("B", 5.0, 10, 2000), ("C", 8.0, 10, 500)]);
+            var method = RunFolder.Write(root, "Mtd", RunFolder.Peaks, [("A", 2.0, 10, 1000), ("B", 5.0, 10, 2000), ("C", 8.0, 10, 500)]);
             var calibs = mConfig.XmlRead<IntegCalibs>(method + "FID_Calibs.xml");
             calibs.List.ForEach(a => a.RToffset = 1);
             mConfig.XmlWrite(method + "FID_Calibs.xml", calibs);
-            var run = RunFolder.Write(root, "Run1", Peaks.Select(p => (p.Item1 + (2 + 0.6 * p.Item1) / 60, p.Item2, p.Item3)).ToArray(), []);
+            var run = RunFolder.Write(root, "Run1", RunFolder.Peaks.Select(p => (p.Item1 + (2 + 0.6 * p.Item1) / 60, p.Item2, p.Item3)).ToArray(), []);
             return (method, run);
         }
 

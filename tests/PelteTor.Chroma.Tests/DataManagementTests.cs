@@ -10,12 +10,10 @@ namespace PelteTor.Chroma.Tests
 {
     public class DataManagementTests
     {
-        private static readonly (double, double, double)[] Peaks = [(2.0, 100.0, 0.05), (5.0, 200.0, 0.05), (8.0, 50.0, 0.08)];
-
         private static (string root, string path, ChromDataPackage data) Run(string name = "Run1", string time = "2026-12-01 10:00:00")
         {
             var root = RunFolder.NewRoot();
-            var path = RunFolder.Write(root, name, Peaks, [("A", 2.0, 10, 1000)], time);
+            var path = RunFolder.Write(root, name, RunFolder.Peaks, [("A", 2.0, 10, 1000)], time);
             return (root, path, UniChroma.GetDataParamsFromPath(path));
         }
 

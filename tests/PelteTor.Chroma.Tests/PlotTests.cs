@@ -37,7 +37,6 @@ namespace PelteTor.Chroma.Tests
 
     public class PlotTests : IClassFixture<ServiceFixture>
     {
-        private static readonly (double, double, double)[] Peaks = [(2.0, 100.0, 0.05), (5.0, 200.0, 0.05), (8.0, 50.0, 0.08)];
         private readonly ServiceFixture _service;
 
         public PlotTests(ServiceFixture service)
@@ -49,7 +48,7 @@ namespace PelteTor.Chroma.Tests
         {
             for (var i = 1; i <= count; i++)
             {
-                RunFolder.Write(root, $"Series/R{i}", Peaks.Select(p => (p.Item1 + 0.01 * i, p.Item2 * (1 + 0.1 * i), p.Item3)).ToArray(),
+                RunFolder.Write(root, $"Series/R{i}", RunFolder.Peaks.Select(p => (p.Item1 + 0.01 * i, p.Item2 * (1 + 0.1 * i), p.Item3)).ToArray(),
                     [("A", 2.0, 10, 1000), ("B", 5.0, 10, 2000)], $"2026-12-0{i} 10:00:00");
             }
             return root + "/Data/Series/";
@@ -59,7 +58,7 @@ namespace PelteTor.Chroma.Tests
         public void ExportTheChannelAndSelectOrAlignByClicks()
         {
             var root = RunFolder.NewRoot();
-            var run = RunFolder.Write(root, "Run1", Peaks, [("A", 2.0, 10, 1000), ("B", 5.0, 10, 2000)]);
+            var run = RunFolder.Write(root, "Run1", RunFolder.Peaks, [("A", 2.0, 10, 1000), ("B", 5.0, 10, 2000)]);
             var data = UniChroma.GetDataParamsFromPath(run);
             var cfg = new PlotViewReportCfg { ViewItems = UniMultiPlotViewManager.CreateViewToolItems() };
             Assert.True(UniChroma.GetInstance().UpdatePlotModels(data).Result);
@@ -153,7 +152,7 @@ namespace PelteTor.Chroma.Tests
         public void CalibrationCurveImagesOnePerCurve()
         {
             var root = RunFolder.NewRoot();
-            var run = RunFolder.Write(root, "Run1", Peaks, [("A", 2.0, 10, 1000), ("B", 5.0, 10, 2000)]);
+            var run = RunFolder.Write(root, "Run1", RunFolder.Peaks, [("A", 2.0, 10, 1000), ("B", 5.0, 10, 2000)]);
             var calibs = UniChroma.GetDataParamsFromPath(run).Channels[0].Calibs;
             Assert.True(new ReportCurveCreater().GenCurves(calibs, root + "/Curves", 400, 300, true).Result);
             Assert.All(calibs.Curve, c => Assert.True(File.Exists(root + "/Curves/" + c.Guid + ".png")));

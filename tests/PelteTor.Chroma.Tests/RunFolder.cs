@@ -14,6 +14,9 @@ namespace PelteTor.Chroma.Tests
     {
         public const double Step = 0.005;
 
+        /// <summary>the standard run's peaks: (time in minutes, height, sigma in minutes)</summary>
+        public static readonly (double, double, double)[] Peaks = [(2.0, 100.0, 0.05), (5.0, 200.0, 0.05), (8.0, 50.0, 0.08)];
+
         public static string NewRoot()
         {
             var root = Path.Combine(Path.GetTempPath(), "chroma-" + Guid.NewGuid().ToString("N"));

@@ -52,7 +52,6 @@ namespace PelteTor.Chroma.Tests
 
     public class ServiceTests : IClassFixture<ServiceFixture>
     {
-        private static readonly (double, double, double)[] Peaks = [(2.0, 100.0, 0.05), (5.0, 200.0, 0.05), (8.0, 50.0, 0.08)];
         private readonly ServiceFixture _service;
 
         public ServiceTests(ServiceFixture service)
@@ -79,15 +78,15 @@ namespace PelteTor.Chroma.Tests
         public void AnalyseWithTheDefaultMethodOrItsCalibSource()
         {
             var root = RunFolder.NewRoot();
-            RunFolder.Write(root, "DefaultMtd", Peaks, [("A", 2.0, 10, 1000), ("B", 5.0, 10, 2000)]);
-            var run = RunFolder.Write(root, "Run1", Peaks, []);
+            RunFolder.Write(root, "DefaultMtd", RunFolder.Peaks, [("A", 2.0, 10, 1000), ("B", 5.0, 10, 2000)]);
+            var run = RunFolder.Write(root, "Run1", RunFolder.Peaks, []);
             Assert.Equal("OK INssPA", _service.Send("INssPA " + run.TrimEnd('/')));
             Assert.True(WaitFor(() => Peaks0(run) != null));
             Assert.Equal(["A", "B", ""], Peaks0(run).List.Select(a => a.name));
             Assert.Equal(3, Sqliter.GetInstance().GetRecord(new DateTime(2026, 12, 1, 10, 0, 0), new DateTime(2026, 12, 1, 10, 0, 0)).Rows.Count);
 
-            var mtd = RunFolder.Write(root, "Mtd1", Peaks, [("C", 8.0, 1, 100)]);
-            var run2 = RunFolder.Write(root, "Run2", Peaks, [], "2026-12-01 11:00:00");
+            var mtd = RunFolder.Write(root, "Mtd1", RunFolder.Peaks, [("C", 8.0, 1, 100)]);
+            var run2 = RunFolder.Write(root, "Run2", RunFolder.Peaks, [], "2026-12-01 11:00:00");
             var info = mConfig.XmlRead<DataInfo>(run2 + "Info.xml");
             info.CalibSource = "/Data/Mtd1.data";
             mConfig.XmlWrite(run2 + "Info.xml", info);
@@ -100,8 +99,8 @@ namespace PelteTor.Chroma.Tests
         public void ReprocessWithAnotherMethodAndIgnoreAMalformedCommand()
         {
             var root = RunFolder.NewRoot();
-            var mtd = RunFolder.Write(root, "Mtd1", Peaks, [("C", 8.0, 1, 100)]);
-            var run = RunFolder.Write(root, "Run1", Peaks, [("A", 2.0, 10, 1000)]);
+            var mtd = RunFolder.Write(root, "Mtd1", RunFolder.Peaks, [("C", 8.0, 1, 100)]);
+            var run = RunFolder.Write(root, "Run1", RunFolder.Peaks, [("A", 2.0, 10, 1000)]);
             _service.Send("INssRD " + run);
             _service.Send("INssRD " + mtd + "," + run);
             Assert.True(WaitFor(() => Peaks0(run) != null));
@@ -113,7 +112,7 @@ namespace PelteTor.Chroma.Tests
         public void SetDefaultViewExportTextAndRefreshOnline()
         {
             var root = RunFolder.NewRoot();
-            var run = RunFolder.Write(root, "Run1", Peaks, [("A", 2.0, 10, 1000)]);
+            var run = RunFolder.Write(root, "Run1", RunFolder.Peaks, [("A", 2.0, 10, 1000)]);
             _service.Send("CMssDP " + root + "/Data/Run1");
             Assert.True(WaitFor(() => File.Exists(root + "/UsrCfg/DefaultIntergParam/Info.xml")));
             Assert.Equal(root + "/Data/Run1", mConfig.XmlRead<ProChromUsrCfg>(root + "/UsrCfg/ProChromUsrCfg.xml").DefMtdPath);
@@ -140,7 +139,7 @@ namespace PelteTor.Chroma.Tests
         public void PlotCommandsExportTheViewedRunInItsRange()
         {
             var root = RunFolder.NewRoot();
-            var run = RunFolder.Write(root, "Run1", Peaks, [("A", 2.0, 10, 1000), ("B", 5.0, 10, 2000)]);
+            var run = RunFolder.Write(root, "Run1", RunFolder.Peaks, [("A", 2.0, 10, 1000), ("B", 5.0, 10, 2000)]);
             _service.Send("CMssPA " + run);
             _service.Send("CMssSP R,0,0,1,6,0,250");
             _service.Send("CMssSP S,0," + root + "/chan0.png,800,400");
