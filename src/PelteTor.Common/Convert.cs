@@ -65,11 +65,6 @@ namespace PelteTor.Common
         {
             return new DisplayMsg { Key = key, Args = args };
         }
-
-        public override string ToString()
-        {
-            return Args.Length == 0 ? Key : Key + ": " + string.Join(", ", Args);
-        }
     }
 
     public class RespMsg

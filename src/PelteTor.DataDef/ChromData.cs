@@ -180,7 +180,6 @@ namespace PelteTor.DataDef
 
     public class Sequence
     {
-        public string Name { get; set; } = "";
         public List<SeqItem> List { get; set; } = new List<SeqItem>();
     }
 

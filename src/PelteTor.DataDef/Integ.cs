@@ -124,7 +124,6 @@ namespace PelteTor.DataDef
     public enum XAxisType
     {
         [Description("Concentration")] Concentration,
-        [Description("Area")] Area,
     }
 
     public class CalibCurve
@@ -223,7 +222,6 @@ namespace PelteTor.DataDef
     public class TextEvent
     {
         public double Time { get; set; }
-        public double Value { get; set; }
         public string Text { get; set; } = "";
     }
 

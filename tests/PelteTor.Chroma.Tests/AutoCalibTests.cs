@@ -18,7 +18,7 @@ namespace PelteTor.Chroma.Tests
         {
             var root = RunFolder.NewRoot();
             RunFolder.Write(root, "DefaultMtd", [(2.0, 100.0, 0.05), (5.0, 200.0, 0.05)], Table);
-            var seq = new Sequence { Name = "自动标定" };
+            var seq = new Sequence();
             for (var level = 1; level <= 2; level++)
             {
                 var d2200 = new MtdValues { Name = "D2200_" + level };
