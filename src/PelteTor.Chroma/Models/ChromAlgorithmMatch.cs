@@ -169,6 +169,8 @@ namespace PelteTor.Chroma.Models
             band = Math.Max(band, Math.Abs(n - m) + 1);
             double min = x.Min(), range = Math.Max(x.Max() - min, 1e-12);
             var d = new double[n, m];
+            // the step taken into each cell: 0 diagonal, 1 from the previous reference point, 2 from the previous run point
+            var step = new byte[n, m];
             for (var i = 0; i < n; i++)
             {
                 for (var j = 0; j < m; j++)
@@ -184,9 +186,11 @@ namespace PelteTor.Chroma.Models
                         d[i, j] = cost;
                         continue;
                     }
-                    var best = Math.Min(i > 0 && j > 0 ? d[i - 1, j - 1] : double.PositiveInfinity,
-                        Math.Min(i > 0 ? d[i - 1, j] + vpCoef : double.PositiveInfinity, j > 0 ? d[i, j - 1] + vpCoef : double.PositiveInfinity));
-                    d[i, j] = cost + best;
+                    double diag = i > 0 && j > 0 ? d[i - 1, j - 1] : double.PositiveInfinity;
+                    double up = i > 0 ? d[i - 1, j] + vpCoef : double.PositiveInfinity;
+                    double left = j > 0 ? d[i, j - 1] + vpCoef : double.PositiveInfinity;
+                    step[i, j] = (byte)(diag <= up && diag <= left ? 0 : up <= left ? 1 : 2);
+                    d[i, j] = cost + Math.Min(diag, Math.Min(up, left));
                 }
             }
             var sum = new double[n];
@@ -199,19 +203,12 @@ namespace PelteTor.Chroma.Models
                 {
                     break;
                 }
-                double diag = i > 0 && j > 0 ? d[i - 1, j - 1] : double.PositiveInfinity;
-                double up = i > 0 ? d[i - 1, j] + vpCoef : double.PositiveInfinity;
-                double left = j > 0 ? d[i, j - 1] + vpCoef : double.PositiveInfinity;
-                if (diag <= up && diag <= left)
-                {
-                    i--;
-                    j--;
-                }
-                else if (up <= left)
+                var taken = step[i, j];
+                if (taken != 2)
                 {
                     i--;
                 }
-                else
+                if (taken != 1)
                 {
                     j--;
                 }
