@@ -13,7 +13,7 @@ namespace PelteTor.Common
     public static class SysParams
     {
         /// <summary>the default processing method: a run folder</summary>
-        public static string DataCalibPath { get; set; } = "/Data/DefaultMtd.data/";
+        public static string DataCalibPath { get; set; } = "/UsrCfg/DefaultIntergParam/";
         public static string DefaultProcessMtd { get; set; } = "DefaultMtd";
         /// <summary>saved processing methods</summary>
         public static string ProcessMtdPath { get; set; } = "/ProcessMtd/";

@@ -17,7 +17,7 @@ namespace PelteTor.Chroma.Tests
         private static (AutoCalibInterface calib, ProCalibUsrCfg cfg) Setup(bool useD2200)
         {
             var root = RunFolder.NewRoot();
-            RunFolder.Write(root, "DefaultMtd", [(2.0, 100.0, 0.05), (5.0, 200.0, 0.05)], Table);
+            RunFolder.WriteDefault(root, [(2.0, 100.0, 0.05), (5.0, 200.0, 0.05)], Table);
             var seq = new Sequence();
             for (var level = 1; level <= 2; level++)
             {

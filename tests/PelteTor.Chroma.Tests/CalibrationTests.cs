@@ -51,7 +51,7 @@ namespace PelteTor.Chroma.Tests
         public void CalibrateTheDefaultMethodFromLevelFolders()
         {
             var root = RunFolder.NewRoot();
-            RunFolder.Write(root, "DefaultMtd", [(2.0, 100.0, 0.05), (5.0, 200.0, 0.05)], Table);
+            RunFolder.WriteDefault(root, [(2.0, 100.0, 0.05), (5.0, 200.0, 0.05)], Table);
             var cfg = Cfg(Runs(root, "Calib/L1", 1, 3), Runs(root, "Calib/L2", 2, 2));
             var apply = RunFolder.Write(root, "Apply", [(2.0, 100.0, 0.05)], []);
             cfg.IsApply2Path = true;
@@ -75,7 +75,7 @@ namespace PelteTor.Chroma.Tests
         public void RefuseMissingOrShortLevelsAndInvalidConfigurations()
         {
             var root = RunFolder.NewRoot();
-            RunFolder.Write(root, "DefaultMtd", [(2.0, 100.0, 0.05)], Table);
+            RunFolder.WriteDefault(root, [(2.0, 100.0, 0.05)], Table);
             var calib = ProCalib.GetInstance();
             calib.Init(Cfg("Data/Calib/None"));
             Assert.Contains("Data/Calib/None", calib.ApplyCalib(SysParams.DataCalibPath, SysParams.DataCalibPath).Info);

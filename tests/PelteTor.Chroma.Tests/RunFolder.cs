@@ -67,5 +67,14 @@ namespace PelteTor.Chroma.Tests
             mConfig.XmlWrite(path + "FID_Calibs.xml", cal);
             return path;
         }
+
+        /// <summary>the default processing method, written at root + SysParams.DataCalibPath</summary>
+        public static string WriteDefault(string root, (double t, double h, double s)[] peaks, (string name, double t, double con, double area)[] calibs)
+        {
+            var path = root + SysParams.DataCalibPath;
+            Directory.CreateDirectory(Path.GetDirectoryName(path.TrimEnd('/')));
+            Directory.Move(Write(root, "DefaultMtd", peaks, calibs), path);
+            return path;
+        }
     }
 }

@@ -78,7 +78,7 @@ namespace PelteTor.Chroma.Tests
         public void AnalyseWithTheDefaultMethodOrItsCalibSource()
         {
             var root = RunFolder.NewRoot();
-            RunFolder.Write(root, "DefaultMtd", RunFolder.Peaks, [("A", 2.0, 10, 1000), ("B", 5.0, 10, 2000)]);
+            RunFolder.WriteDefault(root, RunFolder.Peaks, [("A", 2.0, 10, 1000), ("B", 5.0, 10, 2000)]);
             var run = RunFolder.Write(root, "Run1", RunFolder.Peaks, []);
             Assert.Equal("OK INssPA", _service.Send("INssPA " + run.TrimEnd('/')));
             Assert.True(WaitFor(() => Peaks0(run) != null));
@@ -112,10 +112,15 @@ namespace PelteTor.Chroma.Tests
         public void SetDefaultViewExportTextAndRefreshOnline()
         {
             var root = RunFolder.NewRoot();
-            var run = RunFolder.Write(root, "Run1", RunFolder.Peaks, [("A", 2.0, 10, 1000)]);
-            _service.Send("CMssDP " + root + "/Data/Run1");
-            Assert.True(WaitFor(() => File.Exists(root + "/UsrCfg/DefaultIntergParam/Info.xml")));
-            Assert.Equal(root + "/Data/Run1", mConfig.XmlRead<ProChromUsrCfg>(root + "/UsrCfg/ProChromUsrCfg.xml").DefMtdPath);
+            RunFolder.WriteDefault(root, RunFolder.Peaks, [("A", 2.0, 10, 1000)]);
+            RunFolder.Write(root, "M2", RunFolder.Peaks, [("A", 2.0, 20, 1000)]);
+            var run = RunFolder.Write(root, "Run1", RunFolder.Peaks, []);
+            _service.Send("CMssDP " + root + "/Data/M2");
+            _service.Send("INssPA " + run.TrimEnd('/'));
+            Assert.True(WaitFor(() => Peaks0(run) != null));
+            var a = Peaks0(run).List[0];
+            Assert.Equal(a.area * 20 / 1000, a.rawCon, 6);
+            Assert.Equal(root + "/Data/M2", mConfig.XmlRead<ProChromUsrCfg>(root + "/UsrCfg/ProChromUsrCfg.xml").DefMtdPath);
 
             _service.Send("CMssPA " + run);
             var chroma = UniChroma.GetInstance();
