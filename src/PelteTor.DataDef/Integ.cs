@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Xml.Serialization;
+using Newtonsoft.Json;
 using OxyPlot.Series;
 
 namespace PelteTor.DataDef
@@ -301,6 +302,7 @@ namespace PelteTor.DataDef
         public double StartSlope { get; set; }
         public double EndSlope { get; set; }
         [XmlIgnore]
+        [JsonIgnore]
         public LineSeries Baseline { get; set; } = new LineSeries();
         /// <summary>the rider baseline starts where its calculation starts</summary>
         public int RealStartIndex => CalcStartIndex;

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using PelteTor.Chroma.Algorithm;
 using PelteTor.Common;
 using PelteTor.DataDef;
 using PelteTor.Modules;
@@ -49,6 +50,24 @@ namespace PelteTor.Chroma.Tests
             Assert.True(UniChroma.SaveChromData(data, ChromaFileType.Results).Result);
             Assert.False(File.Exists(path + "FID_Peaks.xml"));
             Assert.Equal(0, Rows(time));
+        }
+
+        [Fact]
+        public void SaveAfterAManualShoulderWritesEveryChannel()
+        {
+            var (root, path, _) = Run();
+            var info = mConfig.XmlRead<DataInfo>(path + "Info.xml");
+            info.List.Add(new ChannelInfo { Name = "TCD", RawData = "TCD.raw", Peaks = "TCD_Peaks.xml" });
+            mConfig.XmlWrite(path + "Info.xml", info);
+            RunFolder.WriteRaw(path + "TCD.raw", RunFolder.Signal([(3.0, 80.0, 0.05)]));
+            var data = UniChroma.GetDataParamsFromPath(path);
+            Assert.True(((ChromAlgorithm)data.Channels[0].Algorithm).ManualShoulderPeak(2.05));
+
+            Assert.True(UniChroma.GetInstance().SaveChromData(data).Result);
+            Assert.True(File.Exists(path + "FID_Peaks.xml") && File.Exists(path + "TCD_Peaks.xml"));
+            var audit = File.ReadAllText(root + "/Log/Audit.log");
+            Assert.Contains("Channel:FID Results:", audit);
+            Assert.Contains("Channel:TCD Results:", audit);
         }
 
         [Fact]
