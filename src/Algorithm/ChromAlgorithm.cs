@@ -194,6 +194,7 @@ namespace PelteTor.Chroma.Algorithm
                         }
                     }
                 }
+                ret = true;
 
                 return ret;
             }
@@ -322,6 +323,7 @@ namespace PelteTor.Chroma.Algorithm
                         }
                     }
                 }
+                return true;
             }
             catch (Exception e)
             {

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using OxyPlot;
 using PelteTor.Chroma.Algorithm;
+using PelteTor.Chroma.Models.ChromAlgorithm;
 using PelteTor.Common;
 using PelteTor.DataDef;
 using Xunit;
@@ -54,6 +56,7 @@ namespace PelteTor.Chroma.Tests
             Assert.InRange(found[0].Neff, 1400, 2000);
             Assert.Equal(found[0].Neff * 100 / 3000.0, found[0].NeffMeter, 6);
             Assert.Equal(1.5, found[1].K, 6);
+            Assert.Equal(Math.PI * 3000 * 0.016 * 0.016 / 1.5, ChromAlgorithm.CalcT0(chan.Info.ColStatus), 6);
         }
 
         [Fact]
@@ -145,6 +148,8 @@ namespace PelteTor.Chroma.Tests
             Assert.Equal(a.rawCon + b.rawCon, Named(peaks, "ConSum").rawCon, 4);
             var unknown = peaks.Single(p => p.name == "" && p.area > 0);
             Assert.Equal(unknown.area * 0.5 * 2, unknown.rawCon, 6);
+            Assert.True(ChromAlgorithm.CalcUnknownCpd(chan.Calibs.UnkownCpdCfg, [chan.Results], chan.Calibs.List));
+            Assert.True(ChromAlgorithm.InitSampleCoefCfg(data.ChromInfo, chan.Calibs));
 
             var cfg = new CalibNormalCfg { Enable = true, NormalType = CalibNormalType.Area, ExcludedDatas = ["AreaSum"] };
             ChromAlgorithm.CalcNormal(cfg, [chan.Results]);
@@ -263,6 +268,31 @@ namespace PelteTor.Chroma.Tests
 
             chan.Events.List = [Event(IChromaEventID.BaselineHold, 4.0, true), Event(IChromaEventID.BaselineHold, 5.0, false)];
             Assert.True(Integrate(path, chan).Single(a => Math.Abs(a.apexTime - 5) < 0.01).endTime > 9.9);
+        }
+
+        [Fact]
+        public void AnAllZeroSignalKeepsAFullBaseline()
+        {
+            var root = RunFolder.NewRoot();
+            var path = RunFolder.Write(root, "Run1", [], []);
+            RunFolder.WriteRaw(path + "FID.raw", new double[2000]);
+            var alg = (ChromAlgorithm)UniChroma.GetDataParamsFromPath(path).Channels[0].Algorithm;
+            Assert.Equal(2000, alg.GetBaseLine().Points.Count);
+        }
+
+        [Fact]
+        public void PointSearchesReachTheLastPoint()
+        {
+            var (path, data) = Load();
+            var alg = (ChromAlgorithm)data.Channels[0].Algorithm;
+            var points = new UniDataPointList(alg.GetRawLine().Points);
+            var last = points[^1];
+            Assert.Equal(points.Count - 1, alg.IndexAtOrBefore(points, last.X));
+            Assert.Equal(last, DataPointLine.GetSegmentContaining(points, last.X)?.End);
+            Assert.Equal(0, DataPointListUtilities.Integrate(points, last.X + 1, last.X + 2));
+
+            var signs = new UniDataPointList([new DataPoint(0, 1), new DataPoint(1, 1), new DataPoint(2, 1), new DataPoint(3, -1)]);
+            Assert.Equal(2, DataPointListUtilities.DetectZeroCrossing(signs, 0, 3));
         }
     }
 }

@@ -313,9 +313,9 @@ namespace PelteTor.Chroma.Algorithm
                         {
                             if (isAllZero)
                             {
-                                break;
+                                // an all-zero segment is its own baseline
                             }
-                            if (_events == null || _events.AlgorithmType == IntegAlgorithmType.Normal)
+                            else if (_events == null || _events.AlgorithmType == IntegAlgorithmType.Normal)
                             {
                                 MatlabLib.MyBaseline(sig, iend - istart + 1, lIncOffset / DSRate / DSRate / DSRate, lSlope * DSRate, winSigma, ref baseline, DSRate);
                             }

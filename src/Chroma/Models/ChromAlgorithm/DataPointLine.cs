@@ -209,7 +209,7 @@ namespace PelteTor.Chroma.Models.ChromAlgorithm {
                 return null;
             }
 
-            var index = Math.Min(count - 1, list.IndexAtOrBefore(x));
+            var index = Math.Min(count - 2, list.IndexAtOrBefore(x));
             return GetSegment(list, index);
         }
 

@@ -66,6 +66,10 @@ namespace PelteTor.Chroma.Models.ChromAlgorithm {
 			// clamp x-values to the data point bounds
 			start = Math.Max (start, points [0].X);
 			end = Math.Min (end, points [count - 1].X);
+			if (start > end) {
+				// the interval lies beyond the data points
+				return 0.0;
+			}
 
 			// get point indices for the bounds
 			int startIndex = points.IndexAtOrBefore (start);
@@ -354,8 +358,8 @@ namespace PelteTor.Chroma.Models.ChromAlgorithm {
             // find the direction in which we need to proceed
             var sgn = Math.Sign(endIndex - startIndex);
             if (sgn != 0) {
-                // compute the index one step beyond endIndex and clamp to the valid range
-                var nextIndex = Math.Max(0, Math.Min(points.Count - 1, endIndex + sgn));
+                // compute the index one step beyond endIndex: the loop stops there before reading it
+                var nextIndex = endIndex + sgn;
 
                 var index = startIndex;   // start at the beginning
                 var prev = points[index].Y;

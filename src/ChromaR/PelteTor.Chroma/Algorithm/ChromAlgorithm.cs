@@ -153,8 +153,8 @@ namespace PelteTor.Chroma.Algorithm
             try
             {
                 var config = col.Status.Config;
-                return Math.PI * config.Length * (config.Diam / 10000.0)
-                            * (config.Diam / 10000.0) / col.Status.Desired_Column_Flow;
+                return Math.PI * config.Length * (config.Diam / 20000.0)
+                            * (config.Diam / 20000.0) / col.Status.Desired_Column_Flow;
             }
             catch (Exception ex)
             {

@@ -511,6 +511,10 @@ namespace PelteTor.Chroma.Algorithm
             {
                 i--;
             }
+            else
+            {
+                i = points.Count - 1;
+            }
             return i;
         }
 
