@@ -872,7 +872,8 @@ namespace PelteTor.Chroma
                     }
                     System.Threading.Thread.Sleep(100);
                 }
-                mConfig.CopyDirectory(_usrCfg.DefMtdPath + ".data/", mConfig.GetRootPath() + "/UsrCfg/DefaultIntergParam/");
+                var mtdPath = _usrCfg.DefMtdPath.Replace('\\', '/').TrimEnd('/');
+                mConfig.CopyDirectory(mtdPath.EndsWith(".data") ? mtdPath + "/" : mtdPath + ".data/", mConfig.GetRootPath() + "/UsrCfg/DefaultIntergParam/");
                 return Directory.Exists(defaultPath);
             }
             catch (Exception ex)
@@ -935,14 +936,16 @@ namespace PelteTor.Chroma
                     ReceivedCmd recv = null;
                     lock (ReceivedCmds)
                     {
-                        if (ReceivedCmds.Count == 0)
+                        if (ReceivedCmds.Count > 0)
                         {
-                            Thread.Sleep(100);
-                            continue;
+                            recv = ReceivedCmds[0];
+                            ReceivedCmds.RemoveAt(0);
                         }
-
-                        recv = ReceivedCmds[0];
-                        ReceivedCmds.RemoveAt(0);
+                    }
+                    if (recv == null)
+                    {
+                        Thread.Sleep(100);
+                        continue;
                     }
 
                     if (recv != null)
@@ -1247,6 +1250,12 @@ namespace PelteTor.Chroma
                             return resp;
                         }
                         var data = GetDataPackageFromPath(path);
+                        if (data == null)
+                        {
+                            resp.Info = path + "数据不存在";
+                            resp.Msg = DisplayMsg.Parse("DataNotFound", Path.GetFileNameWithoutExtension(path.TrimEnd('/')));
+                            return resp;
+                        }
                         _multiChromaDatas.Add(data);
                         Log.Info("<USER> Add plot to multi-plot view:" + data.ChromInfo.RawPath);
                     }
@@ -1689,6 +1698,8 @@ namespace PelteTor.Chroma
                 var peaks = new Dictionary<string, PeakStruct>();
                 foreach (var data in _multiChromaDatas)
                 {
+                    if (data.Channels.Count <= chan)
+                        continue;
                     var peak = data.Channels[chan].Results.List.Find(a => a.name == peakName);
                     if (peak != null)
                     {
@@ -1702,7 +1713,7 @@ namespace PelteTor.Chroma
                     resp.Items.Rows.Add(CreateSinglePeakReportTableRow(resp.Items, item.Value, item.Key));
                 }
 
-                if (_chanReportInfos[chan].CpdInfos.ContainsKey(peakName))
+                if (_chanReportInfos.Count > chan && _chanReportInfos[chan].CpdInfos.ContainsKey(peakName))
                 {
                     var report = _chanReportInfos[chan].CpdInfos[peakName];
                     resp.Items.Rows.Add(CreateSinglePeakReportTableRowMin(resp.Items, report));
@@ -1710,6 +1721,7 @@ namespace PelteTor.Chroma
                     resp.Items.Rows.Add(CreateSinglePeakReportTableRowMax(resp.Items, report));
                     resp.Items.Rows.Add(CreateSinglePeakReportTableRowRSD(resp.Items, report));
                 }
+                resp.Result = true;
             }
             catch (Exception ex)
             {

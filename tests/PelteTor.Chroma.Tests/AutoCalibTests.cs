@@ -112,6 +112,18 @@ namespace PelteTor.Chroma.Tests
             Assert.True(ServiceTests.WaitFor(() => calib.GetCalibStatus().State == AutoCalibInterface.AutoCalibState.DealData));
             Assert.Equal(AutoCalibInterface.AutoCalibRunStatus.Finished, calib.GetCalibStatus().Items[1].RunStatus);
             calib.StopCalib();
+
+            cfg.LevelDataNum = 40;
+            Assert.True(calib.ApplyCalibCfg("Cal1", cfg).Result);
+            Assert.True(calib.BeginRunCalibSeq().Result);
+            Assert.True(ServiceTests.WaitFor(() => calib.GetCalibStatus().Items[0].RunStatus == AutoCalibInterface.AutoCalibRunStatus.Running));
+            Assert.True(calib.PauseCalib());
+            Assert.True(ServiceTests.WaitFor(() => calib.GetCalibStatus().Items[0].RunStatus != AutoCalibInterface.AutoCalibRunStatus.Running));
+            Assert.Equal(AutoCalibInterface.AutoCalibRunStatus.WaitConfirm, calib.GetCalibStatus().Items[0].RunStatus);
+            Assert.Equal(AutoCalibInterface.AutoCalibRunStatus.Idle, calib.GetCalibStatus().Items[1].RunStatus);
+            Assert.True(calib.ContinueCalib().Result);
+            Assert.True(ServiceTests.WaitFor(() => calib.GetCalibStatus().Items[0].RunStatus == AutoCalibInterface.AutoCalibRunStatus.Running));
+            calib.StopCalib();
         }
 
         [Fact]

@@ -98,6 +98,9 @@ namespace PelteTor.Chroma.Tests
             var sources = Enumerable.Range(1, 3).Select(i => RunFolder.Write(root, $"S{i}", [(2.0, 100.0 * i, 0.05), (5.0, 200.0 * i, 0.05)], Table).TrimEnd('/')).ToList();
             var dest = RunFolder.Write(root, "Dest", [(2.0, 100.0, 0.05)], Table).TrimEnd('/');
             var calib = ProCalib.GetInstance();
+            var lacksB = UniChroma.GetDataParamsFromPath(sources[2]).Channels[0].Results;
+            lacksB.List.RemoveAll(p => p.name == "B");
+            mConfig.XmlWrite(sources[2] + "/FID_Peaks.xml", lacksB);
 
             Assert.Equal("NoSrcData", calib.CalcMultiLevelCalib([], dest, 0, true, true).Msg.Key);
             Assert.True(calib.CalcMultiLevelCalib(sources, dest, 0, true, true).Result);
@@ -106,6 +109,7 @@ namespace PelteTor.Chroma.Tests
             var levels = mConfig.XmlRead<IntegCalibs>(dest + "/FID_Calibs.xml").List.Where(p => p.name == "A").OrderBy(p => p.level).ToList();
             Assert.Equal([1, 2, 3], levels.Select(p => p.level));
             Assert.Equal(3, levels[2].area / levels[0].area, 3);
+            Assert.Equal(0, mConfig.XmlRead<IntegCalibs>(dest + "/FID_Calibs.xml").List.Single(p => p.name == "B" && p.level == 3).area);
 
             Assert.True(calib.CalcMultiLevelCalib(sources, dest, 1, true, true).Result);
             Assert.True(ServiceTests.WaitFor(() => !calib.Status.ReCalibInfo.IsProcessing));

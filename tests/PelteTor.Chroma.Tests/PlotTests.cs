@@ -6,6 +6,7 @@ using OxyPlot;
 using OxyPlot.Series;
 using PelteTor.Chroma.Models;
 using PelteTor.Chroma.Views;
+using PelteTor.Common;
 using PelteTor.DataDef;
 using Xunit;
 
@@ -84,6 +85,11 @@ namespace PelteTor.Chroma.Tests
                 Position = new ScreenPoint(man.Model.Axes[0].Transform(raw.Points[199].X + 0.001), point.Y) });
             Assert.Equal(before + 5, raw.Points[100].Y, 6);
             Assert.Equal(MultiPlotEventType.MPEventOnRectangle, man.CurrentEventType);
+
+            ((IPlotModel)man.Model).AttachPlotView(view);
+            var next = new PlotModel();
+            Assert.True(man.ChangeModel(next).Result);
+            Assert.Same(view, next.PlotView);
         }
 
         [Fact]
@@ -119,6 +125,7 @@ namespace PelteTor.Chroma.Tests
             Assert.Equal("DataNotFound", chroma.SelectChromDataFromPath(dir + "None.data/").Msg.Key);
             Assert.True(chroma.UnselectChromDataFromPath(dir + "R1.data/").Result);
             Assert.Equal("DataRemoved", chroma.UnselectChromDataFromPath(dir + "R1.data/").Msg.Key);
+            Assert.Equal("DataNotFound", chroma.UpdateMultiChromaDatas([dir + "None.data"]).Msg.Key);
 
             var max = ProChromCfg.GetInstance().UsrCfg.MultiMaxCount;
             ProChromCfg.GetInstance().UsrCfg.MultiMaxCount = 2;
@@ -143,8 +150,18 @@ namespace PelteTor.Chroma.Tests
             Assert.StartsWith("2.0100~2.0300", (string)rowA[3]);
             var single = chroma.GetSinglePeakReport("single", 0, "A");
             Assert.Equal(["R1", "R2", "R3", "Minimum", "Average", "Maximum", "RSD"], single.Items.Rows.Cast<System.Data.DataRow>().Select(r => (string)r[0]));
+            Assert.True(single.Result);
             Assert.Equal("ChanNumLimit", chroma.GetMultiChromaReport("multi", 1).Msg.Key);
             Assert.Equal("ChanNumLimit", chroma.GetSinglePeakReport("single", 1, "A").Msg.Key);
+
+            var info = mConfig.XmlRead<DataInfo>(dir + "R3.data/Info.xml");
+            info.List.Add(new ChannelInfo { Name = "TCD", RawData = "FID.raw", IntegEvents = "FID_Events.xml", IntegCalibs = "FID_Calibs.xml", Peaks = "TCD_Peaks.xml" });
+            mConfig.XmlWrite(dir + "R3.data/Info.xml", info);
+            chroma.ClearChromaDatas();
+            Assert.True(chroma.UpdateMultiChromaDatas([dir + "R1.data", dir + "R3.data"]).Result);
+            single = chroma.GetSinglePeakReport("single", 1, "A");
+            Assert.True(single.Result, single.Info);
+            Assert.Equal(["R3"], single.Items.Rows.Cast<System.Data.DataRow>().Select(r => (string)r[0]));
             chroma.ClearChromaDatas();
         }
 

@@ -76,7 +76,8 @@ namespace PelteTor.Chroma.Tests
         {
             var (root, data) = Run();
             var report = UniReport.GetInstance();
-            Options(root, ("radioSignalSingle", true), ("checkShowUnknown", true), ("checkUnknownTable", true), ("checkHideZeroCpd", true));
+            data.ChromInfo.ParamInfos.Add(new DataParamInfo { Name = "TitleSN", Comment = "sn.png" });
+            Options(root, ("radioSignalSingle", true), ("checkShowUnknown", true), ("checkUnknownTable", true), ("checkHideZeroCpd", true), ("checkTitleSN", true));
             report.InitReport(data, [], 0);
             report.Export(root + "/r1.xlsx");
             Assert.Equal(["A", "B", "【合计】"], Compounds(root + "/r1.xlsx", "DataSetResult"));
@@ -86,6 +87,7 @@ namespace PelteTor.Chroma.Tests
             report.InitReport(data, [], 0);
             report.Export(root + "/r2.xlsx");
             Assert.Equal(["A", "B", "【合计】"], Compounds(root + "/r2.xlsx", "DataSetResult"));
+            Assert.Single(report.ParamImages);
         }
 
         [Fact]

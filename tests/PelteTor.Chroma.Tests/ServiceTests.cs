@@ -138,6 +138,22 @@ namespace PelteTor.Chroma.Tests
                 _service.Send("CMssCN");
                 Assert.True(WaitFor(() => File.ReadAllText(Directory.GetFiles(root + "/Log", "2*.log").Single()).Contains("online status:True")));
             }
+            for (var i = 0; i < 3; i++)
+            {
+                Thread.Sleep(50);
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                _service.Send("CMssCN");
+                Assert.InRange(watch.ElapsedMilliseconds, 0, 100);
+            }
+
+            RunFolder.Write(root, "M3", RunFolder.Peaks, [("A", 2.0, 40, 1000)]);
+            var run2 = RunFolder.Write(root, "Run2", RunFolder.Peaks, [], "2026-12-01 11:00:00");
+            Assert.True(chroma.SetChromDataAsDefault(UniChroma.GetDataParamsFromPath(root + "/Data/M3.data")).Result);
+            Directory.Delete(root + SysParams.DataCalibPath, true);
+            _service.Send("INssPA " + run2.TrimEnd('/'));
+            Assert.True(WaitFor(() => Peaks0(run2) != null));
+            a = Peaks0(run2).List[0];
+            Assert.Equal(a.area * 40 / 1000, a.rawCon, 6);
         }
     
         [Fact]

@@ -1179,6 +1179,12 @@ namespace PelteTor.Chroma
 					{
 						if (sysctrl.IsIdle() && !this.isIdleLastTime)
 						{
+							if (this._status.Items[num].RunStatus == AutoCalibInterface.AutoCalibRunStatus.Running && curSeq.List[1].RunState != SeqState.RUN_SUCCESS)
+							{
+								// paused before the level's runs ended: the level waits for ContinueCalib
+								this._status.Items[num].RunStatus = AutoCalibInterface.AutoCalibRunStatus.WaitConfirm;
+								this._status.RunState = AutoCalibInterface.AutoCalibRunStatus.WaitConfirm;
+							}
 							if (this._status.Items[num].RunStatus == AutoCalibInterface.AutoCalibRunStatus.Running)
 							{
 								this._status.Items[num].EndTime = System.DateTime.Now;

@@ -520,9 +520,9 @@ namespace PelteTor.Chroma
                         foreach (var item in peaks)
                         {
                             PeakStruct src = dataSources[i].Channels[index].Results.List.Find(a => a.name == item.name);
-                            item.area = src.area;
-                            item.rawCon = src.rawCon;
-                            item.height = src.height;
+                            item.area = src?.area ?? 0;
+                            item.rawCon = src?.rawCon ?? 0;
+                            item.height = src?.height ?? 0;
                             item.Guid = Guid.NewGuid().ToString();
                         }
                         destCalibs.List.AddRange(peaks);

@@ -596,6 +596,7 @@ namespace PelteTor.Chroma
         public void SetReportParamInfo(List<ReportInstrInfo> p)
         {
             _params = p;
+            _paramImages = [];
         }
 
         public void SetReportCalibCurve(List<ReportCalibCurve> curves)

@@ -130,7 +130,7 @@ namespace PelteTor.Chroma.Views
                 IPlotView view = null;
                 if (Model != null && Model.PlotView != null)
                 {
-                    view = model.PlotView;
+                    view = Model.PlotView;
                     ((IPlotModel)Model).AttachPlotView(null);
                 }
                 Model = model;
