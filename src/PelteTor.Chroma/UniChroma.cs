@@ -942,15 +942,15 @@ namespace PelteTor.Chroma
                             ReceivedCmds.RemoveAt(0);
                         }
                     }
-                    if (recv == null)
-                    {
-                        Thread.Sleep(100);
-                        continue;
-                    }
 
                     if (recv != null)
                     {
                         DealCmdData(recv.Cmd, recv.Data);
+                    }
+                    else
+                    {
+                        Thread.Sleep(100);
+                        continue;
                     }
                 }
                 catch (Exception ex)
