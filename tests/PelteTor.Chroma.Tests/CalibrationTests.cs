@@ -106,10 +106,11 @@ namespace PelteTor.Chroma.Tests
             Assert.True(calib.CalcMultiLevelCalib(sources, dest, 0, true, true).Result);
             Assert.True(ServiceTests.WaitFor(() => !calib.Status.ReCalibInfo.IsProcessing));
             Assert.True(calib.Status.ReCalibInfo.Result && calib.Status.ReCalibInfo.Percent == 100);
-            var levels = mConfig.XmlRead<IntegCalibs>(dest + "/FID_Calibs.xml").List.Where(p => p.name == "A").OrderBy(p => p.level).ToList();
+            var table = mConfig.XmlRead<IntegCalibs>(dest + "/FID_Calibs.xml").List;
+            var levels = table.Where(p => p.name == "A").OrderBy(p => p.level).ToList();
             Assert.Equal([1, 2, 3], levels.Select(p => p.level));
             Assert.Equal(3, levels[2].area / levels[0].area, 3);
-            Assert.Equal(0, mConfig.XmlRead<IntegCalibs>(dest + "/FID_Calibs.xml").List.Single(p => p.name == "B" && p.level == 3).area);
+            Assert.Equal(0, table.Single(p => p.name == "B" && p.level == 3).area);
 
             Assert.True(calib.CalcMultiLevelCalib(sources, dest, 1, true, true).Result);
             Assert.True(ServiceTests.WaitFor(() => !calib.Status.ReCalibInfo.IsProcessing));
