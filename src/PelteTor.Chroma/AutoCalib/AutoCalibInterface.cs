@@ -108,11 +108,11 @@ namespace PelteTor.Chroma
 			try
 			{
 				List<string> list = new List<string>();
-				foreach (AutoCalibInterface.AutoCalibItem current in this._usrCfg.Items)
+				foreach (AutoCalibInterface.AutoCalibItem item in this._usrCfg.Items)
 				{
-					if (list.Find((string a) => a == current.CfgName) == null)
+					if (list.Find((string a) => a == item.CfgName) == null)
 					{
-						list.Add(current.CfgName);
+						list.Add(item.CfgName);
 					}
 				}
 				return list;
@@ -148,11 +148,11 @@ namespace PelteTor.Chroma
 			try
 			{
 				List<string> list = new List<string>();
-				foreach (AutoCalibInterface.AutoCalibItem current in this._usrCfg.Items)
+				foreach (AutoCalibInterface.AutoCalibItem item in this._usrCfg.Items)
 				{
-					if (current.CfgName == cfgName)
+					if (item.CfgName == cfgName)
 					{
-						list.Add(current.CalibDate);
+						list.Add(item.CalibDate);
 					}
 				}
 				return list;
@@ -170,21 +170,21 @@ namespace PelteTor.Chroma
 			{
 				AutoCalibInterface.AutoCalibInfo autoCalibInfo = new AutoCalibInterface.AutoCalibInfo();
 				AutoCalibInterface.AutoCalibItem autoCalibItem = this._usrCfg.Items.Find((AutoCalibInterface.AutoCalibItem a) => a.CfgName == cfgName && a.CalibDate == date);
-				string str = mConfig.GetRootPath() + autoCalibItem.CalibPath + "/";
-				DataInfo dataInfo = mConfig.XmlRead(str + "Info.xml", typeof(DataInfo), false) as DataInfo;
+				string path = mConfig.GetRootPath() + autoCalibItem.CalibPath + "/";
+				DataInfo dataInfo = mConfig.XmlRead(path + "Info.xml", typeof(DataInfo), false) as DataInfo;
 				for (int i = 0; i < dataInfo.List.Count; i++)
 				{
-					IntegCalibs integCalibs = mConfig.XmlRead(str + dataInfo.List[i].IntegCalibs, typeof(IntegCalibs), false) as IntegCalibs;
-					foreach (CalibCurve current in integCalibs.Curve)
+					IntegCalibs integCalibs = mConfig.XmlRead(path + dataInfo.List[i].IntegCalibs, typeof(IntegCalibs), false) as IntegCalibs;
+					foreach (CalibCurve curve in integCalibs.Curve)
 					{
 						AutoCalibInterface.AutoCalibData autoCalibData = new AutoCalibInterface.AutoCalibData();
-						autoCalibData.CompoudName = current.Name;
-						autoCalibData.CalibCurve = current;
-						foreach (PeakStruct current2 in integCalibs.List)
+						autoCalibData.CompoudName = curve.Name;
+						autoCalibData.CalibCurve = curve;
+						foreach (PeakStruct peak in integCalibs.List)
 						{
-							if (current2.name == autoCalibData.CompoudName)
+							if (peak.name == autoCalibData.CompoudName)
 							{
-								autoCalibData.CalibData.Add(current2);
+								autoCalibData.CalibData.Add(peak);
 							}
 						}
 						autoCalibInfo.Datas.Add(autoCalibData);
@@ -206,12 +206,11 @@ namespace PelteTor.Chroma
 				AutoCalibInterface.AutoCalibItem autoCalibItem = this._usrCfg.Items.Find((AutoCalibInterface.AutoCalibItem a) => a.CfgName == cfgName && a.CalibDate == date);
 				if (autoCalibItem == null)
 				{
-					bool result = false;
-					return result;
+					return false;
 				}
-				foreach (AutoCalibInterface.AutoCalibItem current in this._usrCfg.Items)
+				foreach (AutoCalibInterface.AutoCalibItem item in this._usrCfg.Items)
 				{
-					current.IsUsing = false;
+					item.IsUsing = false;
 				}
 				autoCalibItem.IsUsing = true;
 				mConfig.CopyDirectory(mConfig.GetRootPath() + autoCalibItem.CalibPath + "/", mConfig.GetRootPath() + SysParams.DataCalibPath);
@@ -262,12 +261,11 @@ namespace PelteTor.Chroma
 			RespMsg respMsg = new RespMsg();
 			try
 			{
-				string text = this.VerifyAndChangeD2200Cfg(cfg);
-				if (!string.IsNullOrEmpty(text))
+				string error = this.VerifyAndChangeD2200Cfg(cfg);
+				if (!string.IsNullOrEmpty(error))
 				{
-					respMsg.Info = text;
-					RespMsg result = respMsg;
-					return result;
+					respMsg.Info = error;
+					return respMsg;
 				}
 				this._calibCfg = cfg;
 				this._nowCalibItem = new AutoCalibInterface.AutoCalibItem();
@@ -292,18 +290,18 @@ namespace PelteTor.Chroma
 			try
 			{
 				Sequence sequence = SeqInterface.GetInstance().LoadFromName(this._calibCfg.SeqName, false);
-				int num = 0;
+				int levelCount = 0;
 				for (int i = 0; i < this._calibCfg.Channels[0].Levels.Count; i++)
 				{
 					if (this._calibCfg.Channels[0].Levels[i].IsOpen)
 					{
-						num++;
+						levelCount++;
 					}
 				}
 				if (sequence.List.Count > 1)
 				{
 					MtdValues mtdValues = MtdInterface.GetInstance().LoadFromName(sequence.List[1].MtdName, false);
-					return System.DateTime.Now.AddMinutes((double)(mtdValues.Time * this._calibCfg.LevelDataNum * num));
+					return System.DateTime.Now.AddMinutes(mtdValues.Time * this._calibCfg.LevelDataNum * levelCount);
 				}
 			}
 			catch (System.Exception ex)
@@ -321,16 +319,14 @@ namespace PelteTor.Chroma
 				if (this._status.State == AutoCalibInterface.AutoCalibState.RunSeq || this._status.State == AutoCalibInterface.AutoCalibState.DealData)
 				{
 					respMsg.Info = "当前正在标定";
-					RespMsg result = respMsg;
-					return result;
+					return respMsg;
 				}
 				Sequence sequence = SeqInterface.GetInstance().LoadFromName(this._calibCfg.SeqName, false);
 				if (sequence == null)
 				{
 					respMsg.Info = "未找到自动标定序列:" + this._calibCfg.SeqName;
 					Log.Error(respMsg.Info);
-					RespMsg result = respMsg;
-					return result;
+					return respMsg;
 				}
 				System.DateTime now = System.DateTime.Now;
 				this._dataPath = "自动标定/" + now.ToString("yyyyMMdd_HHmmss") + "/";
@@ -351,12 +347,12 @@ namespace PelteTor.Chroma
 					{
 						if (i / 2 < this._calibCfg.Channels[0].Levels.Count)
 						{
-							string text = this._dataPath + "Level" + ((i + 1) / 2).ToString() + "/";
-							foreach (ProCalibChannelCfg current in this._calibCfg.Channels)
+							string savePath = this._dataPath + "Level" + ((i + 1) / 2).ToString() + "/";
+							foreach (ProCalibChannelCfg channel in this._calibCfg.Channels)
 							{
-								current.Levels[i / 2].DataPath = "Data/" + text;
+								channel.Levels[i / 2].DataPath = "Data/" + savePath;
 							}
-							sequence.List[i].SavePath = text;
+							sequence.List[i].SavePath = savePath;
 							sequence.List[i].RunFlag = this._calibCfg.Channels[0].Levels[i / 2].IsOpen;
 						}
 						else
@@ -371,12 +367,12 @@ namespace PelteTor.Chroma
 					}
 				}
 				this._status.Items.Clear();
-				foreach (ProCalibLevelCfg current2 in this._calibCfg.Channels[0].Levels)
+				foreach (ProCalibLevelCfg level in this._calibCfg.Channels[0].Levels)
 				{
 					this._status.Items.Add(new AutoCalibInterface.AutoCalibRunItem
 					{
-						Level = current2.Id,
-						RunStatus = (current2.IsOpen ? AutoCalibInterface.AutoCalibRunStatus.Idle : AutoCalibInterface.AutoCalibRunStatus.Ignored),
+						Level = level.Id,
+						RunStatus = (level.IsOpen ? AutoCalibInterface.AutoCalibRunStatus.Idle : AutoCalibInterface.AutoCalibRunStatus.Ignored),
 						NowRunIndex = 0,
 						TotalRunNum = this._calibCfg.LevelDataNum
 					});
@@ -386,7 +382,7 @@ namespace PelteTor.Chroma
 				this._status.State = AutoCalibInterface.AutoCalibState.RunSeq;
 				this._nowCalibItem.CalibDate = System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 				this._nowCalibItem.DataPath = this._dataPath;
-				Thread thread = new Thread(new System.Threading.ThreadStart(this.ThreadCalib));
+				Thread thread = new Thread(this.ThreadCalib);
 				thread.Name = "AutoCalibInterface";
 				thread.IsBackground = true;
 				thread.Priority = System.Threading.ThreadPriority.Lowest;
@@ -432,15 +428,15 @@ namespace PelteTor.Chroma
 				DataInfo dataInfo = mConfig.XmlRead(mConfig.GetRootPath() + SysParams.DataCalibPath + "Info.xml", typeof(DataInfo), false) as DataInfo;
 				for (int i = 0; i < dataInfo.List.Count; i++)
 				{
-					string text = dataInfo.List[i].IntegCalibs;
-					if (string.IsNullOrEmpty(text))
+					string calibsFile = dataInfo.List[i].IntegCalibs;
+					if (string.IsNullOrEmpty(calibsFile))
 					{
-						text = dataInfo.List[i].Name + "_Calibs.xml";
+						calibsFile = dataInfo.List[i].Name + "_Calibs.xml";
 					}
 					IntegCalibs integCalibs = null;
-					if (!string.IsNullOrEmpty(text))
+					if (!string.IsNullOrEmpty(calibsFile))
 					{
-						integCalibs = (mConfig.XmlRead(mConfig.GetRootPath() + SysParams.DataCalibPath + text, typeof(IntegCalibs), false) as IntegCalibs);
+						integCalibs = (mConfig.XmlRead(mConfig.GetRootPath() + SysParams.DataCalibPath + calibsFile, typeof(IntegCalibs), false) as IntegCalibs);
 					}
 					if (integCalibs != null)
 					{
@@ -448,11 +444,11 @@ namespace PelteTor.Chroma
 						{
 							break;
 						}
-						foreach (CalibCurve current in integCalibs.Curve)
+						foreach (CalibCurve curve in integCalibs.Curve)
 						{
-							if (this._calibCfg.Channels[i].Compounds.Find((ProCalibCompoundCfg a) => a.NeedCalib && a.Name == current.Name) != null)
+							if (this._calibCfg.Channels[i].Compounds.Find((ProCalibCompoundCfg a) => a.NeedCalib && a.Name == curve.Name) != null)
 							{
-								return CalibCurve.GetName(current.Type);
+								return CalibCurve.GetName(curve.Type);
 							}
 						}
 					}
@@ -491,15 +487,15 @@ namespace PelteTor.Chroma
 				DataInfo dataInfo = mConfig.XmlRead(mConfig.GetRootPath() + SysParams.DataCalibPath + "Info.xml", typeof(DataInfo), false) as DataInfo;
 				for (int i = 0; i < dataInfo.List.Count; i++)
 				{
-					string text = dataInfo.List[i].IntegCalibs;
-					if (string.IsNullOrEmpty(text))
+					string calibsFile = dataInfo.List[i].IntegCalibs;
+					if (string.IsNullOrEmpty(calibsFile))
 					{
-						text = dataInfo.List[i].Name + "_Calibs.xml";
+						calibsFile = dataInfo.List[i].Name + "_Calibs.xml";
 					}
 					IntegCalibs integCalibs = null;
-					if (!string.IsNullOrEmpty(text))
+					if (!string.IsNullOrEmpty(calibsFile))
 					{
-						integCalibs = (mConfig.XmlRead(mConfig.GetRootPath() + SysParams.DataCalibPath + text, typeof(IntegCalibs), false) as IntegCalibs);
+						integCalibs = (mConfig.XmlRead(mConfig.GetRootPath() + SysParams.DataCalibPath + calibsFile, typeof(IntegCalibs), false) as IntegCalibs);
 					}
 					if (integCalibs != null)
 					{
@@ -507,11 +503,11 @@ namespace PelteTor.Chroma
 						{
 							break;
 						}
-						foreach (CalibCurve current in integCalibs.Curve)
+						foreach (CalibCurve curve in integCalibs.Curve)
 						{
-							if (this._calibCfg.Channels[i].Compounds.Find((ProCalibCompoundCfg a) => a.NeedCalib && a.Name == current.Name) != null)
+							if (this._calibCfg.Channels[i].Compounds.Find((ProCalibCompoundCfg a) => a.NeedCalib && a.Name == curve.Name) != null)
 							{
-								return CalibCurve.GetName(current.Zero);
+								return CalibCurve.GetName(curve.Zero);
 							}
 						}
 					}
@@ -544,13 +540,10 @@ namespace PelteTor.Chroma
 				AutoCalibInterface.AutoCalibItem autoCalibItem = this._usrCfg.Items.Find((AutoCalibInterface.AutoCalibItem a) => a.CfgName == cfgname && a.CalibDate == calibdate);
 				if (autoCalibItem == null)
 				{
-					bool result = false;
-					return result;
+					return false;
 				}
 				ProCalibUsrCfg calibCfgFromName = this.GetCalibCfgFromName(autoCalibItem.CfgName);
-				string name = CalibCurve.GetName(CalibCurveType.PR);
-				string name2 = CalibCurve.GetName(CalibCurveZero.ZERO);
-				return this.ProcessData(autoCalibItem, calibCfgFromName, name, name2, mConfig.GetRootPath() + autoCalibItem.CalibPath + "/");
+				return this.ProcessData(autoCalibItem, calibCfgFromName, CalibCurve.GetName(CalibCurveType.PR), CalibCurve.GetName(CalibCurveZero.ZERO), mConfig.GetRootPath() + autoCalibItem.CalibPath + "/");
 			}
 			catch (System.Exception ex)
 			{
@@ -559,7 +552,7 @@ namespace PelteTor.Chroma
 			return false;
 		}
 
-		public static LineSeries GetCurvePoints(CalibCurve curve, double maxX, int num = 100)
+		public static LineSeries GetCurvePoints(CalibCurve curve, double maxX, int pointCount = 100)
 		{
 			LineSeries lineSeries = new LineSeries
 			{
@@ -570,13 +563,13 @@ namespace PelteTor.Chroma
 			{
 				return lineSeries;
 			}
-			if (num <= 0)
+			if (pointCount <= 0)
 			{
 				return lineSeries;
 			}
-			for (double num2 = 0.0; num2 < maxX; num2 += maxX / (double)num)
+			for (double x = 0.0; x < maxX; x += maxX / pointCount)
 			{
-				lineSeries.Points.Add(new DataPoint(num2, ChromAlgorithm.CalcCalibRawCon(curve, num2)));
+				lineSeries.Points.Add(new DataPoint(x, ChromAlgorithm.CalcCalibRawCon(curve, x)));
 			}
 			return lineSeries;
 		}
@@ -585,15 +578,12 @@ namespace PelteTor.Chroma
 		{
 			try
 			{
-				bool result;
 				if (this._status.State != AutoCalibInterface.AutoCalibState.RunSeq)
 				{
-					result = false;
-					return result;
+					return false;
 				}
 				this._sysctrl.Stop();
-				result = true;
-				return result;
+				return true;
 			}
 			catch (System.Exception ex)
 			{
@@ -628,8 +618,7 @@ namespace PelteTor.Chroma
 				if (this._status.RunState == AutoCalibInterface.AutoCalibRunStatus.Running)
 				{
 					respMsg.Info = "当前已经正在运行标定";
-					RespMsg result = respMsg;
-					return result;
+					return respMsg;
 				}
 				if (!this.RunWaitingCalib())
 				{
@@ -657,13 +646,12 @@ namespace PelteTor.Chroma
 						this._status.State = AutoCalibInterface.AutoCalibState.RunSeq;
 						this._status.Items[i].BeginTime = System.DateTime.Now;
 						this._status.RunState = AutoCalibInterface.AutoCalibRunStatus.Running;
-						Thread thread = new Thread(new System.Threading.ThreadStart(this.ThreadCalib));
+						Thread thread = new Thread(this.ThreadCalib);
 						thread.Name = "AutoCalibInterface";
 						thread.IsBackground = true;
 						thread.Priority = System.Threading.ThreadPriority.Lowest;
 						thread.Start();
-						bool result = true;
-						return result;
+						return true;
 					}
 				}
 			}
@@ -674,13 +662,13 @@ namespace PelteTor.Chroma
 			return false;
 		}
 
-		private DataRow CreateResultRow(DataTable datas, string text1, string text2, string text3, string text4)
+		private DataRow CreateResultRow(DataTable datas, string name, string oldValue, string newValue, string deviation)
 		{
 			DataRow dataRow = datas.NewRow();
-			dataRow[0] = text1;
-			dataRow[1] = text2;
-			dataRow[2] = text3;
-			dataRow[3] = text4;
+			dataRow[0] = name;
+			dataRow[1] = oldValue;
+			dataRow[2] = newValue;
+			dataRow[3] = deviation;
 			return dataRow;
 		}
 
@@ -692,23 +680,22 @@ namespace PelteTor.Chroma
 				if (this._status.State != AutoCalibInterface.AutoCalibState.DealData)
 				{
 					tableData.Info = "当前标定流程处于" + EnumExtension.GetDescription(this._status.State, null, true) + "状态,无法进行数据分析";
-					TableData result = tableData;
-					return result;
+					return tableData;
 				}
-				ChromDataPackage dataPackageFromPath = chroma.GetDataPackageFromPath(mConfig.GetRootPath() + this.GetCurrentCalib().CalibPath + "/");
-				ChromDataPackage dataPackageFromPath2 = chroma.GetDataPackageFromPath(mConfig.GetRootPath() + this.GetCalibingItem().CalibPath + "/");
+				ChromDataPackage currentData = chroma.GetDataPackageFromPath(mConfig.GetRootPath() + this.GetCurrentCalib().CalibPath + "/");
+				ChromDataPackage calibingData = chroma.GetDataPackageFromPath(mConfig.GetRootPath() + this.GetCalibingItem().CalibPath + "/");
 				tableData.Items.Columns.Add("组分名称", typeof(string));
 				tableData.ColParams.Add(new TableColParam("组分名称")
 				{
 					Editable = false
 				});
-				tableData.Items.Columns.Add(dataPackageFromPath.ChromInfo.Time, typeof(string));
-				tableData.ColParams.Add(new TableColParam(dataPackageFromPath.ChromInfo.Time)
+				tableData.Items.Columns.Add(currentData.ChromInfo.Time, typeof(string));
+				tableData.ColParams.Add(new TableColParam(currentData.ChromInfo.Time)
 				{
 					Editable = false
 				});
-				tableData.Items.Columns.Add(dataPackageFromPath2.ChromInfo.Time, typeof(string));
-				tableData.ColParams.Add(new TableColParam(dataPackageFromPath2.ChromInfo.Time)
+				tableData.Items.Columns.Add(calibingData.ChromInfo.Time, typeof(string));
+				tableData.ColParams.Add(new TableColParam(calibingData.ChromInfo.Time)
 				{
 					Editable = false
 				});
@@ -729,28 +716,28 @@ namespace PelteTor.Chroma
 						}
 						else
 						{
-							List<PeakStruct> list = dataPackageFromPath.Channels[i].Calibs.List.FindAll((PeakStruct a) => a.name == cpd.Name);
-							double num = list.Max((PeakStruct a) => a.area);
-							double num2 = list.Max((PeakStruct a) => a.rawCon);
-							double num3 = 0.0;
-							if (num2 != 0.0)
+							List<PeakStruct> currentPeaks = currentData.Channels[i].Calibs.List.FindAll((PeakStruct a) => a.name == cpd.Name);
+							double currentArea = currentPeaks.Max((PeakStruct a) => a.area);
+							double currentRawCon = currentPeaks.Max((PeakStruct a) => a.rawCon);
+							double currentFactor = 0.0;
+							if (currentRawCon != 0.0)
 							{
-								num3 = num / num2;
+								currentFactor = currentArea / currentRawCon;
 							}
-							List<PeakStruct> list2 = dataPackageFromPath2.Channels[i].Calibs.List.FindAll((PeakStruct a) => a.name == cpd.Name);
-							double num4 = list2.Max((PeakStruct a) => a.area);
-							double num5 = list2.Max((PeakStruct a) => a.rawCon);
-							double num6 = 0.0;
-							if (num5 != 0.0)
+							List<PeakStruct> calibingPeaks = calibingData.Channels[i].Calibs.List.FindAll((PeakStruct a) => a.name == cpd.Name);
+							double calibingArea = calibingPeaks.Max((PeakStruct a) => a.area);
+							double calibingRawCon = calibingPeaks.Max((PeakStruct a) => a.rawCon);
+							double calibingFactor = 0.0;
+							if (calibingRawCon != 0.0)
 							{
-								num6 = num4 / num5;
+								calibingFactor = calibingArea / calibingRawCon;
 							}
-							double num7 = 0.0;
-							if (num3 != 0.0)
+							double deviation = 0.0;
+							if (currentFactor != 0.0)
 							{
-								num7 = num6 * 100.0 / num3 - 100.0;
+								deviation = calibingFactor * 100.0 / currentFactor - 100.0;
 							}
-							tableData.Items.Rows.Add(this.CreateResultRow(tableData.Items, cpd.Name, num3.ToString("0.00"), num6.ToString("0.00"), string.Format("{0:0.00}%", num7)));
+							tableData.Items.Rows.Add(this.CreateResultRow(tableData.Items, cpd.Name, currentFactor.ToString("0.00"), calibingFactor.ToString("0.00"), string.Format("{0:0.00}%", deviation)));
 						}
 					}
 				}
@@ -772,23 +759,22 @@ namespace PelteTor.Chroma
 				if (this._status.State != AutoCalibInterface.AutoCalibState.DealData)
 				{
 					tableData.Info = "当前标定流程处于" + EnumExtension.GetDescription(this._status.State, null, true) + "状态,无法进行数据分析";
-					TableData result = tableData;
-					return result;
+					return tableData;
 				}
-				ChromDataPackage dataPackageFromPath = chroma.GetDataPackageFromPath(mConfig.GetRootPath() + this.GetCurrentCalib().CalibPath + "/");
-				ChromDataPackage dataPackageFromPath2 = chroma.GetDataPackageFromPath(mConfig.GetRootPath() + this.GetCalibingItem().CalibPath + "/");
+				ChromDataPackage currentData = chroma.GetDataPackageFromPath(mConfig.GetRootPath() + this.GetCurrentCalib().CalibPath + "/");
+				ChromDataPackage calibingData = chroma.GetDataPackageFromPath(mConfig.GetRootPath() + this.GetCalibingItem().CalibPath + "/");
 				tableData.Items.Columns.Add("组分名称", typeof(string));
 				tableData.ColParams.Add(new TableColParam("组分名称")
 				{
 					Editable = false
 				});
-				tableData.Items.Columns.Add(dataPackageFromPath.ChromInfo.Time, typeof(string));
-				tableData.ColParams.Add(new TableColParam(dataPackageFromPath.ChromInfo.Time)
+				tableData.Items.Columns.Add(currentData.ChromInfo.Time, typeof(string));
+				tableData.ColParams.Add(new TableColParam(currentData.ChromInfo.Time)
 				{
 					Editable = false
 				});
-				tableData.Items.Columns.Add(dataPackageFromPath2.ChromInfo.Time, typeof(string));
-				tableData.ColParams.Add(new TableColParam(dataPackageFromPath2.ChromInfo.Time)
+				tableData.Items.Columns.Add(calibingData.ChromInfo.Time, typeof(string));
+				tableData.ColParams.Add(new TableColParam(calibingData.ChromInfo.Time)
 				{
 					Editable = false
 				});
@@ -809,20 +795,20 @@ namespace PelteTor.Chroma
 						}
 						else
 						{
-							double apexTime = dataPackageFromPath.Channels[i].Calibs.List.Find((PeakStruct a) => a.name == cpd.Name && a.level == 1).apexTime;
-							double apexTime2 = dataPackageFromPath2.Channels[i].Calibs.List.Find((PeakStruct a) => a.name == cpd.Name && a.level == 1).apexTime;
-							if (apexTime == 0.0 && apexTime2 == 0.0)
+							double currentApexTime = currentData.Channels[i].Calibs.List.Find((PeakStruct a) => a.name == cpd.Name && a.level == 1).apexTime;
+							double calibingApexTime = calibingData.Channels[i].Calibs.List.Find((PeakStruct a) => a.name == cpd.Name && a.level == 1).apexTime;
+							if (currentApexTime == 0.0 && calibingApexTime == 0.0)
 							{
 								tableData.Items.Rows.Add(this.CreateResultRow(tableData.Items, cpd.Name, "----", "----", "----"));
 							}
 							else
 							{
-								double num = 0.0;
-								if (apexTime != 0.0)
+								double deviation = 0.0;
+								if (currentApexTime != 0.0)
 								{
-									num = apexTime2 * 100.0 / apexTime - 100.0;
+									deviation = calibingApexTime * 100.0 / currentApexTime - 100.0;
 								}
-								tableData.Items.Rows.Add(this.CreateResultRow(tableData.Items, cpd.Name, apexTime.ToString("0.0000"), apexTime2.ToString("0.0000"), string.Format("{0:0.00}%", num)));
+								tableData.Items.Rows.Add(this.CreateResultRow(tableData.Items, cpd.Name, currentApexTime.ToString("0.0000"), calibingApexTime.ToString("0.0000"), string.Format("{0:0.00}%", deviation)));
 							}
 						}
 					}
@@ -843,32 +829,32 @@ namespace PelteTor.Chroma
 			{
 				Log.Info("AutoCalib dealdata:" + calibItem.CfgName + " " + calibItem.CalibDate);
 				cfg.ChangeDirName = false;
-				foreach (ProCalibChannelCfg current in cfg.Channels)
+				foreach (ProCalibChannelCfg channel in cfg.Channels)
 				{
-					for (int i = 0; i < current.Levels.Count; i++)
+					for (int i = 0; i < channel.Levels.Count; i++)
 					{
-						current.Levels[i].DataPath = string.Format("Data/{0}/Level{1}", calibItem.DataPath, i + 1);
+						channel.Levels[i].DataPath = string.Format("Data/{0}/Level{1}", calibItem.DataPath, i + 1);
 					}
 				}
-				string text = "/UsrCfg/DefaultIntergParam_Temp/";
+				string tempCalibPath = "/UsrCfg/DefaultIntergParam_Temp/";
 				ProCalib.GetInstance().Init(cfg);
-				mConfig.CopyDirectory(defCalibPath, mConfig.GetRootPath() + "/" + text);
+				mConfig.CopyDirectory(defCalibPath, mConfig.GetRootPath() + "/" + tempCalibPath);
 				if (!string.IsNullOrEmpty(calibCurve) && !string.IsNullOrEmpty(calibZero))
 				{
-					DataInfo dataInfo = mConfig.XmlRead(mConfig.GetRootPath() + text + "Info.xml", typeof(DataInfo), false) as DataInfo;
+					DataInfo dataInfo = mConfig.XmlRead(mConfig.GetRootPath() + tempCalibPath + "Info.xml", typeof(DataInfo), false) as DataInfo;
 					CalibCurveType type = CalibCurve.GetCurveType(calibCurve);
 					CalibCurveZero zeroType = CalibCurve.GetZeroType(calibZero);
 					for (int j = 0; j < dataInfo.List.Count; j++)
 					{
-						string text2 = dataInfo.List[j].IntegCalibs;
-						if (string.IsNullOrEmpty(text2))
+						string calibsFile = dataInfo.List[j].IntegCalibs;
+						if (string.IsNullOrEmpty(calibsFile))
 						{
-							text2 = dataInfo.List[j].Name + "_Calibs.xml";
+							calibsFile = dataInfo.List[j].Name + "_Calibs.xml";
 						}
 						IntegCalibs integCalibs = null;
-						if (!string.IsNullOrEmpty(text2))
+						if (!string.IsNullOrEmpty(calibsFile))
 						{
-							integCalibs = (mConfig.XmlRead(mConfig.GetRootPath() + text + text2, typeof(IntegCalibs), false) as IntegCalibs);
+							integCalibs = (mConfig.XmlRead(mConfig.GetRootPath() + tempCalibPath + calibsFile, typeof(IntegCalibs), false) as IntegCalibs);
 						}
 						if (integCalibs != null)
 						{
@@ -876,28 +862,28 @@ namespace PelteTor.Chroma
 							{
 								break;
 							}
-							foreach (CalibCurve current2 in integCalibs.Curve)
+							foreach (CalibCurve curve in integCalibs.Curve)
 							{
-								if (cfg.Channels[j].Compounds.Find((ProCalibCompoundCfg a) => a.NeedCalib && a.Name == current2.Name) != null)
+								if (cfg.Channels[j].Compounds.Find((ProCalibCompoundCfg a) => a.NeedCalib && a.Name == curve.Name) != null)
 								{
-									current2.Type = type;
-									current2.Zero = zeroType;
+									curve.Type = type;
+									curve.Zero = zeroType;
 								}
 							}
-							mConfig.XmlWrite(mConfig.GetRootPath() + text + text2, integCalibs, null);
+							mConfig.XmlWrite(mConfig.GetRootPath() + tempCalibPath + calibsFile, integCalibs, null);
 						}
 					}
 				}
-				RespMsg respMsg = ProCalib.GetInstance().ApplyCalib(text, text, false);
+				RespMsg respMsg = ProCalib.GetInstance().ApplyCalib(tempCalibPath, tempCalibPath, false);
 				if (respMsg.Result)
 				{
-					List<string> list = System.IO.Directory.GetDirectories(mConfig.GetRootPath() + "/Data/" + calibItem.DataPath + "Level1/").ToList<string>();
-					list.Sort((string a, string b) => a.CompareTo(b));
-					foreach (string current3 in list)
+					List<string> levelDirs = System.IO.Directory.GetDirectories(mConfig.GetRootPath() + "/Data/" + calibItem.DataPath + "Level1/").ToList<string>();
+					levelDirs.Sort((string a, string b) => a.CompareTo(b));
+					foreach (string dir in levelDirs)
 					{
-						if (current3.Contains(".data"))
+						if (dir.Contains(".data"))
 						{
-							calibItem.CalibPath = current3.Replace(mConfig.GetRootPath(), "");
+							calibItem.CalibPath = dir.Replace(mConfig.GetRootPath(), "");
 							break;
 						}
 					}
@@ -928,22 +914,22 @@ namespace PelteTor.Chroma
 				{
 					return "";
 				}
-				foreach (ProCalibChannelCfg current in cfg.Channels)
+				foreach (ProCalibChannelCfg channel in cfg.Channels)
 				{
-					if (current.Levels.Count != 0 && current.Levels[0].IsOpen)
+					if (channel.Levels.Count != 0 && channel.Levels[0].IsOpen)
 					{
-						foreach (ProCalibLevelCfg current2 in current.Levels)
+						foreach (ProCalibLevelCfg level in channel.Levels)
 						{
-							if (current2.IsOpen)
+							if (level.IsOpen)
 							{
-								if (current2.Ratio <= this._usrCfg.MaxRatio * 10.0)
+								if (level.Ratio <= this._usrCfg.MaxRatio * 10.0)
 								{
-									if (current2.Ratio > this._usrCfg.MaxRatio || current2.Ratio < this._usrCfg.MinRatio)
+									if (level.Ratio > this._usrCfg.MaxRatio || level.Ratio < this._usrCfg.MinRatio)
 									{
-										return string.Format("稀释单元无法将标气稀释{0}倍,稀释范围为{1}-{2}倍", System.Math.Round(current2.Ratio, 2), this._usrCfg.MinRatio, this._usrCfg.MaxRatio);
+										return string.Format("稀释单元无法将标气稀释{0}倍,稀释范围为{1}-{2}倍", System.Math.Round(level.Ratio, 2), this._usrCfg.MinRatio, this._usrCfg.MaxRatio);
 									}
 								}
-								RespMsg respMsg = this.ChangeD2200Mtd("D2200_" + current2.Id.ToString(), current2);
+								RespMsg respMsg = this.ChangeD2200Mtd("D2200_" + level.Id.ToString(), level);
 								if (!respMsg.Result)
 								{
 									return respMsg.Info;
@@ -969,62 +955,59 @@ namespace PelteTor.Chroma
 				if (mtdValues == null)
 				{
 					respMsg.Info = mtdname + "方法未找到";
-					RespMsg result = respMsg;
-					return result;
+					return respMsg;
 				}
-				double num = this._usrCfg.MaxZeroFlow / 2.0;
-				double num2 = 0.0;
+				double totalFlow = this._usrCfg.MaxZeroFlow / 2.0;
+				double gasFlow = 0.0;
 				if (level.Ratio > this._usrCfg.MaxRatio * 10.0)
 				{
-					num = this._usrCfg.MaxZeroFlow / 2.0;
-					num2 = 0.0;
+					totalFlow = this._usrCfg.MaxZeroFlow / 2.0;
+					gasFlow = 0.0;
 				}
 				else
 				{
-					num = this._usrCfg.MaxZeroFlow / 2.0;
-					num2 = num / level.Ratio;
-					if (num2 < this._usrCfg.MaxGasFlow * 0.1)
+					totalFlow = this._usrCfg.MaxZeroFlow / 2.0;
+					gasFlow = totalFlow / level.Ratio;
+					if (gasFlow < this._usrCfg.MaxGasFlow * 0.1)
 					{
-						num2 = this._usrCfg.MaxGasFlow * 0.1;
-						num = num2 * level.Ratio;
+						gasFlow = this._usrCfg.MaxGasFlow * 0.1;
+						totalFlow = gasFlow * level.Ratio;
 					}
-					else if (num2 > this._usrCfg.MaxGasFlow)
+					else if (gasFlow > this._usrCfg.MaxGasFlow)
 					{
-						num2 = this._usrCfg.MaxGasFlow;
-						num = num2 * level.Ratio;
+						gasFlow = this._usrCfg.MaxGasFlow;
+						totalFlow = gasFlow * level.Ratio;
 					}
-					if (num > this._usrCfg.MaxZeroFlow)
+					if (totalFlow > this._usrCfg.MaxZeroFlow)
 					{
-						num = this._usrCfg.MaxZeroFlow;
-						num2 = num / level.Ratio;
+						totalFlow = this._usrCfg.MaxZeroFlow;
+						gasFlow = totalFlow / level.Ratio;
 					}
 				}
-				bool flag = false;
-				bool flag2 = false;
-				foreach (MtdValue current in mtdValues.List)
+				bool zeroFound = false;
+				bool gasFound = false;
+				foreach (MtdValue value in mtdValues.List)
 				{
-					if (current.Name.Contains("零气") && current.Params.Count > 0)
+					if (value.Name.Contains("零气") && value.Params.Count > 0)
 					{
-						current.Params[0].Value = System.Math.Round(num - num2, 2);
-						flag = true;
+						value.Params[0].Value = System.Math.Round(totalFlow - gasFlow, 2);
+						zeroFound = true;
 					}
-					else if (current.Name.Contains("通道1") && current.Params.Count > 0)
+					else if (value.Name.Contains("通道1") && value.Params.Count > 0)
 					{
-						current.Params[0].Value = System.Math.Round(num2, 2);
-						flag2 = true;
+						value.Params[0].Value = System.Math.Round(gasFlow, 2);
+						gasFound = true;
 					}
 				}
-				if (!flag)
+				if (!zeroFound)
 				{
 					respMsg.Info = mtdname + "方法中未找到零气流量设置参数";
-					RespMsg result = respMsg;
-					return result;
+					return respMsg;
 				}
-				if (!flag2)
+				if (!gasFound)
 				{
 					respMsg.Info = mtdname + "方法中未找到标气流量设置参数";
-					RespMsg result = respMsg;
-					return result;
+					return respMsg;
 				}
 				respMsg.Result = MtdInterface.GetInstance().Save("", mtdValues);
 				if (!respMsg.Result)
@@ -1124,15 +1107,15 @@ namespace PelteTor.Chroma
 							}
 						}
 					}
-					bool flag = true;
-					foreach (AutoCalibInterface.AutoCalibRunItem current in this._status.Items)
+					bool allDone = true;
+					foreach (AutoCalibInterface.AutoCalibRunItem item in this._status.Items)
 					{
-						if (current.RunStatus == AutoCalibInterface.AutoCalibRunStatus.Idle || current.RunStatus == AutoCalibInterface.AutoCalibRunStatus.Running)
+						if (item.RunStatus == AutoCalibInterface.AutoCalibRunStatus.Idle || item.RunStatus == AutoCalibInterface.AutoCalibRunStatus.Running)
 						{
-							flag = false;
+							allDone = false;
 						}
 					}
-					this._status.State = (flag ? AutoCalibInterface.AutoCalibState.DealData : AutoCalibInterface.AutoCalibState.RunSeq);
+					this._status.State = (allDone ? AutoCalibInterface.AutoCalibState.DealData : AutoCalibInterface.AutoCalibState.RunSeq);
 					if (this._status.State == AutoCalibInterface.AutoCalibState.RunSeq && this._sysctrl.IsIdle())
 					{
 						this._status.RunState = AutoCalibInterface.AutoCalibRunStatus.Idle;
@@ -1158,46 +1141,45 @@ namespace PelteTor.Chroma
 			try
 			{
 				Sequence curSeq = SeqInterface.GetInstance().CurSeq;
-				ISysCtrl sysctrl = this._sysctrl;
 				lock (this._status)
 				{
-					int num = -1;
-					foreach (AutoCalibInterface.AutoCalibRunItem current in this._status.Items)
+					int levelIndex = -1;
+					foreach (AutoCalibInterface.AutoCalibRunItem item in this._status.Items)
 					{
-						if (current.RunStatus == AutoCalibInterface.AutoCalibRunStatus.Idle || current.RunStatus == AutoCalibInterface.AutoCalibRunStatus.Running || current.RunStatus == AutoCalibInterface.AutoCalibRunStatus.WaitConfirm)
+						if (item.RunStatus == AutoCalibInterface.AutoCalibRunStatus.Idle || item.RunStatus == AutoCalibInterface.AutoCalibRunStatus.Running || item.RunStatus == AutoCalibInterface.AutoCalibRunStatus.WaitConfirm)
 						{
-							num = current.Level - 1;
+							levelIndex = item.Level - 1;
 							break;
 						}
 					}
-					if (num < 0)
+					if (levelIndex < 0)
 					{
 						this._status.State = AutoCalibInterface.AutoCalibState.DealData;
 						this._status.RunState = AutoCalibInterface.AutoCalibRunStatus.Finished;
 					}
 					else
 					{
-						if (sysctrl.IsIdle() && !this.isIdleLastTime)
+						if (this._sysctrl.IsIdle() && !this.isIdleLastTime)
 						{
-							if (this._status.Items[num].RunStatus == AutoCalibInterface.AutoCalibRunStatus.Running && curSeq.List[1].RunState != SeqState.RUN_SUCCESS)
+							if (this._status.Items[levelIndex].RunStatus == AutoCalibInterface.AutoCalibRunStatus.Running && curSeq.List[1].RunState != SeqState.RUN_SUCCESS)
 							{
 								// paused before the level's runs ended: the level waits for ContinueCalib
-								this._status.Items[num].RunStatus = AutoCalibInterface.AutoCalibRunStatus.WaitConfirm;
+								this._status.Items[levelIndex].RunStatus = AutoCalibInterface.AutoCalibRunStatus.WaitConfirm;
 								this._status.RunState = AutoCalibInterface.AutoCalibRunStatus.WaitConfirm;
 							}
-							if (this._status.Items[num].RunStatus == AutoCalibInterface.AutoCalibRunStatus.Running)
+							if (this._status.Items[levelIndex].RunStatus == AutoCalibInterface.AutoCalibRunStatus.Running)
 							{
-								this._status.Items[num].EndTime = System.DateTime.Now;
-								this._status.Items[num].RunStatus = AutoCalibInterface.AutoCalibRunStatus.Finished;
-								this._status.Items[num].NowRunIndex = curSeq.List[1].RunTimes;
+								this._status.Items[levelIndex].EndTime = System.DateTime.Now;
+								this._status.Items[levelIndex].RunStatus = AutoCalibInterface.AutoCalibRunStatus.Finished;
+								this._status.Items[levelIndex].NowRunIndex = curSeq.List[1].RunTimes;
 							}
-							if (this._status.Items[num].RunStatus != AutoCalibInterface.AutoCalibRunStatus.WaitConfirm)
+							if (this._status.Items[levelIndex].RunStatus != AutoCalibInterface.AutoCalibRunStatus.WaitConfirm)
 							{
-								for (int i = num + 1; i < this._status.Items.Count; i++)
+								for (int i = levelIndex + 1; i < this._status.Items.Count; i++)
 								{
 									if (this._status.Items[i].RunStatus == AutoCalibInterface.AutoCalibRunStatus.Idle)
 									{
-										num = i;
+										levelIndex = i;
 										this._status.Items[i].RunStatus = AutoCalibInterface.AutoCalibRunStatus.WaitConfirm;
 										this._status.RunState = AutoCalibInterface.AutoCalibRunStatus.WaitConfirm;
 										curSeq.List[1].RunFlag = true;
@@ -1214,12 +1196,12 @@ namespace PelteTor.Chroma
 							switch (curSeq.List[1].RunState)
 							{
 							case SeqState.RUN_BEGIN:
-								if (this._status.Items[num].RunStatus == AutoCalibInterface.AutoCalibRunStatus.Idle)
+								if (this._status.Items[levelIndex].RunStatus == AutoCalibInterface.AutoCalibRunStatus.Idle)
 								{
-									this._status.Items[num].BeginTime = System.DateTime.Now;
+									this._status.Items[levelIndex].BeginTime = System.DateTime.Now;
 								}
-								this._status.Items[num].RunStatus = AutoCalibInterface.AutoCalibRunStatus.Running;
-								this._status.Items[num].NowRunIndex = this._sysctrl.Status.RunIndex;
+								this._status.Items[levelIndex].RunStatus = AutoCalibInterface.AutoCalibRunStatus.Running;
+								this._status.Items[levelIndex].NowRunIndex = this._sysctrl.Status.RunIndex;
 								this._status.RunState = AutoCalibInterface.AutoCalibRunStatus.Running;
 								break;
 							}
