@@ -712,14 +712,14 @@ namespace PelteTor.Chroma
                             calibResult.List[0].height = newResults.List[k].height;
                             calibResult.List[0].apexTime = newResults.List[k].apexTime;
                             calibResult.List[0].level = 1;
-                            calibResult.List[0].calibWeight = AConvert.ToInt32(cfg.Levels[i].Weight);
+                            calibResult.List[0].calibWeight = Convert.ToInt32(cfg.Levels[i].Weight);
                             calibResult.List[0].rawCon = GetRawCon(cfg, newResults.List[k].name, 1);
                         }
                         else
                         {
                             newResults.List[k].level = cfg.Levels[i].Id;
                             newResults.List[k].rawCon = GetRawCon(cfg, newResults.List[k].name, cfg.Levels[i].Id);
-                            newResults.List[k].calibWeight = AConvert.ToInt32(cfg.Levels[i].Weight);
+                            newResults.List[k].calibWeight = Convert.ToInt32(cfg.Levels[i].Weight);
                             if (calibResult.List.Count > 0)
                             {
                                 newResults.List[k].apexTime = calibResult.List[0].apexTime;

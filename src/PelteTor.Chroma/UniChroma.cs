@@ -714,12 +714,12 @@ namespace PelteTor.Chroma
                     Log.Info($"Chroma received command to save plot at channel {chan + 1} to {param[2]}");
                     var model = PlotModels[chan];
                     model.InvalidatePlot(true);
-                    var w = model.Width > 0 ? AConvert.ToInt32(model.Width) : 800;
-                    var h = model.Height > 0 ? AConvert.ToInt32(model.Height) : 400;
+                    var w = model.Width > 0 ? Convert.ToInt32(model.Width) : 800;
+                    var h = model.Height > 0 ? Convert.ToInt32(model.Height) : 400;
                     if (param.Length > 4)
                     {
-                        w = AConvert.ToInt32(param[3]);
-                        h = AConvert.ToInt32(param[4]);
+                        w = Convert.ToInt32(param[3]);
+                        h = Convert.ToInt32(param[4]);
                     }
                     var path = model.TitleToolTip;
 
@@ -736,11 +736,11 @@ namespace PelteTor.Chroma
                     if (param.Length < 7)
                         return false;
                     var chan = Convert.ToInt32(param[1]);
-                    var auto = AConvert.ToBoolean(Convert.ToInt32(param[2]));
-                    var x1 = AConvert.ToDouble(param[3]);
-                    var x2 = AConvert.ToDouble(param[4]);
-                    var y1 = AConvert.ToDouble(param[5]);
-                    var y2 = AConvert.ToDouble(param[6]);
+                    var auto = Convert.ToBoolean(Convert.ToInt32(param[2]));
+                    var x1 = Convert.ToDouble(param[3]);
+                    var x2 = Convert.ToDouble(param[4]);
+                    var y1 = Convert.ToDouble(param[5]);
+                    var y2 = Convert.ToDouble(param[6]);
                     if (chan >= PlotModels.Count)
                         return false;
 
@@ -764,19 +764,19 @@ namespace PelteTor.Chroma
                     if (param.Length < 10)
                         return false;
                     var index = Convert.ToInt32(param[1]);
-                    AConvert.ToBoolean(Convert.ToInt32(param[2]));
-                    var axisindex = AConvert.ToInt32(param[3]);
+                    Convert.ToBoolean(Convert.ToInt32(param[2]));
+                    var axisindex = Convert.ToInt32(param[3]);
                     var rootpath = param[4];
-                    var auto = AConvert.ToBoolean(Convert.ToInt32(param[5]));
-                    var x1 = AConvert.ToDouble(param[6]);
-                    var x2 = AConvert.ToDouble(param[7]);
-                    var y1 = AConvert.ToDouble(param[8]);
-                    var y2 = AConvert.ToDouble(param[9]);
+                    var auto = Convert.ToBoolean(Convert.ToInt32(param[5]));
+                    var x1 = Convert.ToDouble(param[6]);
+                    var x2 = Convert.ToDouble(param[7]);
+                    var y1 = Convert.ToDouble(param[8]);
+                    var y2 = Convert.ToDouble(param[9]);
 
                     var addithis = false;
                     if (param.Length > 10)
                     {
-                        addithis = AConvert.ToBoolean(Convert.ToInt32(param[10]));
+                        addithis = Convert.ToBoolean(Convert.ToInt32(param[10]));
                     }
                     var paths = Directory.GetDirectories(mConfig.GetRootPath() + "/Data/" + rootpath).ToList();
                     if (paths.Count == 0)

@@ -221,18 +221,18 @@ namespace PelteTor.Chroma
             if (fuq != null)
             {
                 unit = fuq.Unit;
-                factor = AConvert.ToDouble(fuq.UnitFactor);
+                factor = Convert.ToDouble(fuq.UnitFactor);
             }
             else if (results.Count > 0)
             {
                 unit = results[0].Unit;
-                factor = AConvert.ToDouble(results[0].UnitFactor);
+                factor = Convert.ToDouble(results[0].UnitFactor);
             }
             foreach (var result in results)
             {
-                sumRawCons += AConvert.ToDouble(result.RawCon) * AConvert.ToDouble(result.UnitFactor) / factor;
-                sumAreas += AConvert.ToDouble(result.Area);
-                sumProp += AConvert.ToDouble(result.NormalCon.Replace("%", ""));
+                sumRawCons += Convert.ToDouble(result.RawCon) * Convert.ToDouble(result.UnitFactor) / factor;
+                sumAreas += Convert.ToDouble(result.Area);
+                sumProp += Convert.ToDouble(result.NormalCon.Replace("%", ""));
             }
             ReportResult sumUpResult = new ReportResult();
             format = format.Substring(0, format.Length - 1);
@@ -301,10 +301,10 @@ namespace PelteTor.Chroma
                             _results.RemoveAt(i);
                             i--;
                         }
-                        else if (AConvert.ToDouble(_results[i].RawCon) == 0)
+                        else if (Convert.ToDouble(_results[i].RawCon) == 0)
                         {
                             var ind = _calibs.FindIndex(b => b.Compound == _results[i].Compound);
-                            if (ind >= 0 && AConvert.ToDouble(_calibs[ind].RawCon) == 0 && !_calibs[ind].Formula.Contains("<"))
+                            if (ind >= 0 && Convert.ToDouble(_calibs[ind].RawCon) == 0 && !_calibs[ind].Formula.Contains("<"))
                             {
                                 _results.RemoveAt(i);
                                 i--;
@@ -316,7 +316,7 @@ namespace PelteTor.Chroma
                 {
                     for (int i = 0; i < _results.Count; i++)
                     {
-                        if (AConvert.ToDouble(_results[i].RawCon) == 0)
+                        if (Convert.ToDouble(_results[i].RawCon) == 0)
                         {
                             _results.RemoveAt(i);
                             i--;
@@ -329,7 +329,7 @@ namespace PelteTor.Chroma
                 {
                     for (int i = 0; i < _multChrom.Count; i++)
                     {
-                        if (AConvert.ToDouble(_multChrom[i].RawCon) == 0)
+                        if (Convert.ToDouble(_multChrom[i].RawCon) == 0)
                         {
                             if (string.IsNullOrEmpty(_multChrom[i].Compound))
                             {
@@ -344,7 +344,7 @@ namespace PelteTor.Chroma
                                     bool isc = false;
                                     foreach (var c in ind)
                                     {
-                                        if (AConvert.ToDouble(c.RawCon) != 0)
+                                        if (Convert.ToDouble(c.RawCon) != 0)
                                         {
                                             isc = true;
                                             break;
@@ -827,7 +827,7 @@ namespace PelteTor.Chroma
                         };
                         if (ProChromCfg.GetInstance().UsrCfg.ResultCfg.NeffPerMeter)
                         {
-                            rr.Neff = AConvert.ToInt32(res.NeffMeter).ToString();
+                            rr.Neff = Convert.ToInt32(res.NeffMeter).ToString();
                         }
                         else
                         {

@@ -6,24 +6,6 @@ using System.Linq;
 
 namespace PelteTor.Common
 {
-    public static class AConvert
-    {
-        public static bool ToBoolean(object value)
-        {
-            return Convert.ToBoolean(value, CultureInfo.InvariantCulture);
-        }
-
-        public static double ToDouble(object value)
-        {
-            return Convert.ToDouble(value, CultureInfo.InvariantCulture);
-        }
-
-        public static int ToInt32(object value)
-        {
-            return Convert.ToInt32(value, CultureInfo.InvariantCulture);
-        }
-    }
-
     public static class StringExtension
     {
         public static double ToDouble(this string value)

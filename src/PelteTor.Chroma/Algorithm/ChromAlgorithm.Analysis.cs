@@ -648,7 +648,7 @@ namespace PelteTor.Chroma.Algorithm
                     string strBegin = matchs[0].Value.Trim(new char[] { '[', ']' });
                     try
                     {
-                        xmin = (AConvert.ToDouble(strBegin));
+                        xmin = (Convert.ToDouble(strBegin));
                     }
                     catch
                     {
@@ -662,7 +662,7 @@ namespace PelteTor.Chroma.Algorithm
                     string strEnd = matchs[1].Value.Trim(new char[] { '[', ']' });
                     try
                     {
-                        xmax = (AConvert.ToDouble(strEnd));
+                        xmax = (Convert.ToDouble(strEnd));
                     }
                     catch
                     {
@@ -694,7 +694,7 @@ namespace PelteTor.Chroma.Algorithm
                         }
                         formula = formula.Replace("[" + name + "]", tt.ToString("0.000000", CultureInfo.InvariantCulture));
                     }
-                    area = AConvert.ToDouble(new DataTable().Compute(formula, ""));
+                    area = Convert.ToDouble(new DataTable().Compute(formula, ""));
                 }
 
                 if (area < 0)
@@ -747,7 +747,7 @@ namespace PelteTor.Chroma.Algorithm
                     string strEnd = matchs[1].Value.Trim(new char[] { '<', '>' });
                     try
                     {
-                        xmax = (AConvert.ToDouble(strEnd));
+                        xmax = (Convert.ToDouble(strEnd));
                     }
                     catch
                     {
@@ -779,7 +779,7 @@ namespace PelteTor.Chroma.Algorithm
                         }
                         formula = formula.Replace("<" + name + ">", tt.ToString("0.000000", CultureInfo.InvariantCulture));
                     }
-                    con = AConvert.ToDouble(new DataTable().Compute(formula, ""));
+                    con = Convert.ToDouble(new DataTable().Compute(formula, ""));
                 }
 
                 if (con < 0)

@@ -346,7 +346,7 @@ namespace PelteTor.Chroma.Algorithm
                         }
                         for (int j = istart; j <= iend; j++)
                         {
-                            double api1 = AConvert.ToDouble(iend - j) / Convert.ToDouble(iend - istart);
+                            double api1 = Convert.ToDouble(iend - j) / Convert.ToDouble(iend - istart);
                             double baseValue = DCH[j - istart, 0] - (first_value - beginV) * api1 - (last_value - endV) * (1-api1);
 
                             lineBase.Points.Add(new DataPoint(line.Points[j].X, baseValue));

@@ -224,7 +224,7 @@ namespace PelteTor.Chroma.Algorithm
                         CalcTailFactor(tmpPeak, tmpItem, lineRaw);
                         if (tmpPeak.halfWidth != 0)
                         {
-                            peak.Neff = AConvert.ToInt32(5.54 * (peak.apexTime / tmpPeak.halfWidth) * (peak.apexTime / tmpPeak.halfWidth));
+                            peak.Neff = Convert.ToInt32(5.54 * (peak.apexTime / tmpPeak.halfWidth) * (peak.apexTime / tmpPeak.halfWidth));
                             peak.NeffMeter = (_colStatus.Status.Config.Length) > 0 ? peak.Neff * 100 / (_colStatus.Status.Config.Length) : 0;  //色谱柱长度为 0 的情况
                         }
                         peak.K = t0 == 0 ?

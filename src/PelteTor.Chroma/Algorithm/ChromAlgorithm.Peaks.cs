@@ -705,7 +705,7 @@ namespace PelteTor.Chroma.Algorithm
                     string strBegin = mc[0].Value.Trim(new char[] { '{', '}' });
                     try
                     {
-                        dBegin = AConvert.ToDouble(strBegin);
+                        dBegin = Convert.ToDouble(strBegin);
                     }
                     catch
                     {
@@ -720,7 +720,7 @@ namespace PelteTor.Chroma.Algorithm
                     string strEnd = mc[1].Value.Trim(new char[] { '{', '}' });
                     try
                     {
-                        dEnd = AConvert.ToDouble(strEnd);
+                        dEnd = Convert.ToDouble(strEnd);
                     }
 
                     catch

@@ -397,7 +397,7 @@ namespace PelteTor.Chroma.Views
         {
             var item = _viewToolItems.FirstOrDefault(a => a.ID == id);
             if (item == null) { return false; }
-            return AConvert.ToBoolean(item.Value);
+            return Convert.ToBoolean(item.Value);
         }
 
         public string GetViewToolItemStr(PlotViewToolID id)
