@@ -1,5 +1,5 @@
 // Stand-in for the additions of the modified OxyPlot that this module was written against (UniLinearAxis,
-// LineExAnnotation, OxyTouchCommands); the served OxyPlot 2.2.0 lacks them. Only the members the module calls.
+// LineExAnnotation); the served OxyPlot 2.2.0 lacks them. Only the members the module calls.
 using OxyPlot.Axes;
 
 namespace OxyPlot.Annotations
@@ -31,13 +31,5 @@ namespace OxyPlot.Annotations
             }
             base.Render(rc);
         }
-    }
-}
-
-namespace OxyPlot
-{
-    public static class OxyTouchCommands
-    {
-        public static IViewCommand<OxyTouchEventArgs> Zoom { get; } = PlotCommands.PanZoomByTouch;
     }
 }

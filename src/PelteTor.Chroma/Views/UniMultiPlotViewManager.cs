@@ -102,7 +102,7 @@ namespace PelteTor.Chroma.Views
                     Controller.BindMouseDown(OxyMouseButton.Right, PlotCommands.PanAt);
                     Controller.BindMouseDown(OxyMouseButton.Right, OxyModifierKeys.None, 2, PlotRDClick);
                     Controller.BindMouseWheel(PlotCommands.ZoomWheel);
-                    Controller.BindTouchDown(OxyTouchCommands.Zoom);
+                    Controller.BindTouchDown(PlotCommands.PanZoomByTouch);
                 }
                 resp.Result = true;
             }
@@ -659,7 +659,7 @@ namespace PelteTor.Chroma.Views
                             Controller.UnbindMouseDown(OxyMouseButton.Left, OxyModifierKeys.None);
                             Controller.BindMouseDown(OxyMouseButton.Left, PlotCommands.ZoomRectangle);
                             Controller.UnbindTouchDown();
-                            Controller.BindTouchDown(OxyTouchCommands.Zoom);
+                            Controller.BindTouchDown(PlotCommands.PanZoomByTouch);
                         }
                         break;
                     case MultiPlotEventType.MPEventOnAlignment:
