@@ -319,9 +319,9 @@ namespace PelteTor.Chroma
                     ChromAlgorithm method = (data.Channels[0].Algorithm as ChromAlgorithm);
                     foreach (ChannelDataPackage newChanPack in data.Channels)
                     {
-                        ChromAlgorithm algo1 = (newChanPack.Algorithm as ChromAlgorithm);
-                        if (algo1 != null)
-                            algo1.CalcVirtualPeakWithConForAllChans(lstResults, algo1.GetIntegCalibs().List);
+                        ChromAlgorithm algo = (newChanPack.Algorithm as ChromAlgorithm);
+                        if (algo != null)
+                            algo.CalcVirtualPeakWithConForAllChans(lstResults, algo.GetIntegCalibs().List);
                     }
 
                     ChromAlgorithm.CalcNormal(method.GetIntegCalibs().CalibNormalCfg, lstResults);
@@ -530,10 +530,10 @@ namespace PelteTor.Chroma
                     ChromDataPackage destData = UniChroma.GetDataParamsFromPath(destFile + "/");
                     foreach (var item in destCalibs.List)
                     {
-                        PeakStruct Para1 = destData.Channels[index].Calibs.List.Find(a => a.name == item.name && a.level ==1);
-                        if (Para1 != null)
+                        PeakStruct oldCalib = destData.Channels[index].Calibs.List.Find(a => a.name == item.name && a.level ==1);
+                        if (oldCalib != null)
                         {
-                            if(keepOldRT) item.apexTime = Para1.apexTime;
+                            if(keepOldRT) item.apexTime = oldCalib.apexTime;
                         }
                     }
                     destData.Channels[index].Calibs.List = destCalibs.List;
@@ -761,9 +761,9 @@ namespace PelteTor.Chroma
             IntegResult ret = null;
             try
             {
-                DirectoryInfo dir1 = new DirectoryInfo(dataDir);
-                List<DirectoryInfo> dirs1 = dir1.GetDirectories().ToList();
-                dirs1.Sort((a, b) =>
+                DirectoryInfo dir = new DirectoryInfo(dataDir);
+                List<DirectoryInfo> dirs = dir.GetDirectories().ToList();
+                dirs.Sort((a, b) =>
                 {
                     return a.Name.CompareTo(b.Name);
                 });
@@ -771,19 +771,19 @@ namespace PelteTor.Chroma
                 int start = 0;
                 if (_usrCfg.DataType == CalibDataType.Single)
                 {
-                    start = dirs1.Count - 1;
+                    start = dirs.Count - 1;
                 }
                 else if (_usrCfg.DataType == CalibDataType.Average)
                 {
-                    int num = 0;
+                    int useNum = 0;
                     if (_usrCfg.LevelUseNum == 0)
                     {
-                        num = dirs1.Count > 3 ? 3 : dirs1.Count > 1 ? dirs1.Count - 1 : 1;
-                        start = dirs1.Count - num;
+                        useNum = dirs.Count > 3 ? 3 : dirs.Count > 1 ? dirs.Count - 1 : 1;
+                        start = dirs.Count - useNum;
                     }
                     else
                     {
-                        start = dirs1.Count - _usrCfg.LevelUseNum;
+                        start = dirs.Count - _usrCfg.LevelUseNum;
                         if (_usrCfg.IgnoreFirstData)
                         {
                             if (start < 1) start = 1;
@@ -791,14 +791,14 @@ namespace PelteTor.Chroma
                         else if (start < 0) start = 0;
                     }
                 }
-                for (int i = dirs1.Count - 1; i >= start; i--)
+                for (int i = dirs.Count - 1; i >= start; i--)
                 {
-                    if (Path.GetExtension(dirs1[i].Name) == ".data")
+                    if (Path.GetExtension(dirs[i].Name) == ".data")
                     {
                         string fn = chan.Peaks;
                         if (string.IsNullOrEmpty(fn))
                             fn = chan.Name + "_Peaks.xml";
-                        ret = mConfig.XmlRead(dataDir + "/" + dirs1[i].Name + "/" + fn,
+                        ret = mConfig.XmlRead(dataDir + "/" + dirs[i].Name + "/" + fn,
                             typeof(IntegResult), false) as IntegResult;
                         if (ret == null)
                         {
@@ -825,18 +825,18 @@ namespace PelteTor.Chroma
                 ret = new IntegResult();
                 foreach (var item in dicResults)
                 {
-                    int num = item.Value.List.Count;
+                    int useNum = item.Value.List.Count;
                     double area = 0, height = 0,rt = 0;
-                    if (num == 0) continue;
+                    if (useNum == 0) continue;
                     for (int i = 0; i < item.Value.List.Count; i++)
                     {
                         area += item.Value.List[i].area;
                         height += item.Value.List[i].height;
                         rt += item.Value.List[i].apexTime;
                     }
-                    area /= num;
-                    height /= num;
-                    rt /= num;
+                    area /= useNum;
+                    height /= useNum;
+                    rt /= useNum;
                     PeakStruct newPeak = new PeakStruct();
                     newPeak.name = item.Key;
                     newPeak.area = area;

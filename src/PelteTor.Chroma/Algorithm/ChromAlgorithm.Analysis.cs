@@ -171,7 +171,7 @@ namespace PelteTor.Chroma.Algorithm
         /// </summary>
         private PeakStruct? SplitPeak(PeakStruct oldPeak, LineSeries line, double time)
         {
-            PeakStruct peak1 = new PeakStruct();
+            PeakStruct newPeak = new PeakStruct();
             if (time <= oldPeak.beginTime || time >= oldPeak.endTime)
             {
                 return null;
@@ -185,22 +185,22 @@ namespace PelteTor.Chroma.Algorithm
                 return false;
             });
             time = lineBase.Points[ii].X;
-            peak1.name = "";
-            peak1.beginTime = time;
-            peak1.beginType = EdgeType.None;
-            peak1.beginIndex = ii;
-            peak1.endTime = oldPeak.endTime;
-            peak1.endType = oldPeak.endType;
-            peak1.endBase = oldPeak.endBase;
-            peak1.endIndex = oldPeak.endIndex;
+            newPeak.name = "";
+            newPeak.beginTime = time;
+            newPeak.beginType = EdgeType.None;
+            newPeak.beginIndex = ii;
+            newPeak.endTime = oldPeak.endTime;
+            newPeak.endType = oldPeak.endType;
+            newPeak.endBase = oldPeak.endBase;
+            newPeak.endIndex = oldPeak.endIndex;
 
             oldPeak.name = "";
             oldPeak.endType = EdgeType.None;
             oldPeak.endTime = time;
-            oldPeak.endIndex = peak1.beginIndex;
+            oldPeak.endIndex = newPeak.beginIndex;
             CalcPeakInfo(line, ref lineBase, ref oldPeak, true);
-            CalcPeakInfo(line, ref lineBase, ref peak1, true);
-            return peak1;
+            CalcPeakInfo(line, ref lineBase, ref newPeak, true);
+            return newPeak;
         }
         /// <summary>
         ///  合并峰，将两个峰将合并为一个峰，常用于粒间峰被视为两个峰

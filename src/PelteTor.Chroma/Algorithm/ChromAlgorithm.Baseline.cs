@@ -346,8 +346,8 @@ namespace PelteTor.Chroma.Algorithm
                         }
                         for (int j = istart; j <= iend; j++)
                         {
-                            double api1 = Convert.ToDouble(iend - j) / Convert.ToDouble(iend - istart);
-                            double baseValue = DCH[j - istart, 0] - (first_value - beginV) * api1 - (last_value - endV) * (1-api1);
+                            double weight = Convert.ToDouble(iend - j) / Convert.ToDouble(iend - istart);
+                            double baseValue = DCH[j - istart, 0] - (first_value - beginV) * weight - (last_value - endV) * (1-weight);
 
                             lineBase.Points.Add(new DataPoint(line.Points[j].X, baseValue));
                         }
@@ -381,13 +381,13 @@ namespace PelteTor.Chroma.Algorithm
                     PeakStruct peak = peaks[i];
                     if ((peak.peakType & PeakType.Shoulder) <= 0)
                     {
-                        double wide1 = line.Points[peak.beginIndex].X;
-                        double wide2 = line.Points[peak.endIndex].X;
-                        double min1 = peak.beginBase;
-                        double min2 = peak.endBase;
+                        double beginX = line.Points[peak.beginIndex].X;
+                        double endX = line.Points[peak.endIndex].X;
+                        double beginBase = peak.beginBase;
+                        double endBase = peak.endBase;
                         for (int j = peak.beginIndex; j < peak.endIndex; j++)
                         {
-                            double ti = (lineBase.Points[j].X - wide1) * (min2 - min1) / (wide2 - wide1) + min1;
+                            double ti = (lineBase.Points[j].X - beginX) * (endBase - beginBase) / (endX - beginX) + beginBase;
                             lineBase.Points[j] = new DataPoint(lineBase.Points[j].X, ti);
 				        }
                     }

@@ -386,13 +386,13 @@ namespace PelteTor.Chroma.Algorithm
                         n = i;
                         for (m = i; m < peaks.Count - 1; m++)
                         {
-                            PeakStruct peak1 = peaks[m + 1];
-                            if (peak1.beginType != EdgeType.EdgeTypeTimeBased || Math.Abs(peak1.beginTime - peaks[m].endTime) > GetMinPeakWidth(peak.beginIndex))  //峰形不连续
+                            PeakStruct nextPeak = peaks[m + 1];
+                            if (nextPeak.beginType != EdgeType.EdgeTypeTimeBased || Math.Abs(nextPeak.beginTime - peaks[m].endTime) > GetMinPeakWidth(peak.beginIndex))  //峰形不连续
                             {
                                 break;
                             }
                             n = m + 1;
-                            if (peak1.endType != EdgeType.EdgeTypeTimeBased)
+                            if (nextPeak.endType != EdgeType.EdgeTypeTimeBased)
                             {
                                 break;
                             }
@@ -683,8 +683,8 @@ namespace PelteTor.Chroma.Algorithm
 
             try
             {
-                PeakStruct std_cp1 = peaks.Find(a => a.name == cPeak.name);
-                if (std_cp1 != null)
+                PeakStruct found = peaks.Find(a => a.name == cPeak.name);
+                if (found != null)
                 {
                     return;
                 }
@@ -773,8 +773,8 @@ namespace PelteTor.Chroma.Algorithm
             double area = 0;
             try
             {
-                PeakStruct std_cp1 = peaks.Find(a => a.name == cPeak.name);
-                if (std_cp1 != null)
+                PeakStruct found = peaks.Find(a => a.name == cPeak.name);
+                if (found != null)
                 {
                     return;
                 }
