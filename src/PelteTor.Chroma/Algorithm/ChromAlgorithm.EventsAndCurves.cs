@@ -268,7 +268,7 @@ namespace PelteTor.Chroma.Algorithm
 
                 IEventIndex index = new IEventIndex();
                 //baseline默认开启
-                defaultValues[8] = EventDefines[8].DefaultValue;
+                defaultValues[(int)IChromaEventID.BaselinePoint] = EventDefines[(int)IChromaEventID.BaselinePoint].DefaultValue;
                 if (eventIndex < _events.List.Count)
                 {
                     while (_events.List[eventIndex].Time <= line.Points[i].X)
@@ -301,7 +301,7 @@ namespace PelteTor.Chroma.Algorithm
                             case 19:
                                 defaultValues[id] = _events.List[eventIndex].Value;
                                 break;
-                            case 8:
+                            case (int)IChromaEventID.BaselinePoint:
                                 if ((i > 0 && _events.List[eventIndex].Time > line.Points[i - 1].X)
                                     || i == 0)
                                 {
@@ -329,12 +329,12 @@ namespace PelteTor.Chroma.Algorithm
 
         private bool BeginIntegration(int index)
         {
-            return Convert.ToBoolean(_eventIndexs[index].Values[1]);
+            return Convert.ToBoolean(_eventIndexs[index].Values[(int)IChromaEventID.Integration]);
         }
 
         private bool IsBaselineValley(int index)
         {
-            return Convert.ToBoolean(_eventIndexs[index].Values[7]);
+            return Convert.ToBoolean(_eventIndexs[index].Values[(int)IChromaEventID.BaselineValley]);
         }
 
         private int EndIndexOfBaseline(LineSeries line, int beginIndex)
@@ -344,12 +344,12 @@ namespace PelteTor.Chroma.Algorithm
             int endIndex = line.Points.Count - 1;
             for (int i = beginIndex; i < _eventIndexs.Count; i++)
             {
-                if (!Convert.ToBoolean(_eventIndexs[i].Values[1]))
+                if (!Convert.ToBoolean(_eventIndexs[i].Values[(int)IChromaEventID.Integration]))
                 {
                     endIndex = i - 1;
                     break;
                 }
-                if (!string.IsNullOrEmpty(_eventIndexs[i].Values[8])
+                if (!string.IsNullOrEmpty(_eventIndexs[i].Values[(int)IChromaEventID.BaselinePoint])
                     && i != beginIndex && i - 1 != beginIndex)
                 {
                     endIndex = i - 1;
@@ -400,7 +400,7 @@ namespace PelteTor.Chroma.Algorithm
             {
                 index = _eventIndexs.Count - 1;
             }
-            return !string.IsNullOrEmpty(_eventIndexs[index].Values[8]);
+            return !string.IsNullOrEmpty(_eventIndexs[index].Values[(int)IChromaEventID.BaselinePoint]);
         }
 
         private bool IsInNoiseWindow(int index)
@@ -409,7 +409,7 @@ namespace PelteTor.Chroma.Algorithm
             {
                 index = _eventIndexs.Count - 1;
             }
-            return Convert.ToBoolean(_eventIndexs[index].Values[11]);
+            return Convert.ToBoolean(_eventIndexs[index].Values[(int)IChromaEventID.NoiseWindow]);
         }
 
         private bool IsInDriftWindow(int index)
@@ -418,7 +418,7 @@ namespace PelteTor.Chroma.Algorithm
             {
                 index = _eventIndexs.Count - 1;
             }
-            return Convert.ToBoolean(_eventIndexs[index].Values[18]);
+            return Convert.ToBoolean(_eventIndexs[index].Values[(int)IChromaEventID.DriftWindow]);
         }
 
         private bool IsBaselineBack(int index)
@@ -427,7 +427,7 @@ namespace PelteTor.Chroma.Algorithm
             {
                 index = _eventIndexs.Count - 1;
             }
-            return Convert.ToBoolean(_eventIndexs[index].Values[13]);
+            return Convert.ToBoolean(_eventIndexs[index].Values[(int)IChromaEventID.BaselineBack]);
         }
 
         private bool IsBaselineHold(int index)
@@ -436,16 +436,16 @@ namespace PelteTor.Chroma.Algorithm
             {
                 index = _eventIndexs.Count - 1;
             }
-            return Convert.ToBoolean(_eventIndexs[index].Values[12]);
+            return Convert.ToBoolean(_eventIndexs[index].Values[(int)IChromaEventID.BaselineHold]);
         }
 
-        private bool IsNavigatePeak(int index)
+        private bool IsNegativePeak(int index)
         {
             if (_eventIndexs.Count <= index)
             {
                 index = _eventIndexs.Count - 1;
             }
-            return Convert.ToBoolean(_eventIndexs[index].Values[14]);
+            return Convert.ToBoolean(_eventIndexs[index].Values[(int)IChromaEventID.NegativePeak]);
         }
         private bool NeedRider(int index)
         {
@@ -453,7 +453,7 @@ namespace PelteTor.Chroma.Algorithm
             {
                 index = _eventIndexs.Count - 1;
             }
-            return _eventIndexs[index].Values[17].ToDouble() > 0;
+            return _eventIndexs[index].Values[(int)IChromaEventID.RiderRatio].ToDouble() > 0;
         }
 
         /// <summary>
@@ -465,7 +465,7 @@ namespace PelteTor.Chroma.Algorithm
             {
                 index = _eventIndexs.Count - 1;
             }
-            return _eventIndexs[index].Values[17].ToDouble();
+            return _eventIndexs[index].Values[(int)IChromaEventID.RiderRatio].ToDouble();
         }
 
         /// <summary>
@@ -477,7 +477,7 @@ namespace PelteTor.Chroma.Algorithm
             {
                 index = _eventIndexs.Count - 1;
             }
-            return _eventIndexs[index].Values[19].ToDouble();
+            return _eventIndexs[index].Values[(int)IChromaEventID.RiderSlope].ToDouble();
         }
 
         private bool IsForcePeak(int index)
@@ -486,7 +486,7 @@ namespace PelteTor.Chroma.Algorithm
             {
                 index = _eventIndexs.Count - 1;
             }
-            return Convert.ToBoolean(_eventIndexs[index].Values[15]);
+            return Convert.ToBoolean(_eventIndexs[index].Values[(int)IChromaEventID.ForcePeak]);
         }
 
         private bool IsAreaCalc(int index)
@@ -495,12 +495,12 @@ namespace PelteTor.Chroma.Algorithm
             {
                 index = _eventIndexs.Count - 1;
             }
-            return Convert.ToBoolean(_eventIndexs[index].Values[16]);
+            return Convert.ToBoolean(_eventIndexs[index].Values[(int)IChromaEventID.AreaSum]);
         }
 
         private double GetSlopeThreshold(int index)
         {
-            return _eventIndexs[index].Values[2].ToDouble();
+            return _eventIndexs[index].Values[(int)IChromaEventID.SlopeThreshold].ToDouble();
         }
 
         /// <summary>
@@ -508,33 +508,33 @@ namespace PelteTor.Chroma.Algorithm
         /// </summary>
         private double GetMinPeakHeight(int index)
         {
-            return _eventIndexs[index].Values[4].ToDouble();
+            return _eventIndexs[index].Values[(int)IChromaEventID.MinHeight].ToDouble();
         }
 
         private double GetMinPeakWidth(int index)
         {
-            return _eventIndexs[index].Values[5].ToDouble();
+            return _eventIndexs[index].Values[(int)IChromaEventID.MinWidth].ToDouble();
         }
 
         private double GetMinPeakArea(int index)
         {
-            return _eventIndexs[index].Values[3].ToDouble();
+            return _eventIndexs[index].Values[(int)IChromaEventID.MinArea].ToDouble();
         }
 
         private double GetSlopeBottom(int index)
         {
-            return _eventIndexs[index].Values[9].ToDouble();
+            return _eventIndexs[index].Values[(int)IChromaEventID.SlopeBottom].ToDouble();
         }
         private double GetSlopeCurve(int index)
         {
-            return _eventIndexs[index].Values[10].ToDouble();
+            return _eventIndexs[index].Values[(int)IChromaEventID.SlopeCurve].ToDouble();
         }
 
         private int GetFilterWindow(int index)
         {
             try
             {
-                return Convert.ToInt32(_eventIndexs[index].Values[0]);
+                return Convert.ToInt32(_eventIndexs[index].Values[(int)IChromaEventID.FilterWindow]);
             }
             catch
             {
@@ -544,7 +544,7 @@ namespace PelteTor.Chroma.Algorithm
 
         private bool NeedMerge(int index)
         {
-            return Convert.ToBoolean(_eventIndexs[index].Values[6]);
+            return Convert.ToBoolean(_eventIndexs[index].Values[(int)IChromaEventID.FilterMergePeak]);
         }
 
         private void CalcCurvePolyline(ref CalibCurve curve)

@@ -40,7 +40,7 @@ namespace PelteTor.Chroma.Algorithm
             }
         }
 
-        #region////地址: Chroma/Algorithm/MainCalc.cs////
+        #region MainCalc
 
         public void CalcRealPeaks(IntegCalibs calib, List<PeakStruct> peaks)
         {
@@ -241,7 +241,7 @@ namespace PelteTor.Chroma.Algorithm
         }
         #endregion
 
-        #region////地址: Chroma/Algorithm/ManualIntegration.cs////
+        #region ManualIntegration
 
         private void CalcRawValleys(LineSeries line, LineSeries lineDiff, ref List<PeakStruct> valleys)
         {
@@ -301,7 +301,7 @@ namespace PelteTor.Chroma.Algorithm
             return P;
         }
 
-        private bool CalcManualBaseline1(ManualEvent e)
+        private bool CalcManualBaseline(ManualEvent e)
         {
             PeakStruct P = CalcPeakFromManualEvent(e);
             if (P == null)
@@ -322,7 +322,7 @@ namespace PelteTor.Chroma.Algorithm
             return true;
         }
 
-        private bool CalcManualBaseline3(ManualEvent e)
+        private bool CalcManualBaseline3Point(ManualEvent e)
         {
             if (e.Values.Count < 4)
                 return false;
@@ -347,7 +347,7 @@ namespace PelteTor.Chroma.Algorithm
                 EventType = ManualEventType.Baseline,
                 Values = new List<double>() { beginTime, beginBase, endTime, endBase }
             };
-            return CalcManualBaseline1(basline);
+            return CalcManualBaseline(basline);
         }
 
         private void RemovePeak(int index)
@@ -430,10 +430,10 @@ namespace PelteTor.Chroma.Algorithm
                 switch (_manual.List[i].EventType)
                 {
                     case ManualEventType.Baseline:
-                        CalcManualBaseline1(_manual.List[i]);
+                        CalcManualBaseline(_manual.List[i]);
                         break;
                     case ManualEventType.Baseline3Point:
-                        CalcManualBaseline3(_manual.List[i]);
+                        CalcManualBaseline3Point(_manual.List[i]);
                         break;
                     case ManualEventType.SplitPeak:
                         CalcManualSplitPeak(_manual.List[i]);
@@ -457,7 +457,7 @@ namespace PelteTor.Chroma.Algorithm
         }
         #endregion
 
-        #region////地址: Chroma/Algorithm/ManualRider.cs////
+        #region ManualRider
 
         /// <summary>
         /// 只计算骑峰的范围，不在乎该范围是否存在积分峰

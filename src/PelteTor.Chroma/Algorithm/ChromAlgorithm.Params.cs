@@ -814,7 +814,7 @@ namespace PelteTor.Chroma.Algorithm
                 e.Values.Add(peak.beginBase);
                 e.Values.Add(peak.endTime);
                 e.Values.Add(peak.endBase);
-                if (this.CalcManualBaseline1(e))
+                if (this.CalcManualBaseline(e))
                 {
                     this._manual.List.Add(e);
                 }
@@ -837,7 +837,7 @@ namespace PelteTor.Chroma.Algorithm
                 e.Values.Add(peak.beginBase);
                 e.Values.Add(peak.endTime);
                 e.Values.Add(peak.endBase);
-                bool r = this.CalcManualBaseline1(e);
+                bool r = this.CalcManualBaseline(e);
                 if (r)
                 {
                     this._manual.List.Add(e);
@@ -864,7 +864,7 @@ namespace PelteTor.Chroma.Algorithm
                 e.Values.Add(peak.beginBase);
                 e.Values.Add(peak.endTime);
                 e.Values.Add(peak.endBase);
-                bool r = this.CalcManualBaseline3(e);
+                bool r = this.CalcManualBaseline3Point(e);
                 if (r)
                 {
                     this._manual.List.Add(e);

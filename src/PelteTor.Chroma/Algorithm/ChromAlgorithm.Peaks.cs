@@ -47,7 +47,7 @@ namespace PelteTor.Chroma.Algorithm
                         bWith = false;
                     }
 
-                    if (IsNavigatePeak(i))
+                    if (IsNegativePeak(i))
                     {
                         if (Math.Sign(lineDiff.Points[i].Y) < Math.Sign(lineDiff.Points[i + 1].Y))  //存在波谷
                         {
@@ -124,7 +124,7 @@ namespace PelteTor.Chroma.Algorithm
 
                         if (sce.Values.Count == 4)
                         {
-                            CalcManualBaseline1(sce);
+                            CalcManualBaseline(sce);
                             continue;
                         }
                     }
@@ -311,7 +311,7 @@ namespace PelteTor.Chroma.Algorithm
             for (int i = 0; i < peaks.Count; i++)
             {
                 PeakStruct peak = peaks[i];
-                if (IsNavigatePeak(peak.apexIndex) == false)
+                if (IsNegativePeak(peak.apexIndex) == false)
                 {
                     try
                     {
@@ -379,7 +379,7 @@ namespace PelteTor.Chroma.Algorithm
             for (int i = 0; i < peaks.Count; i++)
             {
                 PeakStruct peak = peaks[i];
-                if (IsNavigatePeak(peak.apexIndex) == false)
+                if (IsNegativePeak(peak.apexIndex) == false)
                 {
                     if (peak.endType == EdgeType.EdgeTypeTimeBased)
                     {
@@ -419,7 +419,7 @@ namespace PelteTor.Chroma.Algorithm
             for (int i = 0; i < peaks.Count; i++)
             {
                 PeakStruct peak = peaks[i];
-                if (IsNavigatePeak(peak.apexIndex) == false)
+                if (IsNegativePeak(peak.apexIndex) == false)
                 {
                     if (!IsAreaCalc(peak.apexIndex))
                     {
