@@ -219,7 +219,7 @@ namespace PelteTor.Chroma.Algorithm
             peak.endIndex = endPeak.endIndex;
             CalcPeakInfo(line, ref lineBase, ref peak, true);
             peak.conFactor = (beginPeak.conFactor + endPeak.conFactor) / 2;
-            peak.rawCon = (double)(peak.conFactor * peak.CalibValue);
+            peak.rawCon = peak.conFactor * peak.CalibValue;
             return peak;
         }
         /// <summary>
@@ -246,7 +246,7 @@ namespace PelteTor.Chroma.Algorithm
             PeakStruct parent = peaks[parentIndex];
             //将骑峰进行合并
             double riderCoef = RiderHeightCoef(peaks[childIndex].apexIndex);
-            if ((double)parent.height / peaks[childIndex].height < riderCoef)
+            if (parent.height / peaks[childIndex].height < riderCoef)
             {
                 return;
             }
@@ -472,22 +472,22 @@ namespace PelteTor.Chroma.Algorithm
             int window = GetFilterWindow(0);
             lineOut.Points.Clear();
 
-            for (int i = 0; i < (int)(window) / 2; i++)
+            for (int i = 0; i < window / 2; i++)
             {
                 lineOut.Points.Add(new DataPoint(lineIn.Points[i].X, 0));
             }
-            for (int i = (int)(window / 2); i < lineIn.Points.Count - window; i++)
+            for (int i = window / 2; i < lineIn.Points.Count - window; i++)
             {
                 double mean = 0;
                 for (int j = 0; j < window; j++)
                 {
-                    mean += lineIn.Points[i + j - (int)(window / 2)].Y;
+                    mean += lineIn.Points[i + j - window / 2].Y;
                 }
                 mean = mean / window;
                 double sumrms = 0;
                 for (int j = 0; j < window; j++)
                 {
-                    sumrms += (lineIn.Points[i + j - (int)(window / 2)].Y - mean) * (lineIn.Points[i + j - (int)(window / 2)].Y - mean);
+                    sumrms += (lineIn.Points[i + j - window / 2].Y - mean) * (lineIn.Points[i + j - window / 2].Y - mean);
                 }
                 sumrms = Math.Pow(sumrms, 0.5);
                 lineOut.Points.Add(new DataPoint(lineIn.Points[i].X, sumrms));
