@@ -251,13 +251,11 @@ namespace PelteTor.Chroma
 
         public List<RepDataSetType> GenReportDataTemplate(ReportT rt)
         {
-            var list = new List<RepDataSetType>();
-            return list;
+            return new List<RepDataSetType>();
         }
         private List<object> GenReportViewTemplate(ReportT t, ref double top)
         {
-            var list = new List<object>();
-            return list;
+            return new List<object>();
         }
 
         public List<ReportData> InitReportData(ChromDataPackage data, List<ChromDataPackage> others, List<ReportData> rdatas)
