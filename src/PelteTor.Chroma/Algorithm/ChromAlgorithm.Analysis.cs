@@ -137,32 +137,32 @@ namespace PelteTor.Chroma.Algorithm
             return line;
         }
 
-        public static double Gassian(double t)
+        public static double Gaussian(double t)
         {
             double value = Math.Exp(-t * t / 2) / Math.Pow(2 * Math.PI, 0.5);
             return value;
         }
-        public static List<double> GenGassianTable(int range)
+        public static List<double> GenGaussianTable(int range)
         {
-            List<double> weightGassian = new List<double>();
+            List<double> weightGaussian = new List<double>();
             //创建高斯分布数据
             if (range % 2 == 0)
             {
                 range += 1;
             }
-            weightGassian.Clear();
+            weightGaussian.Clear();
             for (int i = range; i >= 0; i--)
             {
-                double weight = Gassian((double)i * 3 / range);
-                weightGassian.Add(weight);
+                double weight = Gaussian((double)i * 3 / range);
+                weightGaussian.Add(weight);
             }
             for (int i = 1; i <= range; i++)
             {
-                double weight = Gassian((double)i * 3 / range);
-                weightGassian.Add(weight);
+                double weight = Gaussian((double)i * 3 / range);
+                weightGaussian.Add(weight);
             }
 
-            return weightGassian;
+            return weightGaussian;
 
         }
 
@@ -314,8 +314,8 @@ namespace PelteTor.Chroma.Algorithm
                     }
                     var SmoothWindow = GetFilterWindow(0);
                     CalcIntegrateEvents(lineRaw);
-                    CalcGassianSmooth(lineRaw, ref lineSmooth, SmoothWindow);
-                    CalcGassianSmooth(lineRaw, ref lineSmooth51, 51);
+                    CalcGaussianSmooth(lineRaw, ref lineSmooth, SmoothWindow);
+                    CalcGaussianSmooth(lineRaw, ref lineSmooth51, 51);
                     if (_events.AlgorithmType == IntegAlgorithmType.RMS)
                     {
                         CalcRMS(lineSmooth, ref lineRMS);
@@ -323,7 +323,7 @@ namespace PelteTor.Chroma.Algorithm
                     CalcBaseNoise(lineRaw, lineSmooth51, ref _result);
                     CalcBaseDrift(lineRaw, lineSmooth51, ref _result);
                     CalcDerivate(lineSmooth, ref LineFstDiff);
-                    CalcGassianSmooth(LineFstDiff, ref LineFstFilterDiff, SmoothWindow);
+                    CalcGaussianSmooth(LineFstDiff, ref LineFstFilterDiff, SmoothWindow);
                     CalcDerivate(LineFstFilterDiff, ref LineSecDiff);
                     CalcRawValleys(lineRaw, LineFstFilterDiff, ref _valleys);
 
@@ -350,7 +350,7 @@ namespace PelteTor.Chroma.Algorithm
 
         }
 
-        public static void CalcGassianSmooth(LineSeries lineIn, ref LineSeries lineOut, int SmoothWidth = 51)
+        public static void CalcGaussianSmooth(LineSeries lineIn, ref LineSeries lineOut, int SmoothWidth = 51)
         {
             lineOut.Points.Clear();
             if (ProChromCfg.GetInstance().UsrCfg.OpenCVInstalled)
@@ -376,7 +376,7 @@ namespace PelteTor.Chroma.Algorithm
                     }
                     return;
                 }
-                List<double> wgs = GenGassianTable(SmoothWidth);
+                List<double> wgs = GenGaussianTable(SmoothWidth);
                 //高斯平滑
                 double ws = 0;
                 for (int i = 0; i < wgs.Count; i++)

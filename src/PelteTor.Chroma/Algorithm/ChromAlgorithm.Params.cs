@@ -339,9 +339,9 @@ namespace PelteTor.Chroma.Algorithm
         {
             if (!HasRedeal)
             {
-                CalcGassianSmooth(lineRaw, ref lineSmooth, GetFilterWindow(0));
+                CalcGaussianSmooth(lineRaw, ref lineSmooth, GetFilterWindow(0));
                 CalcDerivate(lineSmooth, ref LineFstDiff);
-                CalcGassianSmooth(LineFstDiff, ref LineFstFilterDiff, GetFilterWindow(0));
+                CalcGaussianSmooth(LineFstDiff, ref LineFstFilterDiff, GetFilterWindow(0));
                 CalcDerivate(LineFstFilterDiff, ref LineSecDiff);
 
                 HasRedeal = true;
