@@ -21,10 +21,10 @@ namespace PelteTor.Chroma
 	{
 		public static string CalibPath = "/Backup/ProCalibCfg/";
 		private static AutoCalibInterface mSelf = null;
-		private AutoCalibInterface.AutoCalibUsrCfg _usrCfg;
+		private AutoCalibUsrCfg _usrCfg;
 		private ProCalibUsrCfg _calibCfg;
 		private ISysCtrl _sysctrl;
-		public AutoCalibInterface.AutoCalibUsrCfg UsrCfg
+		public AutoCalibUsrCfg UsrCfg
 		{
 			get
 			{
@@ -32,9 +32,9 @@ namespace PelteTor.Chroma
 			}
 		}
 		private string _usrfile = "";
-		private AutoCalibInterface.AutoCalibItem _nowCalibItem = new AutoCalibInterface.AutoCalibItem();
+		private AutoCalibItem _nowCalibItem = new AutoCalibItem();
 		private string _dataPath = "";
-		private AutoCalibInterface.AutoCalibStatus _status = new AutoCalibInterface.AutoCalibStatus();
+		private AutoCalibStatus _status = new AutoCalibStatus();
 		private bool isIdleLastTime = true;
 
 		//多语言
@@ -44,15 +44,15 @@ namespace PelteTor.Chroma
 		public AutoCalibInterface(ISysCtrl s)
 		{
 			this._sysctrl = s;
-			AutoCalibInterface.mSelf = this;
+			mSelf = this;
 			this.Localizer = new PelteTorLocalizer(typeof(UniReport).ToString());
 		}
 
 		public static AutoCalibInterface GetInstance()
 		{
-			if (AutoCalibInterface.mSelf == null)
-				AutoCalibInterface.mSelf = new AutoCalibInterface(SysCtrl.GetInstance());
-			return AutoCalibInterface.mSelf;
+			if (mSelf == null)
+				mSelf = new AutoCalibInterface(SysCtrl.GetInstance());
+			return mSelf;
 		}
 
 		public void Init(string usrfile)
@@ -60,10 +60,10 @@ namespace PelteTor.Chroma
 			try
 			{
 				this._usrfile = usrfile;
-				this._usrCfg = (mConfig.XmlRead(mConfig.GetRootPath() + "/UsrCfg/AutoCalibUsrCfg.xml", typeof(AutoCalibInterface.AutoCalibUsrCfg), false) as AutoCalibInterface.AutoCalibUsrCfg);
+				this._usrCfg = (mConfig.XmlRead(mConfig.GetRootPath() + "/UsrCfg/AutoCalibUsrCfg.xml", typeof(AutoCalibUsrCfg), false) as AutoCalibUsrCfg);
 				if (this._usrCfg == null)
 				{
-					this._usrCfg = new AutoCalibInterface.AutoCalibUsrCfg();
+					this._usrCfg = new AutoCalibUsrCfg();
 				}
 			}
 			catch (System.Exception ex)
@@ -72,11 +72,11 @@ namespace PelteTor.Chroma
 			}
 		}
 
-		public AutoCalibInterface.AutoCalibItem GetCurrentCalib()
+		public AutoCalibItem GetCurrentCalib()
 		{
 			try
 			{
-				return this._usrCfg.Items.Find((AutoCalibInterface.AutoCalibItem a) => a.IsUsing);
+				return this._usrCfg.Items.Find((AutoCalibItem a) => a.IsUsing);
 			}
 			catch (System.Exception ex)
 			{
@@ -85,11 +85,11 @@ namespace PelteTor.Chroma
 			return null;
 		}
 
-		public AutoCalibInterface.AutoCalibItem GetCalibItem(string cfgName, string date)
+		public AutoCalibItem GetCalibItem(string cfgName, string date)
 		{
 			try
 			{
-				return this._usrCfg.Items.Find((AutoCalibInterface.AutoCalibItem a) => a.CfgName == cfgName && a.CalibDate == date);
+				return this._usrCfg.Items.Find((AutoCalibItem a) => a.CfgName == cfgName && a.CalibDate == date);
 			}
 			catch (System.Exception ex)
 			{
@@ -98,7 +98,7 @@ namespace PelteTor.Chroma
 			return null;
 		}
 
-		public AutoCalibInterface.AutoCalibItem GetCalibingItem()
+		public AutoCalibItem GetCalibingItem()
 		{
 			return this._nowCalibItem;
 		}
@@ -108,7 +108,7 @@ namespace PelteTor.Chroma
 			try
 			{
 				List<string> list = new List<string>();
-				foreach (AutoCalibInterface.AutoCalibItem item in this._usrCfg.Items)
+				foreach (AutoCalibItem item in this._usrCfg.Items)
 				{
 					if (list.Find((string a) => a == item.CfgName) == null)
 					{
@@ -128,7 +128,7 @@ namespace PelteTor.Chroma
 		{
 			try
 			{
-				string[] files = System.IO.Directory.GetFiles(mConfig.GetRootPath() + AutoCalibInterface.CalibPath);
+				string[] files = System.IO.Directory.GetFiles(mConfig.GetRootPath() + CalibPath);
 				List<string> list = new List<string>();
 				for (int i = 0; i < files.Length; i++)
 				{
@@ -148,7 +148,7 @@ namespace PelteTor.Chroma
 			try
 			{
 				List<string> list = new List<string>();
-				foreach (AutoCalibInterface.AutoCalibItem item in this._usrCfg.Items)
+				foreach (AutoCalibItem item in this._usrCfg.Items)
 				{
 					if (item.CfgName == cfgName)
 					{
@@ -164,12 +164,12 @@ namespace PelteTor.Chroma
 			return null;
 		}
 
-		public AutoCalibInterface.AutoCalibInfo GetCalibInfo(string cfgName, string date)
+		public AutoCalibInfo GetCalibInfo(string cfgName, string date)
 		{
 			try
 			{
-				AutoCalibInterface.AutoCalibInfo autoCalibInfo = new AutoCalibInterface.AutoCalibInfo();
-				AutoCalibInterface.AutoCalibItem autoCalibItem = this._usrCfg.Items.Find((AutoCalibInterface.AutoCalibItem a) => a.CfgName == cfgName && a.CalibDate == date);
+				AutoCalibInfo autoCalibInfo = new AutoCalibInfo();
+				AutoCalibItem autoCalibItem = this._usrCfg.Items.Find((AutoCalibItem a) => a.CfgName == cfgName && a.CalibDate == date);
 				string path = mConfig.GetRootPath() + autoCalibItem.CalibPath + "/";
 				DataInfo dataInfo = mConfig.XmlRead(path + "Info.xml", typeof(DataInfo), false) as DataInfo;
 				for (int i = 0; i < dataInfo.List.Count; i++)
@@ -177,7 +177,7 @@ namespace PelteTor.Chroma
 					IntegCalibs integCalibs = mConfig.XmlRead(path + dataInfo.List[i].IntegCalibs, typeof(IntegCalibs), false) as IntegCalibs;
 					foreach (CalibCurve curve in integCalibs.Curve)
 					{
-						AutoCalibInterface.AutoCalibData autoCalibData = new AutoCalibInterface.AutoCalibData();
+						AutoCalibData autoCalibData = new AutoCalibData();
 						autoCalibData.CompoudName = curve.Name;
 						autoCalibData.CalibCurve = curve;
 						foreach (PeakStruct peak in integCalibs.List)
@@ -203,12 +203,12 @@ namespace PelteTor.Chroma
 		{
 			try
 			{
-				AutoCalibInterface.AutoCalibItem autoCalibItem = this._usrCfg.Items.Find((AutoCalibInterface.AutoCalibItem a) => a.CfgName == cfgName && a.CalibDate == date);
+				AutoCalibItem autoCalibItem = this._usrCfg.Items.Find((AutoCalibItem a) => a.CfgName == cfgName && a.CalibDate == date);
 				if (autoCalibItem == null)
 				{
 					return false;
 				}
-				foreach (AutoCalibInterface.AutoCalibItem item in this._usrCfg.Items)
+				foreach (AutoCalibItem item in this._usrCfg.Items)
 				{
 					item.IsUsing = false;
 				}
@@ -227,7 +227,7 @@ namespace PelteTor.Chroma
 		{
 			try
 			{
-				string[] files = System.IO.Directory.GetFiles(mConfig.GetRootPath() + AutoCalibInterface.CalibPath);
+				string[] files = System.IO.Directory.GetFiles(mConfig.GetRootPath() + CalibPath);
 				for (int i = 0; i < files.Length; i++)
 				{
 					if (System.IO.Path.GetFileNameWithoutExtension(files[i]) == name)
@@ -247,7 +247,7 @@ namespace PelteTor.Chroma
 		{
 			try
 			{
-				return mConfig.XmlWrite(mConfig.GetRootPath() + AutoCalibInterface.CalibPath + "/" + name + ".xml", cfg, null);
+				return mConfig.XmlWrite(mConfig.GetRootPath() + CalibPath + "/" + name + ".xml", cfg, null);
 			}
 			catch (System.Exception ex)
 			{
@@ -268,13 +268,13 @@ namespace PelteTor.Chroma
 					return respMsg;
 				}
 				this._calibCfg = cfg;
-				this._nowCalibItem = new AutoCalibInterface.AutoCalibItem();
+				this._nowCalibItem = new AutoCalibItem();
 				this._nowCalibItem.CfgName = name;
 				this._nowCalibItem.DataPath = "";
 				this._nowCalibItem.CalibDate = "";
 				this._nowCalibItem.CalibPath = "";
 				this._nowCalibItem.IsUsing = false;
-				this._status.State = AutoCalibInterface.AutoCalibState.Idle;
+				this._status.State = AutoCalibState.Idle;
 				respMsg.Result = this.SaveCalibCfg(name, cfg);
 			}
 			catch (System.Exception ex)
@@ -316,7 +316,7 @@ namespace PelteTor.Chroma
 			RespMsg respMsg = new RespMsg();
 			try
 			{
-				if (this._status.State == AutoCalibInterface.AutoCalibState.RunSeq || this._status.State == AutoCalibInterface.AutoCalibState.DealData)
+				if (this._status.State == AutoCalibState.RunSeq || this._status.State == AutoCalibState.DealData)
 				{
 					respMsg.Info = "当前正在标定";
 					return respMsg;
@@ -369,17 +369,17 @@ namespace PelteTor.Chroma
 				this._status.Items.Clear();
 				foreach (ProCalibLevelCfg level in this._calibCfg.Channels[0].Levels)
 				{
-					this._status.Items.Add(new AutoCalibInterface.AutoCalibRunItem
+					this._status.Items.Add(new AutoCalibRunItem
 					{
 						Level = level.Id,
-						RunStatus = (level.IsOpen ? AutoCalibInterface.AutoCalibRunStatus.Idle : AutoCalibInterface.AutoCalibRunStatus.Ignored),
+						RunStatus = (level.IsOpen ? AutoCalibRunStatus.Idle : AutoCalibRunStatus.Ignored),
 						NowRunIndex = 0,
 						TotalRunNum = this._calibCfg.LevelDataNum
 					});
 				}
 				SeqInterface.GetInstance().CurSeq = sequence;
 				this._sysctrl.Start(1, true);
-				this._status.State = AutoCalibInterface.AutoCalibState.RunSeq;
+				this._status.State = AutoCalibState.RunSeq;
 				this._nowCalibItem.CalibDate = System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 				this._nowCalibItem.DataPath = this._dataPath;
 				Thread thread = new Thread(this.ThreadCalib);
@@ -397,7 +397,7 @@ namespace PelteTor.Chroma
 			return respMsg;
 		}
 
-		public AutoCalibInterface.AutoCalibStatus GetCalibStatus()
+		public AutoCalibStatus GetCalibStatus()
 		{
 			return this._status;
 		}
@@ -537,7 +537,7 @@ namespace PelteTor.Chroma
 		{
 			try
 			{
-				AutoCalibInterface.AutoCalibItem autoCalibItem = this._usrCfg.Items.Find((AutoCalibInterface.AutoCalibItem a) => a.CfgName == cfgname && a.CalibDate == calibdate);
+				AutoCalibItem autoCalibItem = this._usrCfg.Items.Find((AutoCalibItem a) => a.CfgName == cfgname && a.CalibDate == calibdate);
 				if (autoCalibItem == null)
 				{
 					return false;
@@ -578,7 +578,7 @@ namespace PelteTor.Chroma
 		{
 			try
 			{
-				if (this._status.State != AutoCalibInterface.AutoCalibState.RunSeq)
+				if (this._status.State != AutoCalibState.RunSeq)
 				{
 					return false;
 				}
@@ -596,11 +596,11 @@ namespace PelteTor.Chroma
 		{
 			try
 			{
-				if (this._status.State == AutoCalibInterface.AutoCalibState.RunSeq)
+				if (this._status.State == AutoCalibState.RunSeq)
 				{
 					this._sysctrl.Stop();
 				}
-				this._status.State = AutoCalibInterface.AutoCalibState.Idle;
+				this._status.State = AutoCalibState.Idle;
 				return true;
 			}
 			catch (System.Exception ex)
@@ -615,7 +615,7 @@ namespace PelteTor.Chroma
 			RespMsg respMsg = new RespMsg();
 			try
 			{
-				if (this._status.RunState == AutoCalibInterface.AutoCalibRunStatus.Running)
+				if (this._status.RunState == AutoCalibRunStatus.Running)
 				{
 					respMsg.Info = "当前已经正在运行标定";
 					return respMsg;
@@ -640,12 +640,12 @@ namespace PelteTor.Chroma
 			{
 				for (int i = 0; i < this._status.Items.Count; i++)
 				{
-					if (this._status.Items[i].RunStatus == AutoCalibInterface.AutoCalibRunStatus.WaitConfirm)
+					if (this._status.Items[i].RunStatus == AutoCalibRunStatus.WaitConfirm)
 					{
 						this._sysctrl.Start(1, true);
-						this._status.State = AutoCalibInterface.AutoCalibState.RunSeq;
+						this._status.State = AutoCalibState.RunSeq;
 						this._status.Items[i].BeginTime = System.DateTime.Now;
-						this._status.RunState = AutoCalibInterface.AutoCalibRunStatus.Running;
+						this._status.RunState = AutoCalibRunStatus.Running;
 						Thread thread = new Thread(this.ThreadCalib);
 						thread.Name = "AutoCalibInterface";
 						thread.IsBackground = true;
@@ -677,7 +677,7 @@ namespace PelteTor.Chroma
 			TableData tableData = new TableData();
 			try
 			{
-				if (this._status.State != AutoCalibInterface.AutoCalibState.DealData)
+				if (this._status.State != AutoCalibState.DealData)
 				{
 					tableData.Info = "当前标定流程处于" + EnumExtension.GetDescription(this._status.State, null, true) + "状态,无法进行数据分析";
 					return tableData;
@@ -756,7 +756,7 @@ namespace PelteTor.Chroma
 			TableData tableData = new TableData();
 			try
 			{
-				if (this._status.State != AutoCalibInterface.AutoCalibState.DealData)
+				if (this._status.State != AutoCalibState.DealData)
 				{
 					tableData.Info = "当前标定流程处于" + EnumExtension.GetDescription(this._status.State, null, true) + "状态,无法进行数据分析";
 					return tableData;
@@ -823,7 +823,7 @@ namespace PelteTor.Chroma
 			return tableData;
 		}
 
-		private bool ProcessData(AutoCalibInterface.AutoCalibItem calibItem, ProCalibUsrCfg cfg, string calibCurve, string calibZero, string defCalibPath)
+		private bool ProcessData(AutoCalibItem calibItem, ProCalibUsrCfg cfg, string calibCurve, string calibZero, string defCalibPath)
 		{
 			try
 			{
@@ -1039,7 +1039,7 @@ namespace PelteTor.Chroma
 		{
 			try
 			{
-				while (this._status.State == AutoCalibInterface.AutoCalibState.RunSeq)
+				while (this._status.State == AutoCalibState.RunSeq)
 				{
 					if (this._calibCfg.UseD2200)
 					{
@@ -1051,8 +1051,8 @@ namespace PelteTor.Chroma
 					}
 					if (this._sysctrl.GetState() == RUNState.RUN_FAILURE)
 					{
-						this._status.State = AutoCalibInterface.AutoCalibState.Idle;
-						this._status.RunState = AutoCalibInterface.AutoCalibRunStatus.Error;
+						this._status.State = AutoCalibState.Idle;
+						this._status.RunState = AutoCalibRunStatus.Error;
 					}
 					Thread.Sleep(2000);
 				}
@@ -1072,7 +1072,7 @@ namespace PelteTor.Chroma
 				{
 					for (int i = 1; i < curSeq.List.Count; i += 2)
 					{
-						if (this._status.Items.Count > i / 2 && this._status.Items[i / 2].RunStatus != AutoCalibInterface.AutoCalibRunStatus.Ignored)
+						if (this._status.Items.Count > i / 2 && this._status.Items[i / 2].RunStatus != AutoCalibRunStatus.Ignored)
 						{
 							SeqState state = curSeq.List[i].RunState;
 							if (curSeq.List[i - 1].RunState == SeqState.RUN_BEGIN || curSeq.List[i].RunState == SeqState.RUN_BEGIN)
@@ -1082,51 +1082,51 @@ namespace PelteTor.Chroma
 							switch (state)
 							{
 							case SeqState.RUN_WAIT:
-								this._status.Items[i / 2].RunStatus = AutoCalibInterface.AutoCalibRunStatus.Idle;
+								this._status.Items[i / 2].RunStatus = AutoCalibRunStatus.Idle;
 								break;
 							case SeqState.RUN_BEGIN:
-								if (this._status.Items[i / 2].RunStatus == AutoCalibInterface.AutoCalibRunStatus.Idle)
+								if (this._status.Items[i / 2].RunStatus == AutoCalibRunStatus.Idle)
 								{
 									this._status.Items[i / 2].BeginTime = System.DateTime.Now;
 								}
-								this._status.Items[i / 2].RunStatus = AutoCalibInterface.AutoCalibRunStatus.Running;
+								this._status.Items[i / 2].RunStatus = AutoCalibRunStatus.Running;
 								this._status.Items[i / 2].NowRunIndex = this._sysctrl.Status.RunIndex;
 								if (this._sysctrl.GetState() == RUNState.RUN_FAILURE)
 								{
-									this._status.Items[i / 2].RunStatus = AutoCalibInterface.AutoCalibRunStatus.Error;
+									this._status.Items[i / 2].RunStatus = AutoCalibRunStatus.Error;
 								}
 								break;
 							case SeqState.RUN_SUCCESS:
-								if (this._status.Items[i / 2].RunStatus == AutoCalibInterface.AutoCalibRunStatus.Running)
+								if (this._status.Items[i / 2].RunStatus == AutoCalibRunStatus.Running)
 								{
 									this._status.Items[i / 2].EndTime = System.DateTime.Now;
 								}
-								this._status.Items[i / 2].RunStatus = AutoCalibInterface.AutoCalibRunStatus.Finished;
+								this._status.Items[i / 2].RunStatus = AutoCalibRunStatus.Finished;
 								this._status.Items[i / 2].NowRunIndex = curSeq.List[i].RunTimes;
 								break;
 							}
 						}
 					}
 					bool allDone = true;
-					foreach (AutoCalibInterface.AutoCalibRunItem item in this._status.Items)
+					foreach (AutoCalibRunItem item in this._status.Items)
 					{
-						if (item.RunStatus == AutoCalibInterface.AutoCalibRunStatus.Idle || item.RunStatus == AutoCalibInterface.AutoCalibRunStatus.Running)
+						if (item.RunStatus == AutoCalibRunStatus.Idle || item.RunStatus == AutoCalibRunStatus.Running)
 						{
 							allDone = false;
 						}
 					}
-					this._status.State = (allDone ? AutoCalibInterface.AutoCalibState.DealData : AutoCalibInterface.AutoCalibState.RunSeq);
-					if (this._status.State == AutoCalibInterface.AutoCalibState.RunSeq && this._sysctrl.IsIdle())
+					this._status.State = (allDone ? AutoCalibState.DealData : AutoCalibState.RunSeq);
+					if (this._status.State == AutoCalibState.RunSeq && this._sysctrl.IsIdle())
 					{
-						this._status.RunState = AutoCalibInterface.AutoCalibRunStatus.Idle;
+						this._status.RunState = AutoCalibRunStatus.Idle;
 					}
-					else if (this._status.State == AutoCalibInterface.AutoCalibState.RunSeq)
+					else if (this._status.State == AutoCalibState.RunSeq)
 					{
-						this._status.RunState = AutoCalibInterface.AutoCalibRunStatus.Running;
+						this._status.RunState = AutoCalibRunStatus.Running;
 					}
 					else
 					{
-						this._status.RunState = AutoCalibInterface.AutoCalibRunStatus.Finished;
+						this._status.RunState = AutoCalibRunStatus.Finished;
 					}
 				}
 			}
@@ -1144,9 +1144,9 @@ namespace PelteTor.Chroma
 				lock (this._status)
 				{
 					int levelIndex = -1;
-					foreach (AutoCalibInterface.AutoCalibRunItem item in this._status.Items)
+					foreach (AutoCalibRunItem item in this._status.Items)
 					{
-						if (item.RunStatus == AutoCalibInterface.AutoCalibRunStatus.Idle || item.RunStatus == AutoCalibInterface.AutoCalibRunStatus.Running || item.RunStatus == AutoCalibInterface.AutoCalibRunStatus.WaitConfirm)
+						if (item.RunStatus == AutoCalibRunStatus.Idle || item.RunStatus == AutoCalibRunStatus.Running || item.RunStatus == AutoCalibRunStatus.WaitConfirm)
 						{
 							levelIndex = item.Level - 1;
 							break;
@@ -1154,34 +1154,34 @@ namespace PelteTor.Chroma
 					}
 					if (levelIndex < 0)
 					{
-						this._status.State = AutoCalibInterface.AutoCalibState.DealData;
-						this._status.RunState = AutoCalibInterface.AutoCalibRunStatus.Finished;
+						this._status.State = AutoCalibState.DealData;
+						this._status.RunState = AutoCalibRunStatus.Finished;
 					}
 					else
 					{
 						if (this._sysctrl.IsIdle() && !this.isIdleLastTime)
 						{
-							if (this._status.Items[levelIndex].RunStatus == AutoCalibInterface.AutoCalibRunStatus.Running && curSeq.List[1].RunState != SeqState.RUN_SUCCESS)
+							if (this._status.Items[levelIndex].RunStatus == AutoCalibRunStatus.Running && curSeq.List[1].RunState != SeqState.RUN_SUCCESS)
 							{
 								// paused before the level's runs ended: the level waits for ContinueCalib
-								this._status.Items[levelIndex].RunStatus = AutoCalibInterface.AutoCalibRunStatus.WaitConfirm;
-								this._status.RunState = AutoCalibInterface.AutoCalibRunStatus.WaitConfirm;
+								this._status.Items[levelIndex].RunStatus = AutoCalibRunStatus.WaitConfirm;
+								this._status.RunState = AutoCalibRunStatus.WaitConfirm;
 							}
-							if (this._status.Items[levelIndex].RunStatus == AutoCalibInterface.AutoCalibRunStatus.Running)
+							if (this._status.Items[levelIndex].RunStatus == AutoCalibRunStatus.Running)
 							{
 								this._status.Items[levelIndex].EndTime = System.DateTime.Now;
-								this._status.Items[levelIndex].RunStatus = AutoCalibInterface.AutoCalibRunStatus.Finished;
+								this._status.Items[levelIndex].RunStatus = AutoCalibRunStatus.Finished;
 								this._status.Items[levelIndex].NowRunIndex = curSeq.List[1].RunTimes;
 							}
-							if (this._status.Items[levelIndex].RunStatus != AutoCalibInterface.AutoCalibRunStatus.WaitConfirm)
+							if (this._status.Items[levelIndex].RunStatus != AutoCalibRunStatus.WaitConfirm)
 							{
 								for (int i = levelIndex + 1; i < this._status.Items.Count; i++)
 								{
-									if (this._status.Items[i].RunStatus == AutoCalibInterface.AutoCalibRunStatus.Idle)
+									if (this._status.Items[i].RunStatus == AutoCalibRunStatus.Idle)
 									{
 										levelIndex = i;
-										this._status.Items[i].RunStatus = AutoCalibInterface.AutoCalibRunStatus.WaitConfirm;
-										this._status.RunState = AutoCalibInterface.AutoCalibRunStatus.WaitConfirm;
+										this._status.Items[i].RunStatus = AutoCalibRunStatus.WaitConfirm;
+										this._status.RunState = AutoCalibRunStatus.WaitConfirm;
 										curSeq.List[1].RunFlag = true;
 										curSeq.List[1].SavePath = this._dataPath + "Level" + this._status.Items[i].Level.ToString() + "/";
 										curSeq.List[1].RunTimes = this._calibCfg.LevelDataNum;
@@ -1196,13 +1196,13 @@ namespace PelteTor.Chroma
 							switch (curSeq.List[1].RunState)
 							{
 							case SeqState.RUN_BEGIN:
-								if (this._status.Items[levelIndex].RunStatus == AutoCalibInterface.AutoCalibRunStatus.Idle)
+								if (this._status.Items[levelIndex].RunStatus == AutoCalibRunStatus.Idle)
 								{
 									this._status.Items[levelIndex].BeginTime = System.DateTime.Now;
 								}
-								this._status.Items[levelIndex].RunStatus = AutoCalibInterface.AutoCalibRunStatus.Running;
+								this._status.Items[levelIndex].RunStatus = AutoCalibRunStatus.Running;
 								this._status.Items[levelIndex].NowRunIndex = this._sysctrl.Status.RunIndex;
-								this._status.RunState = AutoCalibInterface.AutoCalibRunStatus.Running;
+								this._status.RunState = AutoCalibRunStatus.Running;
 								break;
 							}
 						}
@@ -1228,7 +1228,7 @@ namespace PelteTor.Chroma
 
 		public class AutoCalibInfo
 		{
-			public List<AutoCalibInterface.AutoCalibData> Datas = new List<AutoCalibInterface.AutoCalibData>();
+			public List<AutoCalibData> Datas = new List<AutoCalibData>();
 		}
 
 		public class AutoCalibItem
@@ -1246,16 +1246,16 @@ namespace PelteTor.Chroma
 			public System.DateTime EndTime = System.DateTime.Now;
 			public int Level = 1;
 			public int NowRunIndex = 0;
-			public AutoCalibInterface.AutoCalibRunStatus RunStatus = AutoCalibInterface.AutoCalibRunStatus.Ignored;
+			public AutoCalibRunStatus RunStatus = AutoCalibRunStatus.Ignored;
 			public int TotalRunNum = 0;
 		}
 
 		public class AutoCalibStatus
 		{
-			public List<AutoCalibInterface.AutoCalibRunItem> Items = new List<AutoCalibInterface.AutoCalibRunItem>();
-			public AutoCalibInterface.AutoCalibState State = AutoCalibInterface.AutoCalibState.Idle;
+			public List<AutoCalibRunItem> Items = new List<AutoCalibRunItem>();
+			public AutoCalibState State = AutoCalibState.Idle;
 
-			public AutoCalibInterface.AutoCalibRunStatus RunState { get; set; } = AutoCalibInterface.AutoCalibRunStatus.Idle;
+			public AutoCalibRunStatus RunState { get; set; } = AutoCalibRunStatus.Idle;
 		}
 
 		public class AutoCalibUsrCfg
@@ -1264,7 +1264,7 @@ namespace PelteTor.Chroma
 			public double MaxRatio { get; set; } = 2000.0;
 			public double MaxZeroFlow { get; set; } = 2000.0;
 			public double MinRatio { get; set; } = 20.0;
-			public List<AutoCalibInterface.AutoCalibItem> Items { get; set; } = new List<AutoCalibInterface.AutoCalibItem>();
+			public List<AutoCalibItem> Items { get; set; } = new List<AutoCalibItem>();
 		}
 
 		public enum AutoCalibRunStatus
