@@ -105,7 +105,7 @@ namespace PelteTor.Chroma
                     File.Delete(realpath);
                 InitReportTemplate(report);
                 byte[] stream = report.Render(type);
-                FileStream file = new FileStream(realpath, FileMode.OpenOrCreate, FileAccess.ReadWrite);
+                using FileStream file = new FileStream(realpath, FileMode.OpenOrCreate, FileAccess.ReadWrite);
                 file.Write(stream);
                 file.Flush();
                 file.Close();
@@ -235,7 +235,6 @@ namespace PelteTor.Chroma
                 sumProp += Convert.ToDouble(result.NormalCon.Replace("%", ""));
             }
             ReportResult sumUpResult = new ReportResult();
-            format = format.Substring(0, format.Length - 1);
             sumUpResult.Area = sumAreas.ToString(format);
             sumUpResult.Channel = "-----";
             sumUpResult.Compound = Localizer["【合计】"];
@@ -1028,7 +1027,7 @@ namespace PelteTor.Chroma
             catch (Exception ex)
             {
                 Log.Error(ex.Message + ex.InnerException?.ToString() + ex.StackTrace);
-                return list;
+                return null;
             }
         }
 
