@@ -124,7 +124,8 @@ namespace PelteTor.Chroma.Tests
 
             _service.Send("CMssPA " + run);
             var chroma = UniChroma.GetInstance();
-            Assert.True(WaitFor(() => chroma.PlotModels.Count == 1 && chroma.PlotModels[0].TitleToolTip == run));
+            Assert.True(WaitFor(() => chroma.PlotModels.Count == 1 && chroma.PlotModels[0].TitleToolTip == run
+                && File.ReadAllText(Directory.GetFiles(root + "/Log", "2*.log").Single()).Contains("View data:" + run)));
             var series = chroma.PlotModels[0].Series.OfType<OxyPlot.Series.LineSeries>().ToList();
             Assert.Equal(2000, series[1].Points.Count);
             Assert.Equal(2000, series[0].Points.Count);
