@@ -245,7 +245,7 @@ namespace PelteTor.Chroma.Tests
             alg.SaveRawData2Txt(path + "b.txt", 1, new DateTime(2026, 1, 1), true);
             alg.SaveRawDataWithoutBase2Txt(path + "c.txt");
             Assert.Equal(2000, File.ReadLines(path + "a.txt").Count());
-            Assert.StartsWith("2026-01-01 00:00:00 |     1|", File.ReadLines(path + "b.txt").ElementAt(1));
+            Assert.StartsWith("2026-01-01 00:00:00 |     0|", File.ReadLines(path + "b.txt").ElementAt(1));
             Assert.Equal(0, double.Parse(File.ReadLines(path + "c.txt").First().Split('\t')[1]), 6);
 
             RunFolder.WriteRaw(path + "ref.raw", Enumerable.Repeat(4.0, 2000).ToArray());

@@ -355,8 +355,8 @@ namespace PelteTor.Chroma.Algorithm
             lineOut.Points.Clear();
             if (ProChromCfg.GetInstance().UsrCfg.OpenCVInstalled)
             {
-                Mat origin = Mat.FromPixelData(1, lineIn.Points.Count, MatType.CV_64FC1, lineIn.Points.Select(a => a.Y).ToArray());
-                Mat output = new Mat();
+                using Mat origin = Mat.FromPixelData(1, lineIn.Points.Count, MatType.CV_64FC1, lineIn.Points.Select(a => a.Y).ToArray());
+                using Mat output = new Mat();
                 Cv2.GaussianBlur(origin, output, new OpenCvSharp.Size(SmoothWidth * 2 + 1, 1), 16, 0, BorderTypes.Reflect101);
                 double[] data = new double[lineIn.Points.Count];
                 output.GetArray(out data);
@@ -648,7 +648,7 @@ namespace PelteTor.Chroma.Algorithm
                     string strBegin = matchs[0].Value.Trim(new char[] { '[', ']' });
                     try
                     {
-                        xmin = (Convert.ToDouble(strBegin));
+                        xmin = (Convert.ToDouble(strBegin, CultureInfo.InvariantCulture));
                     }
                     catch
                     {
@@ -662,7 +662,7 @@ namespace PelteTor.Chroma.Algorithm
                     string strEnd = matchs[1].Value.Trim(new char[] { '[', ']' });
                     try
                     {
-                        xmax = (Convert.ToDouble(strEnd));
+                        xmax = (Convert.ToDouble(strEnd, CultureInfo.InvariantCulture));
                     }
                     catch
                     {
@@ -702,9 +702,9 @@ namespace PelteTor.Chroma.Algorithm
                     area = 0;
                 }
             }
-            catch
+            catch (Exception ex)
             {
-
+                Log.Error(ex);
             }
             return area;
         }
@@ -733,7 +733,7 @@ namespace PelteTor.Chroma.Algorithm
                     string strBegin = matchs[0].Value.Trim(new char[] { '<', '>' });
                     try
                     {
-                        xmin = (Convert.ToDouble(strBegin));
+                        xmin = (Convert.ToDouble(strBegin, CultureInfo.InvariantCulture));
                     }
                     catch
                     {
@@ -747,7 +747,7 @@ namespace PelteTor.Chroma.Algorithm
                     string strEnd = matchs[1].Value.Trim(new char[] { '<', '>' });
                     try
                     {
-                        xmax = (Convert.ToDouble(strEnd));
+                        xmax = (Convert.ToDouble(strEnd, CultureInfo.InvariantCulture));
                     }
                     catch
                     {
@@ -787,9 +787,9 @@ namespace PelteTor.Chroma.Algorithm
                     con = 0;
                 }
             }
-            catch
+            catch (Exception ex)
             {
-
+                Log.Error(ex);
             }
             return con;
         }

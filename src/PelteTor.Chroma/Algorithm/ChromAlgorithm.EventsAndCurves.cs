@@ -185,7 +185,7 @@ namespace PelteTor.Chroma.Algorithm
                     }
                 }
 
-                if (showFormula)
+                if (showFormula && curve != null)
                 {
                     string title = "------------";
                     switch (cc.Type)
@@ -690,8 +690,9 @@ namespace PelteTor.Chroma.Algorithm
                 }
                 if (x.Count == 2 && degree == 2)
                 {
-                    x.Add(-x[0]);
-                    y.Add(y[0]);
+                    int real = x[0] == 0 ? 1 : 0;
+                    x.Add(-x[real]);
+                    y.Add(y[real]);
                     weight.Add(1);
                 }
 

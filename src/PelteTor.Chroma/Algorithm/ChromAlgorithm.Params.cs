@@ -89,7 +89,7 @@ namespace PelteTor.Chroma.Algorithm
             {
                 st = new StreamWriter(fileName, false, System.Text.Encoding.UTF8);
                 st.WriteLine("--------------- Data ---------------");
-                for (int i = 1; i < lineRaw.Points.Count; i++)
+                for (int i = 0; i < lineRaw.Points.Count; i++)
                 {
                     if (withDate)
                     {

@@ -705,7 +705,7 @@ namespace PelteTor.Chroma.Algorithm
                     string strBegin = mc[0].Value.Trim(new char[] { '{', '}' });
                     try
                     {
-                        dBegin = Convert.ToDouble(strBegin);
+                        dBegin = Convert.ToDouble(strBegin, System.Globalization.CultureInfo.InvariantCulture);
                     }
                     catch
                     {
@@ -720,7 +720,7 @@ namespace PelteTor.Chroma.Algorithm
                     string strEnd = mc[1].Value.Trim(new char[] { '{', '}' });
                     try
                     {
-                        dEnd = Convert.ToDouble(strEnd);
+                        dEnd = Convert.ToDouble(strEnd, System.Globalization.CultureInfo.InvariantCulture);
                     }
 
                     catch
@@ -760,9 +760,9 @@ namespace PelteTor.Chroma.Algorithm
                     peaks.Add(std_cp);
                 }
             }
-            catch
+            catch (Exception ex)
             {
-
+                Log.Error(ex);
             }
 
         }
@@ -802,9 +802,9 @@ namespace PelteTor.Chroma.Algorithm
                     peaks.Add(std_cp);
                 }
             }
-            catch
+            catch (Exception ex)
             {
-
+                Log.Error(ex);
             }
         }
 
@@ -877,8 +877,9 @@ namespace PelteTor.Chroma.Algorithm
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Log.Error(ex);
             }
         }
 
@@ -938,8 +939,9 @@ namespace PelteTor.Chroma.Algorithm
                 }
 
             }
-            catch
+            catch (Exception ex)
             {
+                Log.Error(ex);
             }
         }
     }

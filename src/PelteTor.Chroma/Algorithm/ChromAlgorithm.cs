@@ -412,6 +412,10 @@ namespace PelteTor.Chroma.Algorithm
                             {
                                 return a.name == curve.Name && a.level == 1;
                             });
+                            if (peakCalib == null)
+                            {
+                                continue;
+                            }
                             calib.SampleCoefCfg.IntStds.Add(new PeakStruct()
                             {
                                 name = peakCalib.name,

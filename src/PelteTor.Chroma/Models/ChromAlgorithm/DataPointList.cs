@@ -99,11 +99,11 @@ namespace PelteTor.Chroma.Models.ChromAlgorithm {
                         double y = points[i].Y;
                         double prevY = points[i - 1].Y;
                         if (y == prevY) {
-                            throw new ArgumentNullException("Resources.ErrorDuplicateDataPoints");
+                            throw new ArgumentException("Resources.ErrorDuplicateDataPoints");
                         }
                     }
 
-                    throw new ArgumentNullException("Resources.ErrorDataPointsNotSorted");
+                    throw new ArgumentException("Resources.ErrorDataPointsNotSorted");
                 }
 
                 prevX = x;

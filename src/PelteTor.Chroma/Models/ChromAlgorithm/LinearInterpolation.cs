@@ -63,7 +63,11 @@ namespace PelteTor.Chroma.Models.ChromAlgorithm
         public double SignalValue(double x)
         {
             double sourceSignalValue;
-            if (x < m_SourcePoints[0].X)
+            if (m_SourcePoints.Count == 1)
+            {
+                sourceSignalValue = m_SourcePoints[0].Y;
+            }
+            else if (x < m_SourcePoints[0].X)
             {
                 DataPoint point1 = m_SourcePoints[0];
                 DataPoint point2 = m_SourcePoints[1];
