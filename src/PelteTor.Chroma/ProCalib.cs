@@ -343,7 +343,11 @@ namespace PelteTor.Chroma
             RespMsg resp = new RespMsg();
             try
             {
-                ChromPluginManager.GetInstance().BeforeUpdateData(data, -1);
+                resp = ChromPluginManager.GetInstance().BeforeUpdateData(data, -1);
+                if (!resp.Result)
+                {
+                    return resp;
+                }
                 foreach (ChannelDataPackage chanPack in data.Channels)
                 {
                     ChromAlgorithm chromAlgo = (chanPack.Algorithm as ChromAlgorithm);
@@ -358,7 +362,11 @@ namespace PelteTor.Chroma
                         chromAlgo.SetIntegEventTable(ref chanPack.Events);
                         chromAlgo.SetIntegCalibTable(ref chanPack.Calibs);
                         chromAlgo.SetIntegManualTable(ref chanPack.Manuals);
-                        ReCalibChan(data, chanPack.Index);
+                        resp = ReCalibChan(data, chanPack.Index);
+                        if (!resp.Result)
+                        {
+                            return resp;
+                        }
                     }
                 }
 
@@ -537,8 +545,8 @@ namespace PelteTor.Chroma
                         }
                     }
                     destData.Channels[index].Calibs.List = destCalibs.List;
-                    resp = CalibChromData(destData);
-                    if (!resp.Result)
+                    RespMsg calibResp = CalibChromData(destData);
+                    if (!calibResp.Result)
                     {
                         info.Info = "处理中断";
                         info.Msg = DisplayMsg.Parse("StopDealData");
@@ -614,8 +622,9 @@ namespace PelteTor.Chroma
                         }
                         ReCalibData(srcFile, path, keepOldRT, keepOldInteg);
                     }
-                    info.Info = "处理完成";
-                    info.Msg = DisplayMsg.Parse("FinishedDealData");
+                    bool stopped = i < num;
+                    info.Info = stopped ? "处理中断" : "处理完成";
+                    info.Msg = DisplayMsg.Parse(stopped ? "StopDealData" : "FinishedDealData");
                     info.Percent = 100;
                     info.Result = true;
                     info.IsProcessing = false;

@@ -540,7 +540,7 @@ namespace PelteTor.Chroma
             var resp = new RespMsg();
             try
             {
-                if (datainfo != null && !string.IsNullOrEmpty(datainfo.Time))
+                if (datainfo != null && !string.IsNullOrEmpty(datainfo.Time) && !datainfo.RawPath.Contains(SysParams.DataCalibPath))
                 {
                     Sqliter.GetInstance().RemoveRecord(datainfo.Time, "");
                 }
@@ -791,7 +791,7 @@ namespace PelteTor.Chroma
                         UpdateMultiPlotModels();
                     }
                     var selectedPaths = SelectedDatas.Select(a => a.ChromInfo.RawPath).ToList();
-                    for (var p = paths.Count - 1; p >= 1 && p >= set; p--)
+                    for (var p = paths.Count - 1; p >= 0 && p >= set; p--)
                     {
                         var pstr = FormatDataPath(paths[p]);
                         if (selectedPaths.Find(a => a == pstr) == null)

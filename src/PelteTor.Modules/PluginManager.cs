@@ -21,7 +21,7 @@ namespace PelteTor.Modules
             {
                 try
                 {
-                    AssemblyName.GetAssemblyName(file);
+                    Assembly.LoadFrom(file).GetTypes();
                 }
                 catch (Exception ex)
                 {

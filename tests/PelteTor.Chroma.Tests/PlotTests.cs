@@ -104,7 +104,7 @@ namespace PelteTor.Chroma.Tests
                 _service.Send("CMssSP A,0," + root + "/multi.png");
                 Assert.True(ServiceTests.WaitFor(() => File.Exists(root + "/multi.png")));
                 var lines = UniChroma.GetInstance().MultiPlotModels[0].Series.OfType<LineSeries>().ToList();
-                Assert.Equal(["R3", "R2"], lines.Select(a => a.Title));
+                Assert.Equal(["R3", "R2", "R1"], lines.Select(a => a.Title));
                 Assert.Equal(lines[0].Points[0].X + 0.5, lines[1].Points[0].X, 6);
             }
             finally

@@ -24,6 +24,7 @@ namespace PelteTor.Chroma
 		private AutoCalibUsrCfg _usrCfg;
 		private ProCalibUsrCfg _calibCfg;
 		private ISysCtrl _sysctrl;
+		private Thread _threadCalib;
 		public AutoCalibUsrCfg UsrCfg
 		{
 			get
@@ -174,7 +175,12 @@ namespace PelteTor.Chroma
 				DataInfo dataInfo = mConfig.XmlRead(path + "Info.xml", typeof(DataInfo), false) as DataInfo;
 				for (int i = 0; i < dataInfo.List.Count; i++)
 				{
-					IntegCalibs integCalibs = mConfig.XmlRead(path + dataInfo.List[i].IntegCalibs, typeof(IntegCalibs), false) as IntegCalibs;
+					string calibsFile = dataInfo.List[i].IntegCalibs;
+					if (string.IsNullOrEmpty(calibsFile))
+					{
+						calibsFile = dataInfo.List[i].Name + "_Calibs.xml";
+					}
+					IntegCalibs integCalibs = mConfig.XmlRead(path + calibsFile, typeof(IntegCalibs), false) as IntegCalibs;
 					foreach (CalibCurve curve in integCalibs.Curve)
 					{
 						AutoCalibData autoCalibData = new AutoCalibData();
@@ -383,6 +389,7 @@ namespace PelteTor.Chroma
 				this._nowCalibItem.CalibDate = System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 				this._nowCalibItem.DataPath = this._dataPath;
 				Thread thread = new Thread(this.ThreadCalib);
+				this._threadCalib = thread;
 				thread.Name = "AutoCalibInterface";
 				thread.IsBackground = true;
 				thread.Priority = System.Threading.ThreadPriority.Lowest;
@@ -646,7 +653,12 @@ namespace PelteTor.Chroma
 						this._status.State = AutoCalibState.RunSeq;
 						this._status.Items[i].BeginTime = System.DateTime.Now;
 						this._status.RunState = AutoCalibRunStatus.Running;
+						if (this._threadCalib != null && this._threadCalib.IsAlive)
+						{
+							return true;
+						}
 						Thread thread = new Thread(this.ThreadCalib);
+						this._threadCalib = thread;
 						thread.Name = "AutoCalibInterface";
 						thread.IsBackground = true;
 						thread.Priority = System.Threading.ThreadPriority.Lowest;
