@@ -104,6 +104,7 @@ namespace PelteTor.Chroma.Tests
             Assert.True(calib.PauseCalib());
             Assert.True(calib.StopCalib());
             Assert.Equal(AutoCalibInterface.AutoCalibState.Idle, calib.GetCalibStatus().State);
+            System.Threading.Thread.Sleep(2500); // the stopped run's status thread ends at its next 2 s poll
 
             Assert.True(calib.BeginRunCalibSeq().Result);
             Assert.True(ServiceTests.WaitFor(() => calib.GetCalibStatus().Items[1].RunStatus == AutoCalibInterface.AutoCalibRunStatus.WaitConfirm));
@@ -112,6 +113,7 @@ namespace PelteTor.Chroma.Tests
             Assert.True(ServiceTests.WaitFor(() => calib.GetCalibStatus().State == AutoCalibInterface.AutoCalibState.DealData));
             Assert.Equal(AutoCalibInterface.AutoCalibRunStatus.Finished, calib.GetCalibStatus().Items[1].RunStatus);
             calib.StopCalib();
+            System.Threading.Thread.Sleep(2500); // the stopped run's status thread ends at its next 2 s poll
 
             cfg.LevelDataNum = 40;
             Assert.True(calib.ApplyCalibCfg("Cal1", cfg).Result);

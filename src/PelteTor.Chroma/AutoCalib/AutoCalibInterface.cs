@@ -24,7 +24,6 @@ namespace PelteTor.Chroma
 		private AutoCalibUsrCfg _usrCfg;
 		private ProCalibUsrCfg _calibCfg;
 		private ISysCtrl _sysctrl;
-		private Thread _threadCalib;
 		public AutoCalibUsrCfg UsrCfg
 		{
 			get
@@ -389,7 +388,6 @@ namespace PelteTor.Chroma
 				this._nowCalibItem.CalibDate = System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 				this._nowCalibItem.DataPath = this._dataPath;
 				Thread thread = new Thread(this.ThreadCalib);
-				this._threadCalib = thread;
 				thread.Name = "AutoCalibInterface";
 				thread.IsBackground = true;
 				thread.Priority = System.Threading.ThreadPriority.Lowest;
@@ -653,12 +651,7 @@ namespace PelteTor.Chroma
 						this._status.State = AutoCalibState.RunSeq;
 						this._status.Items[i].BeginTime = System.DateTime.Now;
 						this._status.RunState = AutoCalibRunStatus.Running;
-						if (this._threadCalib != null && this._threadCalib.IsAlive)
-						{
-							return true;
-						}
 						Thread thread = new Thread(this.ThreadCalib);
-						this._threadCalib = thread;
 						thread.Name = "AutoCalibInterface";
 						thread.IsBackground = true;
 						thread.Priority = System.Threading.ThreadPriority.Lowest;
